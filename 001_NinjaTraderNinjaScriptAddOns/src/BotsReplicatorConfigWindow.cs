@@ -224,7 +224,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // Panic is refused for a group that exists only in the grid and not yet in the
                 // saved config. The engine works from the saved config, so the group name would
                 // match nothing there. Names are compared trimmed and case-insensitively.
-                bool guardado = JBGrupos.HayGrupos(cfg) && cfg.Grupos.Any(x => x != null
+                bool guardado = JRGrupos.HayGrupos(cfg) && cfg.Grupos.Any(x => x != null
                     && string.Equals((x.Nombre ?? "").Trim(), g.Nombre, StringComparison.OrdinalIgnoreCase));
                 if (!guardado)
                 {
@@ -260,7 +260,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             };
         }
 
-        private string EstrResumenGrupo(BotsGrupoCfg aj)
+        private string EstrResumenGrupo(GrupoCfg aj)
         {
             if (aj.Estrategias == null) return "🤖 " + JBTexts.TG("Aduana: general") + " ▾";
             var mapa = addon.GetEstrategias();
@@ -271,7 +271,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return "🤖 " + JBTexts.TG("Aduana propia") + " (" + on + "/" + mapa.Count + " ON) ▾";
         }
 
-        private void EstrGrupo_Click(Button btn, BotsGrupoCfg aj)
+        private void EstrGrupo_Click(Button btn, GrupoCfg aj)
         {
             try
             {
@@ -345,7 +345,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (centinelaCaja == null) return;   // no hay panel de Centinela: nada que hacer
                 centinelaCaja.Children.Clear();
                 var cen = centinelaCaja;
-                JBCentinelaEstado e = JBCentinela.Estado();
+                JRCentinelaEstado e = JRCentinela.Estado();
                 // The box is hidden completely when there are no files and no accounts closed
                 // today.
                 if (!e.HayFicheros && e.CerradasHoy.Count == 0)
@@ -435,7 +435,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                            + (aj.TopeSoloRegistro ? " (" + JBTexts.TG("solo aviso") + ")" : "")
                            : "  ·  " + JBTexts.TG("sin tope"));
                     // Estado (por prioridad: panico > tope roto > sin guardar > pausado > sin enganchar > replicando > parado)
-                    var grCfg = (JBGrupos.HayGrupos(cfg) ? cfg.Grupos.FirstOrDefault(x => x != null
+                    var grCfg = (JRGrupos.HayGrupos(cfg) ? cfg.Grupos.FirstOrDefault(x => x != null
                         && string.Equals((x.Nombre ?? "").Trim(), g.Nombre, StringComparison.OrdinalIgnoreCase)) : null);
                     string txt; Color col;
                     // The order of checks sets priority. A group in panic or with a broken limit

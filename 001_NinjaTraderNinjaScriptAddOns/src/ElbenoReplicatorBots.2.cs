@@ -211,7 +211,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return r.Count > 0 ? r : null;
         }
 
-        private HashSet<string> FiltroInstrumentos(BotsReplicatorConfig c)
+        private HashSet<string> FiltroInstrumentos(ReplicatorConfig c)
         {
             return ParseInstrumentos(c?.Instrumentos);
         }
@@ -290,7 +290,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(firmaB64)) return "SIN_FIRMA";
             try
             {
-                var p = new System.Security.Cryptography.RSAParameters { Modulus = Convert.FromBase64String(LIC_PUB_MOD), Exponent = Convert.FromBase64String(LIC_PUB_EXP) };
+                var p = new System.Security.Cryptography.RSAParameters { Modulus = Convert.FromBase64String(ElbenoReplicator.LIC_PUB_MOD), Exponent = Convert.FromBase64String(ElbenoReplicator.LIC_PUB_EXP) };
                 using (var rsa = new System.Security.Cryptography.RSACryptoServiceProvider())
                 {
                     rsa.ImportParameters(p);

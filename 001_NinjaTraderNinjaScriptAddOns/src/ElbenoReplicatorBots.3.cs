@@ -107,7 +107,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 							// With no groups, the global approval table decides; with groups, the
 							// strategy must be ON in at least one group of this master. Already
 							// replicated orders are never blocked.
-							if (!JBGrupos.HayGrupos(config))
+							if (!JRGrupos.HayGrupos(config))
 							{
 								bool aprobada;
 								bloquearEstrategia = stratName != null && config.Estrategias != null
@@ -116,7 +116,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 							else
 							{
 								bloquearEstrategia = stratName != null && !yaReplicada
-									&& !JBGrupos.GruposDeMaestra(config, ord.Account.Name, true).Any(g => JBGrupos.EstrategiaOn(config, g, stratName));
+									&& !JRGrupos.GruposDeMaestra(config, ord.Account.Name, true).Any(g => JRGrupos.EstrategiaOn(config, g, stratName));
 							}
 						}
 						DateTime hasta;
@@ -240,7 +240,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				int topeMinis = 0;
 				int topeMicros = 0;
 				if (config != null)
-					JBGrupos.TopesContratos(config, ord.Account.Name, out topeMinis, out topeMicros);
+					JRGrupos.TopesContratos(config, ord.Account.Name, out topeMicros, out topeMinis);
 				bool topeAlcanzado = TopeAlcanzadoMaestra(ord.Account);
 				if (config != null && config.Enabled)
 				{
@@ -272,12 +272,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 									return;
 								}
 
-								bool esMicro = JBContratos.EsMicro(instr);
+								bool esMicro = JRContratos.EsMicro(instr);
 								if (esMicro && !config.UsarMicros || !esMicro && !config.UsarMinis)
 								{
 									bloqueadasSinAtm.Add(keyPortero);
 									bloqueadasTope.Add(keyPortero);
-									Log(string.Format("⛔ TOPE CONTRATOS MASTER: CANCELO {0} {1} {2} — los {3} estan APAGADOS en Ajustes.", ord.OrderAction, ord.Quantity, instr, JBContratos.Etiqueta(instr)));
+									Log(string.Format("⛔ TOPE CONTRATOS MASTER: CANCELO {0} {1} {2} — los {3} estan APAGADOS en Ajustes.", ord.OrderAction, ord.Quantity, instr, JRContratos.Etiqueta(instr)));
 									try
 									{
 										ord.Account.Cancel(new[] { ord });
@@ -289,7 +289,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 									return;
 								}
 
-								int tope = JBContratos.TopeDe(instr, topeMinis, topeMicros);
+								int tope = JRContratos.TopeDe(instr, topeMicros, topeMinis);
 								// Caps are counted in micro units, with one mini equal to 10
 								// micros. Example: a mini cap of 2 becomes 20 units, so 1 mini
 								// open (10) plus 1 mini resting (10) plus 1 more mini (10) gives
@@ -335,8 +335,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 										bloqueadasSinAtm.Add(keyPortero);
 										bloqueadasTope.Add(keyPortero);
 										Log(string.Format("⛔ TOPE CONTRATOS MASTER: CANCELO {0} {1} {2} — abierta {3}, colocada {4}, tope {5} ({6}), abre {7} [{8}]. Master y esclavas siguen a la par.",
-											ord.OrderAction, ord.Quantity, instr, abierta, colocada, tope, JBContratos.Etiqueta(instr), abre, diagCuantoAbre));
-										MarcarTopeAlcanzado(string.Format("{0}: {1} abiertos, tope {2} ({3})", instr, abierta, tope, JBContratos.Etiqueta(instr)), ord.Account);
+											ord.OrderAction, ord.Quantity, instr, abierta, colocada, tope, JRContratos.Etiqueta(instr), abre, diagCuantoAbre));
+										MarcarTopeAlcanzado(string.Format("{0}: {1} abiertos, tope {2} ({3})", instr, abierta, tope, JRContratos.Etiqueta(instr)), ord.Account);
 										try
 										{
 											Console.Beep(700, 220);

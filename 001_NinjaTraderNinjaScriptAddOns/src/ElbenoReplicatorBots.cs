@@ -280,17 +280,17 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
         }
 
-        private void PausarGrupos(IEnumerable<JBGrupoEf> grupos)
+        private void PausarGrupos(IEnumerable<JRGrupoEf> grupos)
         {
             try
             {
-                BotsReplicatorConfig cfg = config;
+                ReplicatorConfig cfg = config;
                 if (cfg == null || cfg.Grupos == null)
                     return;
                 // Group names are compared ignoring case, and names in the config are trimmed
                 // first. A group not in the config is ignored.
                 var nombres = new HashSet<string>(grupos.Select(g => g.Nombre), StringComparer.OrdinalIgnoreCase);
-                foreach (BotsGrupoCfg grupoCfg in cfg.Grupos)
+                foreach (GrupoCfg grupoCfg in cfg.Grupos)
                 {
                     if (grupoCfg == null)
                         continue;
@@ -314,7 +314,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             // With no groups configured, or a blank group name, a group panic becomes a total
             // panic.
-            if (!JBGrupos.HayGrupos(config) || string.IsNullOrWhiteSpace(grupo))
+            if (!JRGrupos.HayGrupos(config) || string.IsNullOrWhiteSpace(grupo))
             {
                 Panico();
                 return;
@@ -406,7 +406,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     // Group accounts are added on top of masters and slaves; the Contains checks
                     // keep every account listed once.
-                    foreach (Account cuentaGrupo in CuentasDeGrupos(JBGrupos.Efectivos(config)))
+                    foreach (Account cuentaGrupo in CuentasDeGrupos(JRGrupos.Efectivos(config)))
                     {
                         if (!cuentas.Contains(cuentaGrupo))
                             cuentas.Add(cuentaGrupo);
@@ -415,7 +415,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
             else
             {
-                List<JBGrupoEf> familia = JBGrupos.Familia(config, grupo);
+                List<JRGrupoEf> familia = JRGrupos.Familia(config, grupo);
                 // An unknown group resets the panic flags so a later panic is not refused as
                 // already running.
                 if (familia.Count == 0)
@@ -438,7 +438,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 cuentas = CuentasDeGrupos(familia);
                 lock (panicoLock)
                 {
-                    foreach (JBGrupoEf g in familia)
+                    foreach (JRGrupoEf g in familia)
                     {
                         if (!panicoGrupos.Contains(g.Nombre))
                             panicoGrupos.Add(g.Nombre);
@@ -659,7 +659,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 UnwireMaster();
                 if (config != null)
                 {
-                    foreach (Account cuentaGrupo in CuentasDeGrupos(JBGrupos.Efectivos(config)))
+                    foreach (Account cuentaGrupo in CuentasDeGrupos(JRGrupos.Efectivos(config)))
                     {
                         if (!cuentas.Contains(cuentaGrupo))
                             cuentas.Add(cuentaGrupo);
@@ -668,7 +668,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
             else
             {
-                List<JBGrupoEf> familia = JBGrupos.Familia(config, grupo);
+                List<JRGrupoEf> familia = JRGrupos.Familia(config, grupo);
                 if (familia.Count == 0)
                 {
                     Log("PANICO de grupo: no existe el grupo '" + grupo + "' — no hago nada.");
@@ -698,7 +698,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     {
                         // The family is read from the config again here, inside the lock, rather
                         // than reusing the list gathered above.
-                        foreach (JBGrupoEf g in JBGrupos.Familia(config, grupo))
+                        foreach (JRGrupoEf g in JRGrupos.Familia(config, grupo))
                         {
                             if (!panicoGrupos.Contains(g.Nombre))
                                 panicoGrupos.Add(g.Nombre);

@@ -30,12 +30,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
                 return;
             }
-            List<JBGrupoEf> gruposAct = JBGrupos.Efectivos(config).Where(g => g.Habilitado).ToList();
+            List<JRGrupoEf> gruposAct = JRGrupos.Efectivos(config).Where(g => g.Activo).ToList();
             if (config == null || !config.Enabled || gruposAct.Count == 0) { Log("Wire saltado (disabled o master vacio)"); return; }
             // Son grupos PARALELOS o no son: maestras y esclavas DISTINTAS entre grupos.
             // Validacion BLOQUEANTE de verdad: no se engancha nunca y se le dice al cliente
             // por que, en vez de replicar una posicion en el grupo equivocado.
-            string errGrupos = JBGrupos.Validar(config);
+            string errGrupos = JRGrupos.Validar(config);
             if (errGrupos != null)
             {
                 if (lastBlockReason != "GRUPOS_INVALIDOS")
@@ -71,9 +71,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // Enabled counts only when present and a real boolean true; a missing or
                     // non-boolean value counts as off.
                     bool manualActivo = jm != null && jm.ContainsKey("Enabled") && jm["Enabled"] is bool && (bool)jm["Enabled"];
-                    List<string> mMasters;
+                    HashSet<string> mMasters;
                     HashSet<string> slManual;
-                    JBGrupos.CuentasDeOtroReplicador(jm, out mMasters, out slManual);
+                    JRGrupos.CuentasDeOtroReplicador(jm, out mMasters, out slManual);
                     string masterCompartida = misMasters
                         .FirstOrDefault(mm => mMasters.Contains(mm, StringComparer.OrdinalIgnoreCase));
                     if (manualActivo && !string.IsNullOrEmpty(masterCompartida) && misMasters.Contains(masterCompartida))
@@ -152,7 +152,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Esclava AUSENTE: las que no existen o no estan conectadas NO bloquean a
             // las demas — se replica SOLO a las que hay. El aviso se marca aqui y se
             // rearma solo (y se engancha SOLA) cuando esa cuenta aparezca plana.
-            bool namesFull = !JBGrupos.HayGrupos(config);
+            bool namesFull = !JRGrupos.HayGrupos(config);
             List<Account> newMasters = new List<Account>();
             List<string> mastersFaltan = new List<string>();
             List<SlaveBinding> newBindings = new List<SlaveBinding>();
@@ -169,7 +169,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // conectar o desconectar cuentas.
             lock (Account.All)
             {
-                foreach (JBGrupoEf gr in gruposAct)
+                foreach (JRGrupoEf gr in gruposAct)
                 {
                     Account mAct = Account.All.FirstOrDefault(a => a.Name == gr.Master);
                     if (mAct == null) { if (!mastersFaltan.Contains(gr.Master)) mastersFaltan.Add(gr.Master); continue; }
@@ -179,7 +179,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // slaves not yet bound go to the late-attach list instead of being wired with
                     // the whole family.
                     bool masterPrestada = mastersPrevias.Contains(mAct); // su copia esta ya montada
-                    foreach (BotsSlaveCfg s in gr.Slaves)
+                    foreach (SlaveCfg s in gr.Slaves)
                     {
                         if (masterPrestada)
                         {
@@ -328,7 +328,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             esclavasPendientes = nuevasPendientes;
             // Validacion POR FAMILIA: cada grupo se revisa y se desmarca por su cuenta.
             // Un aviso ajeno no bloquea al resto.
-            JBCentinelaEstado centinela = JBCentinela.Estado(); // leido UNA vez por pase
+            JRCentinelaEstado centinela = JRCentinela.Estado(); // leido UNA vez por pase
             foreach (Account m in masterAccounts)
             {
                 // Already wired families are skipped: the alignment and flatness checks gate only
@@ -342,7 +342,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 string nombres = string.Join(", ", gruposAct.Where(g => g.Master == m.Name).Select(g => g.Nombre));
                 // ALINEACION ESTRICTA: se compara contra el SELLO del Centinela;
                 // si difiere, NO se engancha.
-                List<string> desal = JBCentinela.Desalineos(config, centinela, fam.Select(fa => fa.Name));
+                List<string> desal = JRCentinela.Desalineos(config, centinela, fam.Select(fa => fa.Name));
                 if (desal.Count > 0)
                 {
                     List<string> det = new List<string>();
@@ -405,12 +405,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                             Log("WIRED FAMILIA maestra=" + m.Name + " instrumentos=[" + instrTxt + "] grupos=[" + nombres + "]");
                             // Por grupo: sus esclavas y si aduana y cupo son
                             // heredados o propios.
-                            foreach (JBGrupoEf g in gruposAct.Where(g2 => g2.Master == m.Name))
+                            foreach (JRGrupoEf g in gruposAct.Where(g2 => g2.Master == m.Name))
                             {
-                                int topM, topC;
+                                int topMicros, topMinis;
                                 // Limits are read using the first slave's name, or the master's
                                 // when the group has no slaves.
-                                JBGrupos.TopesContratos(config, g.Slaves.Count > 0 ? g.Slaves[0].Name : g.Master, out topM, out topC);
+                                JRGrupos.TopesContratos(config, g.Slaves.Count > 0 ? g.Slaves[0].Name : g.Master, out topMicros, out topMinis);
                                 Log("   GRUPO '" + g.Nombre + "': slaves=[" + string.Join(",", suyos.Where(sb => sb.Grupo == g.Nombre && !string.IsNullOrEmpty(sb.Grupo)).Select(sb => sb.Account.Name)) + "]"
                                     + " aduana=" + (g.Estrategias == null ? "general" : "propia")
                                     + " cupo=" + ((g.TopeMicros != null || g.TopeMinis != null) ? "propio" : "general"));

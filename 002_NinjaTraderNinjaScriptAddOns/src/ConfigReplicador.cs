@@ -31,6 +31,10 @@ namespace NinjaTrader.NinjaScript.AddOns
         // v3.3.0: grupos. Vacio = como v3.2.x (todo como un solo grupo). Con Grupos,
         // cada maestra gobierna a sus esclavas y CADA GRUPO tiene su propio interruptor.
         public List<GrupoCfg> Grupos { get; set; } = null;
+        // Replicador de bots: aduana general de estrategias (nombre -> aprobada) y avisos
+        // de aperturas/cierres de los bots al servidor central.
+        public Dictionary<string, bool> Estrategias { get; set; } = null;
+        public bool AvisarEntradas { get; set; } = false;
 
         public static ReplicatorConfig Default()
         {
@@ -96,6 +100,8 @@ namespace NinjaTrader.NinjaScript.AddOns
         public string Name { get; set; }
         public double Ratio { get; set; } = 1.0;
         public bool Active { get; set; } = true;
+        // Replicador de bots: bots (estrategias) que copia esta esclava; null o vacia = todos.
+        public List<string> Bots { get; set; } = null;
     }
 
     // v3.3.0: un grupo = una maestra + sus esclavas + su propia configuracion

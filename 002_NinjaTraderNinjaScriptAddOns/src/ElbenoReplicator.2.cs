@@ -18,7 +18,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		// AUDIT-r §B3: la clave de reajustes era solo Symbol+Qty+Ratio(+Activo); una familia nueva,
 		// un re-ratio, un activa/desactiva o un renombrar el Virtual dejaban la copia fantasma vieja
 		// hasta el próximo cambio de posición. Ahora cada foto incluye ESCLAVAS, RATIO y ACTIVO.
-		private static string FirmaWiring(ReplicatorConfig c)
+		internal static string FirmaWiring(ReplicatorConfig c)
 		{
 			// A null config yields an empty signature.
 			if (c == null) return "";

@@ -418,7 +418,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         // 11.23 — ¿Cuánto de la orden ABRE en la cuenta? Se lee el neto de la raíz en sus
         // posiciones (hasta 3 intentos: la lectura puede fallar); lo que solo reduce el neto no
         // cuenta. Si no se puede leer: siNoSeLee si se da (>= 0), si no la qty entera.
-        private static int CuantoAbre(NinjaTrader.Cbi.Account acc, string raiz,
+        internal static int CuantoAbre(NinjaTrader.Cbi.Account acc, string raiz,
                                       NinjaTrader.Cbi.OrderAction accion, int qty, int siNoSeLee = -1)
         {
             int neto = 0;

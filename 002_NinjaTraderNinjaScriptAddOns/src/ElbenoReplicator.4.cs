@@ -16,7 +16,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// <summary>Contratos abiertos en el día de referencia (hoy si hubo ejecuciones hoy, si no
         /// el último día con ejecuciones), sumando solo los aumentos de la posición en orden
         /// cronológico. Los minis cuentan x10. filtroRaiz limita el conteo a una sola raíz.</summary>
-        int ContratosAbiertosHoy(Account acc, string filtroRaiz = null)
+        internal static int ContratosAbiertosHoy(Account acc, string filtroRaiz = null)
         {
             try
             {

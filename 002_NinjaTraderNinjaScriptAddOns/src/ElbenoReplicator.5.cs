@@ -123,10 +123,19 @@ namespace NinjaTrader.NinjaScript.AddOns
                     if ((DateTime.Now - sinSlDesde[key]).TotalSeconds < waitSl)
                         continue;
                     string clavePreg = ClavePreguntaSinSl(_cfgV, acc.Name, instr);
+                    // Dialogo cerrado a mano (X/Escape): durante GRACIA_SIN_SL_SEG no se vuelve a
+                    // preguntar por esa clave; pasada la calma, la marca se borra.
+                    bool enCalma;
+                    lock (lockObj)
+                    {
+                        DateTime tCalma;
+                        enCalma = sinSlEnCalma.TryGetValue(clavePreg, out tCalma) && (DateTime.Now - tCalma).TotalSeconds < GRACIA_SIN_SL_SEG;
+                        if (!enCalma) sinSlEnCalma.Remove(clavePreg);
+                    }
                     // Only one dialog per question key can be open. In group mode the key is
                     // shared by a whole family, and without groups by every account, so one
                     // account's dialog suppresses the others.
-                    if (!sinSlPreguntado.Contains(clavePreg))
+                    if (!enCalma && !sinSlPreguntado.Contains(clavePreg))
                     {
                         sinSlPreguntado.Add(clavePreg);
                         string instrCap = instr, accCap = acc.Name, claveCap = clavePreg;
@@ -366,7 +375,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // Dueño ATM (estrategia propietaria de la orden); null si no hay o si la consulta falla
-        private static object DuenoAtm(Order o) { try { return o?.GetOwnerStrategy(); } catch { return null; } }
+        internal static object DuenoAtm(Order o) { try { return o?.GetOwnerStrategy(); } catch { return null; } }
         // ATMs YA deshechos (las entradas de más de 60 s se purgan): sus brackets se filtran
         private bool EsBracketDeAtmDeshecho(Order o) { object d = DuenoAtm(o); if (d == null) return false; lock (atmsDeshechos) { foreach (object k in atmsDeshechos.Where(x => (DateTime.Now - x.Value).TotalSeconds > 60).Select(x => x.Key).ToList()) atmsDeshechos.Remove(k); return atmsDeshechos.ContainsKey(d); } }
     } // cierre de class

@@ -448,7 +448,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
         }
 
-        private static bool IsActiveState(OrderState s)
+        internal static bool IsActiveState(OrderState s)
         {
             return s == OrderState.Working
                 || s == OrderState.Accepted

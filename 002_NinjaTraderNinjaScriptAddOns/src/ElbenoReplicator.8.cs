@@ -189,6 +189,8 @@ void ModifySlaveOrders(Order m)
 		private readonly HashSet<string> leakDeshechoSinAtm = new HashSet<string>();
 		private readonly HashSet<string> bloqueadasTope = new HashSet<string>();
 		private readonly HashSet<string> sinSlPreguntado = new HashSet<string>();
+		// Clave de pregunta -> cuando el trader cerro a mano (X/Escape) el dialogo de posicion sin ATM.
+		private readonly Dictionary<string, DateTime> sinSlEnCalma = new Dictionary<string, DateTime>();
 		private readonly object lockSinSl = new object();
 		private readonly Dictionary<string, KeyValuePair<int, DateTime>> posVista = new Dictionary<string, KeyValuePair<int, DateTime>>();
 		private readonly Dictionary<string, KeyValuePair<int, DateTime>> ultimoFillVisto = new Dictionary<string, KeyValuePair<int, DateTime>>();

@@ -37,7 +37,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
                 return;
             }
-            var gruposAct = JRGrupos.Efectivos(config).Where(g => g.Estado == JRGEstado.Activo).ToList();
+            var gruposAct = JRGrupos.Efectivos(config).Where(g => g.Activo).ToList();
             // gruposAct is built before config is tested here, so JRGrupos.Efectivos is reached
             // even when config is null.
             if (config == null || !config.Enabled || gruposAct.Count == 0)
@@ -301,7 +301,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 var slaveSpan = new List<Account> { m2 };
                 lock (lockObj) { slaveSpan.AddRange(slaveBindings.Where(m3 => ReferenceEquals(m3.Master, m2)).Select(m3 => m3.Account)); }
                 // Si esta familia no esta alineada con el Centinela, NO se engancha y se avisa.
-                string instrumentosFam = string.Join(", ", gruposAct.Where(gr => string.Equals(gr.Master, m2.Name, StringComparison.OrdinalIgnoreCase)).Select(gr => gr.Instrumentos));
+                string instrumentosFam = string.Join(", ", gruposAct.Where(gr => string.Equals(gr.Master, m2.Name, StringComparison.OrdinalIgnoreCase)).Select(gr => gr.Etiqueta));
                 // Each family is checked against the Centinela state read once above; any
                 // misalignment blocks only this family and is reported through MarcarPendiente,
                 // which stays quiet while the reason is unchanged.

@@ -75,7 +75,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         private int  tickEnCurso;
         private bool topeDisparado;
         private volatile bool topeAlcanzado;
-        [ThreadStatic] private static string diagCuantoAbre;
+        [ThreadStatic] internal static string diagCuantoAbre;
         private int rearmeSeq;
 
         private const int GRACIA_SIN_SL_SEG = 8;
@@ -87,10 +87,10 @@ namespace NinjaTrader.NinjaScript.AddOns
         private volatile bool panicoTotal;
 
         // ---------------- Claves publicas ----------------
-        private const string LIC_PUB_MOD = "tUly46zMFiD77ieh0a9HXGXePo3YPaNHhz4UpPMeziJNsKzpmrvVwzW11JOeQ7ZWlM9Te0nkSHjJ8lL/PzAj7EPV+1GxH5UY+9ts2Vd8d3LiSehLyI082YwzFlKTpiZ5AkFj3tGj7cI4uaYtNJyTJBR60Pk0L3DZMC7xncgeRLIb2fHzUUvmisu9zi4GYb4rMpP4vDhSY7EoEGax1J+rPFMTAxw/KzsMB7sc5dzyYhAyY4UgG18imPf1LEXrbayM8113oBYkf8IAWXqbh/8Ot0Xj0w1zfeTtsw89knRCPNjF9xVEaeQWuR8TkSBwW3uVT//RTqSqvPICM22OpQaDzw==";
-        private const string LIC_PUB_EXP = "AQAB";
+        internal const string LIC_PUB_MOD = "tUly46zMFiD77ieh0a9HXGXePo3YPaNHhz4UpPMeziJNsKzpmrvVwzW11JOeQ7ZWlM9Te0nkSHjJ8lL/PzAj7EPV+1GxH5UY+9ts2Vd8d3LiSehLyI082YwzFlKTpiZ5AkFj3tGj7cI4uaYtNJyTJBR60Pk0L3DZMC7xncgeRLIb2fHzUUvmisu9zi4GYb4rMpP4vDhSY7EoEGax1J+rPFMTAxw/KzsMB7sc5dzyYhAyY4UgG18imPf1LEXrbayM8113oBYkf8IAWXqbh/8Ot0Xj0w1zfeTtsw89knRCPNjF9xVEaeQWuR8TkSBwW3uVT//RTqSqvPICM22OpQaDzw==";
+        internal const string LIC_PUB_EXP = "AQAB";
 
-        private const int ESPERA_ESTANCADO_SEG = 30;
+        internal const int ESPERA_ESTANCADO_SEG = 30;
 
         private long ultimoPanicoRemotoTs;        // trazabilidad: ultima version recibida
 
@@ -170,13 +170,13 @@ namespace NinjaTrader.NinjaScript.AddOns
             return slaveBindings.Where(sb => ReferenceEquals(sb.Master, master)).ToList();
         }
 
-        private static string KeyOf(NinjaTrader.Cbi.Order o)
+        internal static string KeyOf(NinjaTrader.Cbi.Order o)
         {
             // Null orders map to an empty key, which every null order shares.
             return o != null ? o.Id.ToString() : string.Empty;
         }
 
-        private static string PosKeyOf(string account, string instr)
+        internal static string PosKeyOf(string account, string instr)
         {
             // Account and instrument names must not contain '|', or two pairs could yield the same
             // key.
@@ -418,7 +418,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             catch (Exception ex) { Log("InjectMenu ERROR: " + ex.Message); }
         }
 
-        private static MenuItem FindMenuItemByHeader(DependencyObject root, string header)
+        internal static MenuItem FindMenuItemByHeader(DependencyObject root, string header)
         {
             if (root == null) return null;
             int n = VisualTreeHelper.GetChildrenCount(root);

@@ -542,9 +542,49 @@ namespace NinjaTrader.NinjaScript.AddOns
             catch { }
         }
 
+        // Recoge del servidor central los comandos remotos (contraparte de EmpujarAvisoCentral):
+        // un PANICO remoto mas nuevo que el ultimo recibido dispara Panico(). Solo con licencia,
+        // como mucho cada 5 s y fuera del hilo del timer.
+        private void RecogerComandosCentral()
+        {
+            try
+            {
+                string lic = config != null ? config.Licencia : null;
+                if (string.IsNullOrWhiteSpace(lic)) return;
+                if ((DateTime.Now - ultimaRecogidaComandos).TotalSeconds < 5) return;
+                ultimaRecogidaComandos = DateTime.Now;
+                long desde = Interlocked.Read(ref ultimoPanicoRemotoTs);
+                ThreadPool.QueueUserWorkItem(delegate
+                {
+                    try
+                    {
+                        HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(ServidorLicencias() + "/api/comandos");
+                        rq.Method = "POST"; rq.ContentType = "application/json"; rq.Timeout = 6000;
+                        byte[] body = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Dictionary<string, string> {
+                            { "clave", lic.Trim().ToUpperInvariant() }, { "huella", HuellaMaquina() }, { "desde", desde.ToString() } }));
+                        using (Stream s = rq.GetRequestStream()) s.Write(body, 0, body.Length);
+                        string json;
+                        using (WebResponse rp = rq.GetResponse()) using (StreamReader sr = new StreamReader(rp.GetResponseStream())) json = sr.ReadToEnd();
+                        Dictionary<string, object> r = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
+                        object v;
+                        long ts;
+                        // "panico" = marca (version) del ultimo PANICO remoto; sin ella no hay nada que hacer.
+                        if (r == null || !r.TryGetValue("panico", out v) || v == null
+                            || !long.TryParse(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture), out ts)) return;
+                        // Solo uno mas nuevo que el ultimo recibido; si dos recogidas lo ven a la vez, solo una lo ejecuta.
+                        if (ts <= desde || Interlocked.CompareExchange(ref ultimoPanicoRemotoTs, ts, desde) != desde) return;
+                        Log("🛑 PANICO REMOTO recibido del servidor central (" + ts + ") — replicacion OFF + aplanar TODAS las cuentas.");
+                        Panico();
+                    }
+                    catch { }
+                });
+            }
+            catch { }
+        }
+
         // Multi-producto: de todos los instrumentos aplanados en una pasada, en qué orden
         // se cierran. El MNQ el último.
-        private static IEnumerable<Instrument> OrdenParaCierre(IEnumerable<Instrument> instrs)
+        internal static IEnumerable<Instrument> OrdenParaCierre(IEnumerable<Instrument> instrs)
         {
             // OrderBy is a stable sort, so non-MNQ instruments keep their input order. MNQ is
             // sorted last because its key is 1. For example, {MNQ, ES, NQ} becomes {ES, NQ, MNQ}.

@@ -22,27 +22,6 @@ namespace NinjaTrader.NinjaScript.AddOns
 {
     public partial class ReplicatorConfigWindow : Window
     {
-        private readonly ElbenoReplicator addon;
-        private TextBox logBox;
-        private bool replEnabled;
-        private TextBox topeBox;
-        private TextBox slGuardBox;
-        private ComboBox instrumentosBox;
-        private ComboBox idiomaCombo;
-        private TextBox topeMinisBox;
-        private TextBox topeMicrosBox;
-        private PasswordBox licenciaBox;
-        private CheckBox porteroCheck;
-        private Border cintaTope;
-        private TextBlock cintaTopeTxt;
-        private Action refrescarResumenAjustes;
-        private const int LogMaxLines = 60;
-        private bool ultimoPanicoGrupoUi;
-        private readonly ObservableCollection<AccountRow> rows;
-        private readonly bool[] usarMinis;
-        private readonly bool[] usarMicros;
-        private readonly Queue<string> logLines;
-
         private static readonly string[] InstrumentosConocidos = { "MNQ","NQ","MES","ES","MYM","YM","M2K","RTY","MGC","GC","SIL","SI","MCL","CL","MNG","NG","ZN","ZB","ZF","ZT","6E","M6E","6B","6J","6A","M6A","MBT","MET" };
 
         private static readonly KeyValuePair<string, string>[] IdiomasDisponibles = new[]

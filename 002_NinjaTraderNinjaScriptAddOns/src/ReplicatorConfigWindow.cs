@@ -77,8 +77,6 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private Border centinelaBorder;
 
-        private static readonly SolidColorBrush TextMain = new SolidColorBrush(Color.FromRgb(0xE8, 0xEC, 0xF3));
-
         
 
         private static void EstiloBoton(Button b, Color c1, Color c2)

@@ -202,6 +202,24 @@ namespace NinjaTrader.Cbi
                 }
         }
 
+        // Cancels the working orders of each instrument and closes its position at market with an
+        // order named "Close", as the platform's Flatten does.
+        public void Flatten(ICollection<Instrument> instruments)
+        {
+            foreach (var i in instruments.ToList())
+            {
+                List<Order> vivas;
+                lock (Orders) vivas = Orders.Where(o => o.Instrument == i && o.OrderState != OrderState.Filled
+                    && o.OrderState != OrderState.Cancelled && o.OrderState != OrderState.Rejected).ToList();
+                Cancel(vivas);
+                Position p;
+                lock (Positions) p = Positions.FirstOrDefault(x => x.Instrument == i && x.MarketPosition != MarketPosition.Flat);
+                if (p == null || p.Quantity == 0) continue;
+                Submit(new[] { CreateOrder(i, p.MarketPosition == MarketPosition.Long ? OrderAction.Sell : OrderAction.BuyToCover,
+                    OrderType.Market, OrderEntry.Manual, TimeInForce.Day, p.Quantity, 0, 0, "", "Close", DateTime.MaxValue, null) });
+            }
+        }
+
         // Fills qty of a working order at price (the host's market does this for resting orders).
         public void Fill(Order o, int qty, double price)
         {

@@ -1,0 +1,538 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using NinjaTrader.Cbi;
+
+namespace NinjaTrader.NinjaScript.AddOns
+{
+    // Ayudantes de la ventana de bots, como los de ReplicatorConfigWindow: cuentas, grupos,
+    // guardado, log y boton de panico.
+    public partial class BotsReplicatorConfigWindow : Window
+    {
+        private static void EstiloBoton(Button b, Color c1, Color c2)
+        {
+            LinearGradientBrush lg = new LinearGradientBrush();
+            lg.StartPoint = new Point(0, 0);
+            lg.EndPoint = new Point(0, 1);
+            lg.GradientStops.Add(new GradientStop(c1, 0));
+            lg.GradientStops.Add(new GradientStop(c2, 1));
+            b.Background = lg;
+            b.Foreground = Brushes.White;
+            b.FontWeight = FontWeights.Bold;
+            b.Cursor = Cursors.Hand;
+            b.BorderThickness = new Thickness(0);
+            FrameworkElementFactory border = new FrameworkElementFactory(typeof(Border));
+            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(7));
+            border.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Background") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
+            FrameworkElementFactory cp = new FrameworkElementFactory(typeof(ContentPresenter));
+            cp.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            cp.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            cp.SetBinding(FrameworkElement.MarginProperty, new System.Windows.Data.Binding("Padding") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
+            border.AppendChild(cp);
+            b.Template = new ControlTemplate(typeof(Button)) { VisualTree = border };
+        }
+
+        // El boton rojo de panico pasa a ambar (TERMINAR GUARDIA) mientras la guardia
+        // de un panico general esta activa.
+        private void RefrescarPanicBtn()
+        {
+            if (panicBtn == null)
+                return;
+            if (addon.IsGuardiaActiva && !addon.IsPanicoDeGrupo)
+            {
+                panicBtn.Content = new TextBlock { Text = JBTexts.TG("🟠 TERMINAR\nGUARDIA"), TextAlignment = TextAlignment.Center,
+                    FontSize = 10.5, FontWeight = FontWeights.ExtraBold };
+                panicBtn.Background = new SolidColorBrush(Color.FromRgb(0xB5, 0x6A, 0x10));
+            }
+            else
+            {
+                panicBtn.Content = new TextBlock { Text = JBTexts.TG("🛑\nPANICO"), TextAlignment = TextAlignment.Center,
+                    FontSize = 12.5, FontWeight = FontWeights.ExtraBold };
+                panicBtn.Background = new SolidColorBrush(Color.FromRgb(0x8B, 0x1A, 0x1A));
+            }
+        }
+
+        // ===== Modo grupos =====
+
+        private bool ModoGrupos()
+        {
+            // Hay grupos en cuanto una maestra o esclava tiene algo escrito en Grupo.
+            return rows.Any(r => (r.IsMaster || r.IsSlave) && !string.IsNullOrWhiteSpace(r.Grupo));
+        }
+
+        private static List<string> PartirGrupos(string txt)
+        {
+            return (txt ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
+        }
+
+        // Devuelve los ajustes del grupo; si no los hay, crea unos (activo) y los guarda.
+        private GrupoCfg AjustesDe(string nombre)
+        {
+            GrupoCfg g;
+            if (!ajustesGrupo.TryGetValue(nombre, out g))
+            {
+                g = new GrupoCfg { Nombre = nombre, Activo = true };
+                ajustesGrupo[nombre] = g;
+            }
+            return g;
+        }
+
+        private void CargarAjustesGrupo()
+        {
+            ajustesGrupo.Clear();
+            ReplicatorConfig c = addon.Config;
+            if (!JRGrupos.HayGrupos(c)) return;
+            // Copias: lo que se toque aqui no cambia la config del motor hasta GUARDAR.
+            foreach (GrupoCfg g in c.Grupos.Where(x => x != null && !string.IsNullOrWhiteSpace(x.Nombre)))
+                ajustesGrupo[g.Nombre.Trim()] = new GrupoCfg
+                {
+                    Nombre = g.Nombre.Trim(),
+                    Activo = g.Activo,
+                    Estrategias = g.Estrategias != null ? new Dictionary<string, bool>(g.Estrategias) : null,
+                    TopeMicros = g.TopeMicros,
+                    TopeMinis = g.TopeMinis,
+                    MaxPerdidaCuenta = g.MaxPerdidaCuenta,
+                    TopeSoloRegistro = g.TopeSoloRegistro
+                };
+        }
+
+        // Si el motor ya ha pausado un grupo, que la ventana no se olvide y lo muestre pausado.
+        private void SincronizarPausasDesdeMotor()
+        {
+            try
+            {
+                ReplicatorConfig cfg = addon.Config;
+                if (!JRGrupos.HayGrupos(cfg)) return;
+                bool hubo = false;
+                foreach (GrupoCfg g in cfg.Grupos)
+                    if (g != null && !g.Activo && !string.IsNullOrWhiteSpace(g.Nombre))
+                    {
+                        GrupoCfg local = AjustesDe(g.Nombre.Trim());
+                        if (local.Activo) { local.Activo = false; hubo = true; }
+                    }
+                if (hubo) PedirRefrescoGrupos();
+            }
+            catch { }
+        }
+
+        // Interpreta las filas como grupos: cada maestra lleva el nombre de su grupo (o varios, separados por coma); cada esclava, uno.
+        // Devuelve los grupos y un mensaje de error (null si todo esta bien).
+        private List<GrupoUi> GruposDesdeFilas(out string error)
+        {
+            error = null;
+            List<GrupoUi> grupos = new List<GrupoUi>();
+            Func<string, GrupoUi> obtener = nombre =>
+            {
+                GrupoUi g = grupos.FirstOrDefault(x => string.Equals(x.Nombre, nombre, StringComparison.OrdinalIgnoreCase));
+                if (g == null) { g = new GrupoUi { Nombre = nombre }; grupos.Add(g); }
+                return g;
+            };
+
+            foreach (AccountRow fila in rows)
+            {
+                if (fila.IsMaster)
+                {
+                    List<string> esteGrupo = PartirGrupos(fila.Grupo);
+                    if (esteGrupo.Count == 0 && error == null)
+                        error = string.Format(JBTexts.TG("La maestra {0} no tiene grupo. Con grupos, cada maestra lleva el nombre de su grupo (o varios, separados por coma)."), fila.Name);
+                    foreach (string g in esteGrupo)
+                    {
+                        GrupoUi gr = obtener(g);
+                        if (gr.Master != null && gr.Master != fila.Name && error == null)
+                            error = string.Format(JBTexts.TG("El grupo '{0}' tiene dos maestras ({1} y {2}). Cada grupo lleva una sola."), g, gr.Master, fila.Name);
+                        gr.Master = fila.Name;
+                    }
+                    continue;
+                }
+                if (fila.IsSlave)
+                {
+                    List<string> suGrupo = PartirGrupos(fila.Grupo);
+                    if (suGrupo.Count != 1)
+                    {
+                        if (error == null) error = string.Format(JBTexts.TG("La esclava {0} debe estar en UN grupo (ahora: '{1}')."), fila.Name, fila.Grupo ?? "");
+                    }
+                    else
+                        obtener(suGrupo[0]).Esclavas.Add(fila);
+                }
+            }
+            foreach (GrupoUi gr in grupos)
+                if (gr.Master == null && error == null)
+                    error = string.Format(JBTexts.TG("El grupo '{0}' no tiene maestra: marca una cuenta como MASTER y escribe '{0}' en su columna Grupo."), gr.Nombre);
+            return grupos;
+        }
+
+        private void PedirRefrescoGrupos()
+        {
+            // Varias peticiones seguidas se juntan en un solo RefrescarGrupos.
+            if (refrescoGruposPendiente) return;
+            refrescoGruposPendiente = true;
+            this.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                refrescoGruposPendiente = false;
+                RefrescarGrupos();
+            }));
+        }
+
+        // Vuelca los topes escritos a mano al diccionario. Devuelve los grupos que tenian texto sin entender, sin tocar el que habia.
+        private string GuardarTopesEscritos()
+        {
+            List<string> mal = new List<string>();
+            foreach (KeyValuePair<string, TextBox> kv in grupoTopeBox)
+            {
+                string txt = (kv.Value.Text ?? "").Trim().Replace(',', '.');
+                double valor = 0;
+                if (txt.Length > 0 && (!double.TryParse(txt, NumberStyles.Any, CultureInfo.InvariantCulture, out valor) || valor < 0))
+                {
+                    mal.Add(kv.Key);
+                    continue;
+                }
+                AjustesDe(kv.Key).MaxPerdidaCuenta = valor;
+            }
+            Dictionary<string, TextBox>[] cupos = { grupoCupoMicBox, grupoCupoMinBox };
+            foreach (Dictionary<string, TextBox> dic in cupos)
+                foreach (KeyValuePair<string, TextBox> kv in dic)
+                {
+                    string txt = (kv.Value.Text ?? "").Trim();
+                    int valor = 0;
+                    if (txt.Length > 0 && (!int.TryParse(txt, out valor) || valor < 0))
+                    {
+                        if (!mal.Contains(kv.Key)) mal.Add(kv.Key);
+                        continue;
+                    }
+                    if (dic == grupoCupoMicBox) AjustesDe(kv.Key).TopeMicros = txt.Length > 0 ? (int?)valor : (int?)null;
+                    else AjustesDe(kv.Key).TopeMinis = txt.Length > 0 ? (int?)valor : (int?)null;
+                }
+            return mal.Count > 0 ? string.Join(", ", mal) : null;
+        }
+
+        // ---------------- Cuentas ----------------
+        private void ReloadAccounts()
+        {
+            try
+            {
+                List<string> names = addon.GetAvailableAccounts();
+                ReplicatorConfig cfg = addon.Config ?? ReplicatorConfig.Default();
+
+                rows.Clear();
+                botsEsclava.Clear();
+                bool modoGrupos = JRGrupos.HayGrupos(cfg);
+                // Con grupos, la maestra/esclava y el grupo de cada cuenta se derivan de los grupos guardados.
+                foreach (string n in names)
+                {
+                    SlaveCfg sc;
+                    bool isM;
+                    string grupoNom = "";
+                    if (modoGrupos)
+                    {
+                        GrupoCfg gp = cfg.Grupos.FirstOrDefault(g => g != null && g.Slaves != null && g.Slaves.Any(x => x != null && x.Name == n));
+                        sc = gp != null ? gp.Slaves.First(x => x != null && x.Name == n) : null;
+                        List<string> gobierna = cfg.Grupos.Where(g => g != null && g.Master == n).Select(g => g.Nombre).ToList();
+                        isM = gobierna.Count > 0 && gp == null;
+                        grupoNom = isM ? string.Join(", ", gobierna) : (gp != null ? gp.Nombre : "");
+                    }
+                    else
+                    {
+                        sc = cfg.Slaves?.FirstOrDefault(x => x.Name == n);
+                        isM = cfg.Master == n;
+                    }
+                    var row = new AccountRow
+                    {
+                        Name = n,
+                        IsMaster = isM,
+                        IsSlave = sc != null,
+                        IsActive = sc?.Active ?? true,
+                        Ratio = sc?.Ratio ?? 1,
+                        Grupo = grupoNom
+                    };
+                    // Los bots que copia la esclava (lista vacia o null = todos).
+                    if (sc != null && sc.Bots != null && sc.Bots.Count > 0)
+                        botsEsclava[n] = new List<string>(sc.Bots);
+                    row.PropertyChanged += Row_PropertyChanged;
+                    rows.Add(row);
+                }
+                RefrescarGrupos();   // los grupos salen de las filas recien cargadas
+                LogLocal(JBTexts.T("Cuentas detectadas") + ": " + rows.Count);
+            }
+            catch (Exception ex) { LogLocal("ReloadAccounts ERROR: " + ex.Message); }
+        }
+
+        // P&L del dia de cada fila (lo leen el panel de grupos y su estado en vivo).
+        private void UpdateStats()
+        {
+            try
+            {
+                foreach (AccountRow row in rows)
+                {
+                    Account acc;
+                    lock (Account.All) { acc = Account.All.FirstOrDefault(a => a.Name == row.Name); }
+                    if (acc == null) { row.PnlTotal = 0; continue; }
+                    double real = 0, flot = 0;
+                    try { real = acc.Get(AccountItem.RealizedProfitLoss, Currency.UsDollar); } catch { }
+                    try { flot = acc.Get(AccountItem.UnrealizedProfitLoss, Currency.UsDollar); } catch { }
+                    row.PnlTotal = real + flot;
+                }
+            }
+            catch (Exception ex) { LogLocal("UpdateStats ERROR: " + ex.Message); }
+        }
+
+        private void Row_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            // En modo clasico el master es unico: marcar uno desmarca los demas.
+            if (e.PropertyName == "IsMaster")
+            {
+                AccountRow r = sender as AccountRow;
+                if (r != null && r.IsMaster && !ModoGrupos())
+                    foreach (AccountRow other in rows)
+                        if (!ReferenceEquals(other, r) && other.IsMaster) other.IsMasterSilent(false);
+            }
+            if (e.PropertyName == "IsMaster" || e.PropertyName == "IsSlave" ||
+                e.PropertyName == "Grupo" || e.PropertyName == "Ratio")
+                PedirRefrescoGrupos();
+        }
+
+        // ---------------- Aduana general y bots por esclava ----------------
+
+        // Aduana general como la veria el motor tras GUARDAR: la suya + lo tocado en el menu.
+        private Dictionary<string, bool> EstrategiasVistas()
+        {
+            var mapa = new Dictionary<string, bool>(addon.GetEstrategias());
+            if (estrategiasGeneral != null)
+                foreach (var kv in estrategiasGeneral) mapa[kv.Key] = kv.Value;
+            return mapa;
+        }
+
+        private string EstrResumenGeneral()
+        {
+            var mapa = EstrategiasVistas();
+            return "🤖 " + JBTexts.TG("Aduana general") + " (" + mapa.Count(kv => kv.Value) + "/" + mapa.Count + " ON) ▾";
+        }
+
+        private void EstrGeneral_Click()
+        {
+            try
+            {
+                var mapa = EstrategiasVistas();
+                var menu = new ContextMenu();
+                if (mapa.Count == 0)
+                    menu.Items.Add(new MenuItem { Header = JBTexts.TG("Aun no se ha visto ninguna estrategia"), IsEnabled = false });
+                foreach (var kv in mapa.OrderBy(k => k.Key))
+                {
+                    string nom = kv.Key;
+                    var it = new MenuItem { Header = nom, IsCheckable = true, IsChecked = kv.Value };
+                    it.Click += (s2, e2) =>
+                    {
+                        if (estrategiasGeneral == null) estrategiasGeneral = new Dictionary<string, bool>();
+                        estrategiasGeneral[nom] = it.IsChecked;
+                        estrategiasBtn.Content = EstrResumenGeneral();
+                    };
+                    menu.Items.Add(it);
+                }
+                menu.Items.Add(new Separator());
+                var nota = new MenuItem { Header = JBTexts.TG("⚠ Pulsa GUARDAR Y APLICAR para que el cambio rija"), IsEnabled = false };
+                nota.FontSize = 11;
+                menu.Items.Add(nota);
+                menu.PlacementTarget = estrategiasBtn; menu.IsOpen = true;
+            }
+            catch (Exception ex) { LogLocal("Aduana general ERROR: " + ex.Message); }
+        }
+
+        private string ResumenBots(AccountRow r)
+        {
+            List<string> sel;
+            if (!botsEsclava.TryGetValue(r.Name, out sel) || sel.Count == 0) return "🤖 " + JBTexts.TG("Todos") + " ▾";
+            return "🤖 " + string.Join(", ", sel) + " ▾";
+        }
+
+        // Menu de los bots que copia una esclava. Ninguno marcado = copia todos.
+        private void BotsEsclava_Click(Button btn)
+        {
+            try
+            {
+                AccountRow r = btn.DataContext as AccountRow;
+                if (r == null) return;
+                List<string> sel;
+                botsEsclava.TryGetValue(r.Name, out sel);
+                var menu = new ContextMenu();
+                var todos = new MenuItem { Header = JBTexts.TG("Todos los bots"), IsCheckable = true, IsChecked = sel == null || sel.Count == 0, FontWeight = FontWeights.SemiBold };
+                todos.Click += (s2, e2) => { botsEsclava.Remove(r.Name); btn.Content = ResumenBots(r); };
+                menu.Items.Add(todos);
+                var nombres = addon.GetEstrategias().Keys.Union(sel ?? new List<string>(), StringComparer.OrdinalIgnoreCase).OrderBy(k => k).ToList();
+                if (nombres.Count > 0) menu.Items.Add(new Separator());
+                foreach (string nom in nombres)
+                {
+                    var it = new MenuItem { Header = nom, IsCheckable = true, IsChecked = sel != null && sel.Contains(nom, StringComparer.OrdinalIgnoreCase) };
+                    it.Click += (s2, e2) =>
+                    {
+                        List<string> l;
+                        if (!botsEsclava.TryGetValue(r.Name, out l)) l = new List<string>();
+                        if (l.RemoveAll(x => string.Equals(x, nom, StringComparison.OrdinalIgnoreCase)) == 0) l.Add(nom);
+                        if (l.Count == 0) botsEsclava.Remove(r.Name); else botsEsclava[r.Name] = l;
+                        btn.Content = ResumenBots(r);
+                    };
+                    menu.Items.Add(it);
+                }
+                menu.Items.Add(new Separator());
+                var nota = new MenuItem { Header = JBTexts.TG("⚠ Pulsa GUARDAR Y APLICAR para que el cambio rija"), IsEnabled = false };
+                nota.FontSize = 11;
+                menu.Items.Add(nota);
+                menu.PlacementTarget = btn; menu.IsOpen = true;
+            }
+            catch (Exception ex) { LogLocal("Bots esclava ERROR: " + ex.Message); }
+        }
+
+        // ---------------- Guardar y aplicar ----------------
+        private void SaveAndApply_Click(object sender, RoutedEventArgs e)
+        {
+            List<SlaveCfg> slaves;
+            List<GrupoCfg> gruposCfg = null;
+            try
+            {
+                AccountRow m = rows.FirstOrDefault(r => r.IsMaster);
+                if (m == null) { MessageBox.Show(JBTexts.T("Selecciona una cuenta como Master."), JBTexts.T("Replicador"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+                // Una esclava con ratio 0 (o negativo) no envia nada.
+                List<AccountRow> malos = rows.Where(r => r.IsSlave && !r.IsMaster && r.Ratio <= 0).ToList();
+                if (malos.Count > 0)
+                {
+                    MessageBox.Show(
+                        JBTexts.T("Ratio invalido en: ") + string.Join(", ", malos.Select(r => r.Name)) +
+                        ". " + JBTexts.T("Pon un numero mayor que 0 (p.ej. 1.0 = mismo tamaño que el master)."),
+                        JBTexts.T("Replicador"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                slaves = rows.Where(r => r.IsSlave && !r.IsMaster)
+                             .Select(r =>
+                             {
+                                 List<string> bots;
+                                 return new SlaveCfg { Name = r.Name, Ratio = r.Ratio, Active = true,
+                                     Bots = botsEsclava.TryGetValue(r.Name, out bots) && bots.Count > 0 ? new List<string>(bots) : null };
+                             }).ToList();
+                if (ModoGrupos())
+                {
+                    string malCupo = GuardarTopesEscritos();
+                    if (malCupo != null)
+                    {
+                        MessageBox.Show(JBTexts.TG("Tope de grupo invalido en: ") + malCupo + JBTexts.TG(". Pon un numero en $ (vacio o 0 = usa el tope general).") + " " + JBTexts.TG("Cupo: entero >= 0 o vacio."), "Elbeno Guardian",
+                            MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
+                    string errG;
+                    List<GrupoUi> ui = GruposDesdeFilas(out errG);
+                    if (errG != null) { MessageBox.Show(errG, JBTexts.TG("Grupos"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+                    gruposCfg = ui.Select(g => { GrupoCfg or = AjustesDe(g.Nombre); return new GrupoCfg
+                    {
+                        Nombre = g.Nombre, Master = g.Master,
+                        Slaves = g.Esclavas.Select(r => slaves.First(x => x.Name == r.Name)).ToList(),
+                        Activo = or.Activo,
+                        Estrategias = or.Estrategias != null ? new Dictionary<string, bool>(or.Estrategias) : null,
+                        TopeMicros = or.TopeMicros, TopeMinis = or.TopeMinis,
+                        MaxPerdidaCuenta = or.MaxPerdidaCuenta,
+                        TopeSoloRegistro = or.TopeSoloRegistro,
+                    }; }).ToList();
+                    string errVal = JRGrupos.Validar(new ReplicatorConfig { Grupos = gruposCfg });
+                    if (errVal != null)
+                    {
+                        MessageBox.Show(JBTexts.TG("Grupos no validos: ") + errVal, JBTexts.TG("Grupos"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
+                }
+
+                // Tope de seguridad por cuenta: la perdida maxima tolerada en $. 0 = sin tope.
+                double topeSeg = 0;
+                string rawTope = (topeBox.Text ?? "").Trim().Replace(',', '.');
+                if (rawTope.Length > 0 && (!double.TryParse(rawTope, NumberStyles.Any, CultureInfo.InvariantCulture, out topeSeg) || topeSeg < 0))
+                {
+                    MessageBox.Show(JBTexts.T("Tope de seguridad invalido: pon un numero en $ (0 = sin tope)."),
+                        JBTexts.T("Replicador"), MessageBoxButton.OK, MessageBoxImage.Warning); return;
+                }
+                ReplicatorConfig actual = addon.Config;
+                ReplicatorConfig cfg = new ReplicatorConfig
+                {
+                    Enabled = enabledCheck.IsChecked == true,
+                    Master = gruposCfg != null ? gruposCfg[0].Master : m.Name,
+                    Slaves = gruposCfg != null ? gruposCfg.Where(gc => gc.Master == gruposCfg[0].Master).SelectMany(gc => gc.Slaves).ToList() : slaves,
+                    Grupos = gruposCfg,
+                    MaxPerdidaCuenta = topeSeg,
+                    UsarMinis = minisCheck.IsChecked == true, UsarMicros = microsCheck.IsChecked == true,
+                    TopeMinis = Math.Max(0, ParseEntero(topeMinisBox.Text)),
+                    TopeMicros = Math.Max(0, ParseEntero(topeMicrosBox.Text)),
+                    Instrumentos = string.Join(",", (instrumentosBox.Text ?? "").ToUpperInvariant()
+                                   .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                                   .Select(x => x.Trim())),
+                    Licencia = (licenciaBox.Password ?? "").Trim().ToUpperInvariant(),
+                    Estrategias = EstrategiasVistas(),
+                    // Lo que esta ventana no muestra sigue como estaba.
+                    AvisarEntradas = actual != null && actual.AvisarEntradas,
+                    Idioma = actual != null ? actual.Idioma : "ES",
+                };
+                if (!cfg.UsarMinis && !cfg.UsarMicros)
+                {
+                    MessageBox.Show(JBTexts.T("No puedes apagar los dos tipos de contrato: no se podria operar nada. Deja al menos uno encendido."),
+                        JBTexts.T("Tope de contratos"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                addon.ApplyConfig(cfg, false);
+                estrategiasGeneral = null;
+                estrategiasBtn.Content = EstrResumenGeneral();
+                LogLocal(string.Format("Aplicado: master={0} slaves={1} enabled={2} tope={3}",
+                    cfg.Master, slaves.Count, cfg.Enabled, topeSeg > 0 ? ("-" + topeSeg.ToString("0") + "$") : "OFF") +
+                    (gruposCfg != null ? string.Format(" grupos={0} [{1}]", gruposCfg.Count,
+                        string.Join(" | ", gruposCfg.Select(g => g.Nombre + (g.Activo ? "" : " (pausado)")))) : ""));
+                RefrescarGrupos();
+            }
+            catch (Exception ex) { LogLocal("Save ERROR: " + ex.Message); }
+        }
+
+        private static int ParseEntero(string t)
+        {
+            int v;
+            return int.TryParse((t ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : 0;
+        }
+
+        // ---------------- Log y eventos del add-on ----------------
+        private void BindLog()
+        {
+            addon.OnLogLine += AppendLog;
+            addon.OnStateChanged += AddonStateChanged;
+        }
+
+        // Debe deshacer exactamente BindLog: si no, el add-on sigue llamando a una ventana cerrada.
+        private void UnbindLog() { addon.OnLogLine -= AppendLog; addon.OnStateChanged -= AddonStateChanged; }
+
+        private void AddonStateChanged()
+        {
+            Dispatcher.Invoke((Action)(() =>
+            {
+                RefrescarPanicBtn();
+                SincronizarPausasDesdeMotor();
+                bool panicoGrupo = addon.IsGuardiaActiva && addon.IsPanicoDeGrupo;
+                if (panicoGrupo != ultimoPanicoGrupoUi)
+                {
+                    ultimoPanicoGrupoUi = panicoGrupo;
+                    PedirRefrescoGrupos();
+                }
+            }));
+        }
+
+        private void AppendLog(string line)
+        {
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                logLines.Enqueue(line);
+                while (logLines.Count > LogMaxLines) logLines.Dequeue();
+                logBox.Text = string.Join("\n", logLines);
+                logBox.ScrollToEnd();
+            }));
+        }
+
+        private void LogLocal(string msg)
+        {
+            AppendLog(string.Format("[UI] {0:HH:mm:ss} {1}", DateTime.Now, msg));
+        }
+    }
+}
