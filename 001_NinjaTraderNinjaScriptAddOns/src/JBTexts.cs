@@ -72,7 +72,6 @@ namespace NinjaTrader.NinjaScript.AddOns
             {"SIN ENGANCHAR","NOT HOOKED UP"},
             {"REPLICANDO","REPLICATING"},
             {"PARADO","STOPPED"},
-            {"Aplana TODAS las cuentas replicadas y arma la guardia. Dos clics: el primero arma, el segundo dispara.","Flattens ALL the replicated accounts and arms the guard. Two clicks: the first arms, the second fires."},
             {"Replicador de bots","Bots replicator"},
             {"Ajustes","Settings"},
             {"Replicacion activa","Replication on"},
