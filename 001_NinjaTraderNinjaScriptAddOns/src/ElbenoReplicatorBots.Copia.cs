@@ -536,90 +536,25 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // ================== PANICO Y GUARDIA ==================
-        // ¿La posicion abierta de la cuenta sigue BAJANDO entre pasadas? Se compara la qty
-        // abierta con la de la pasada anterior (qtyPasadaGuardia): si baja, el cierre esta
-        // llenando y no se encola otro. Si deja de bajar, se sigue esperando hasta
-        // ESPERA_ESTANCADO_SEG desde la ultima bajada (cicloCierre); pasado eso, estancada:
-        // se puede volver a aplanar.
+        // Guardia y panico: la logica es la del Manual, sobre las marcas de esta clase.
         private bool HayProgresoDeCierre(Account acc, List<Position> posiciones)
         {
-            int qty = posiciones.Where(p => p != null && p.MarketPosition != MarketPosition.Flat)
-                .Sum(p => Math.Abs(p.Quantity));
-            int previa;
-            bool habia;
-            lock (qtyPasadaGuardia)
-            {
-                habia = qtyPasadaGuardia.TryGetValue(acc.Name, out previa);
-                qtyPasadaGuardia[acc.Name] = qty;
-            }
-            lock (cicloCierre)
-            {
-                if (qty == 0)
-                {
-                    cicloCierre.Remove(acc.Name);
-                    return false;
-                }
-                if (habia && qty < previa)
-                {
-                    // Ultima bajada: hora y qty que quedaba.
-                    cicloCierre[acc.Name] = new object[] { DateTime.Now, qty };
-                    return true;
-                }
-                object[] ciclo;
-                if (!cicloCierre.TryGetValue(acc.Name, out ciclo))
-                    return false;
-                if ((DateTime.Now - (DateTime)ciclo[0]).TotalSeconds < ElbenoReplicator.ESPERA_ESTANCADO_SEG)
-                    return true;
-                cicloCierre.Remove(acc.Name);
-                Log("PANICO " + acc.Name + ": posicion ESTANCADA en " + qty + " (" + ElbenoReplicator.ESPERA_ESTANCADO_SEG + " s sin bajar) — vuelvo a aplanar.");
-                return false;
-            }
+            return ElbenoReplicator.HayProgresoDeCierre(qtyPasadaGuardia, cicloCierre, acc, posiciones, Log);
         }
 
-        // Freno por cuenta: como mucho un Flatten cada 5 s por cuenta (golpe inicial y guardia
-        // comparten la marca), para no encolar dos cierres sobre la misma posicion.
         private bool PuedoAplanar(string cuenta)
         {
-            lock (ultimoFlattenCuenta)
-            {
-                DateTime prev;
-                if (ultimoFlattenCuenta.TryGetValue(cuenta ?? "", out prev) && (DateTime.Now - prev).TotalSeconds < 5)
-                    return false;
-                ultimoFlattenCuenta[cuenta ?? ""] = DateTime.Now;
-                return true;
-            }
+            return ElbenoReplicator.PuedoAplanar(ultimoFlattenCuenta, cuenta);
         }
 
-        // Flatten POR INSTRUMENTO, uno cada vez, en el orden de OrdenParaCierre (MNQ al final).
-        // Un fallo en un instrumento no frena los demas.
         private void AplanarPorInstrumento(Account acc, List<Instrument> insts, string etiqueta)
         {
-            foreach (Instrument i in OrdenParaCierre(insts))
-            {
-                try
-                {
-                    acc.Flatten(new[] { i });
-                    Log("PANICO " + acc.Name + ": Flatten " + i.FullName + (string.IsNullOrEmpty(etiqueta) ? "" : " " + etiqueta));
-                }
-                catch (Exception ex) { Log("PANICO " + acc.Name + ": Flatten " + i?.FullName + " FAIL " + etiqueta + " — " + ex.Message); }
-            }
+            ElbenoReplicator.AplanarPorInstrumento(acc, insts, etiqueta, Log);
         }
 
-        // ¿Otro replicador tiene un panico EN CURSO? Su candado guardian-panico.lock existe,
-        // lleva el nombre de OTRA clase y es fresco: el aplanador lo renueva en cada pasada y
-        // pasados 120 s sin renovar se da por huerfano.
         private bool HayPanicoActivoEnOtroReplicador()
         {
-            try
-            {
-                string lockFile = Path.Combine(Globals.UserDataDir, "guardian-panico.lock");
-                if (!File.Exists(lockFile))
-                    return false;
-                if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(lockFile)).TotalSeconds > 120)
-                    return false;
-                return File.ReadAllText(lockFile).Trim() != GetType().Name;
-            }
-            catch { return false; }
+            return ElbenoReplicator.HayPanicoActivoEnOtroReplicador(GetType().Name);
         }
     }
 }

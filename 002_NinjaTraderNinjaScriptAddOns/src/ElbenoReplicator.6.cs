@@ -584,6 +584,13 @@ namespace NinjaTrader.NinjaScript.AddOns
         // se puede volver a aplanar.
         private bool HayProgresoDeCierre(Account acc, List<Position> posiciones)
         {
+            return HayProgresoDeCierre(qtyPasadaGuardia, cicloCierre, acc, posiciones, Log);
+        }
+
+        // El de Bots lo usa con sus propias marcas.
+        internal static bool HayProgresoDeCierre(Dictionary<string, int> qtyPasadaGuardia, Dictionary<string, object[]> cicloCierre,
+            Account acc, List<Position> posiciones, Action<string> log)
+        {
             int qty = posiciones.Where(p => p != null && p.MarketPosition != MarketPosition.Flat)
                 .Sum(p => Math.Abs(p.Quantity));
             int previa;
@@ -612,7 +619,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if ((DateTime.Now - (DateTime)ciclo[0]).TotalSeconds < ESPERA_ESTANCADO_SEG)
                     return true;
                 cicloCierre.Remove(acc.Name);
-                Log("PANICO " + acc.Name + ": posicion ESTANCADA en " + qty + " (" + ESPERA_ESTANCADO_SEG + " s sin bajar) — vuelvo a aplanar.");
+                log("PANICO " + acc.Name + ": posicion ESTANCADA en " + qty + " (" + ESPERA_ESTANCADO_SEG + " s sin bajar) — vuelvo a aplanar.");
                 return false;
             }
         }
@@ -620,6 +627,11 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Freno por cuenta: como mucho un Flatten cada 5 s por cuenta (golpe inicial y guardia
         // comparten la marca), para no encolar dos cierres sobre la misma posicion.
         private bool PuedoAplanar(string cuenta)
+        {
+            return PuedoAplanar(ultimoFlattenCuenta, cuenta);
+        }
+
+        internal static bool PuedoAplanar(Dictionary<string, DateTime> ultimoFlattenCuenta, string cuenta)
         {
             lock (ultimoFlattenCuenta)
             {
@@ -635,14 +647,19 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Un fallo en un instrumento no frena los demas.
         private void AplanarPorInstrumento(Account acc, List<Instrument> insts, string etiqueta)
         {
+            AplanarPorInstrumento(acc, insts, etiqueta, Log);
+        }
+
+        internal static void AplanarPorInstrumento(Account acc, List<Instrument> insts, string etiqueta, Action<string> log)
+        {
             foreach (Instrument i in OrdenParaCierre(insts))
             {
                 try
                 {
                     acc.Flatten(new[] { i });
-                    Log("PANICO " + acc.Name + ": Flatten " + i.FullName + (String.IsNullOrEmpty(etiqueta) ? "" : " " + etiqueta));
+                    log("PANICO " + acc.Name + ": Flatten " + i.FullName + (String.IsNullOrEmpty(etiqueta) ? "" : " " + etiqueta));
                 }
-                catch (Exception ex) { Log("PANICO " + acc.Name + ": Flatten " + i?.FullName + " FAIL " + etiqueta + " — " + ex.Message); }
+                catch (Exception ex) { log("PANICO " + acc.Name + ": Flatten " + i?.FullName + " FAIL " + etiqueta + " — " + ex.Message); }
             }
         }
 
@@ -651,6 +668,11 @@ namespace NinjaTrader.NinjaScript.AddOns
         // pasados 120 s sin renovar se da por huerfano.
         private bool HayPanicoActivoEnOtroReplicador()
         {
+            return HayPanicoActivoEnOtroReplicador(GetType().Name);
+        }
+
+        internal static bool HayPanicoActivoEnOtroReplicador(string miClase)
+        {
             try
             {
                 string lockFile = Path.Combine(Globals.UserDataDir, "guardian-panico.lock");
@@ -658,7 +680,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     return false;
                 if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(lockFile)).TotalSeconds > 120)
                     return false;
-                return File.ReadAllText(lockFile).Trim() != GetType().Name;
+                return File.ReadAllText(lockFile).Trim() != miClase;
             }
             catch { return false; }
         }
