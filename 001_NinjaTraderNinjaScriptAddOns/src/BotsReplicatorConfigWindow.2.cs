@@ -124,7 +124,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // ── Cabecera: titulo + PANICO general
             var cab = new DockPanel { LastChildFill = true, Margin = new Thickness(0, 0, 0, 10) };
             panicBtn = new Button { Width = 110, Height = 46, Margin = new Thickness(10, 0, 0, 0) };
-            EstiloBoton(panicBtn, Color.FromRgb(0xE0, 0x52, 0x4D), Color.FromRgb(0x8E, 0x21, 0x1D));
+            ReplicatorConfigWindow.EstiloBoton(panicBtn, Color.FromRgb(0xE0, 0x52, 0x4D), Color.FromRgb(0x8E, 0x21, 0x1D));
             // La etiqueta manda: TERMINAR GUARDIA mientras la guardia de un panico total sigue
             // activa; si no, PANICO.
             panicBtn.Click += delegate
@@ -232,7 +232,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 Content = JBTexts.TG("💾 GUARDAR Y APLICAR"), FontSize = 14, Padding = new Thickness(16, 6, 16, 6),
                 HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 10)
             };
-            EstiloBoton(btnGuardar, Color.FromRgb(0x2E, 0xB8, 0x6B), Color.FromRgb(0x1C, 0x7A, 0x42));
+            ReplicatorConfigWindow.EstiloBoton(btnGuardar, Color.FromRgb(0x2E, 0xB8, 0x6B), Color.FromRgb(0x1C, 0x7A, 0x42));
             btnGuardar.Click += SaveAndApply_Click;
             raiz.Children.Add(btnGuardar);
 

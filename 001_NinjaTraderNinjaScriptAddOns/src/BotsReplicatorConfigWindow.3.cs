@@ -15,29 +15,6 @@ namespace NinjaTrader.NinjaScript.AddOns
     // guardado, log y boton de panico.
     public partial class BotsReplicatorConfigWindow : Window
     {
-        private static void EstiloBoton(Button b, Color c1, Color c2)
-        {
-            LinearGradientBrush lg = new LinearGradientBrush();
-            lg.StartPoint = new Point(0, 0);
-            lg.EndPoint = new Point(0, 1);
-            lg.GradientStops.Add(new GradientStop(c1, 0));
-            lg.GradientStops.Add(new GradientStop(c2, 1));
-            b.Background = lg;
-            b.Foreground = Brushes.White;
-            b.FontWeight = FontWeights.Bold;
-            b.Cursor = Cursors.Hand;
-            b.BorderThickness = new Thickness(0);
-            FrameworkElementFactory border = new FrameworkElementFactory(typeof(Border));
-            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(7));
-            border.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Background") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
-            FrameworkElementFactory cp = new FrameworkElementFactory(typeof(ContentPresenter));
-            cp.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            cp.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-            cp.SetBinding(FrameworkElement.MarginProperty, new System.Windows.Data.Binding("Padding") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
-            border.AppendChild(cp);
-            b.Template = new ControlTemplate(typeof(Button)) { VisualTree = border };
-        }
-
         // El boton rojo de panico pasa a ambar (TERMINAR GUARDIA) mientras la guardia
         // de un panico general esta activa.
         private void RefrescarPanicBtn()
@@ -64,11 +41,6 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             // Hay grupos en cuanto una maestra o esclava tiene algo escrito en Grupo.
             return rows.Any(r => (r.IsMaster || r.IsSlave) && !string.IsNullOrWhiteSpace(r.Grupo));
-        }
-
-        private static List<string> PartirGrupos(string txt)
-        {
-            return (txt ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
         }
 
         // Devuelve los ajustes del grupo; si no los hay, crea unos (activo) y los guarda.
@@ -138,7 +110,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 if (fila.IsMaster)
                 {
-                    List<string> esteGrupo = PartirGrupos(fila.Grupo);
+                    List<string> esteGrupo = ReplicatorConfigWindow.PartirGrupos(fila.Grupo);
                     if (esteGrupo.Count == 0 && error == null)
                         error = string.Format(JBTexts.TG("La maestra {0} no tiene grupo. Con grupos, cada maestra lleva el nombre de su grupo (o varios, separados por coma)."), fila.Name);
                     foreach (string g in esteGrupo)
@@ -152,7 +124,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
                 if (fila.IsSlave)
                 {
-                    List<string> suGrupo = PartirGrupos(fila.Grupo);
+                    List<string> suGrupo = ReplicatorConfigWindow.PartirGrupos(fila.Grupo);
                     if (suGrupo.Count != 1)
                     {
                         if (error == null) error = string.Format(JBTexts.TG("La esclava {0} debe estar en UN grupo (ahora: '{1}')."), fila.Name, fila.Grupo ?? "");
@@ -459,8 +431,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                     Grupos = gruposCfg,
                     MaxPerdidaCuenta = topeSeg,
                     UsarMinis = minisCheck.IsChecked == true, UsarMicros = microsCheck.IsChecked == true,
-                    TopeMinis = Math.Max(0, ParseEntero(topeMinisBox.Text)),
-                    TopeMicros = Math.Max(0, ParseEntero(topeMicrosBox.Text)),
+                    TopeMinis = Math.Max(0, ReplicatorConfigWindow.ParseEntero(topeMinisBox.Text)),
+                    TopeMicros = Math.Max(0, ReplicatorConfigWindow.ParseEntero(topeMicrosBox.Text)),
                     Instrumentos = string.Join(",", (instrumentosBox.Text ?? "").ToUpperInvariant()
                                    .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
                                    .Select(x => x.Trim())),
@@ -486,12 +458,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                 RefrescarGrupos();
             }
             catch (Exception ex) { LogLocal("Save ERROR: " + ex.Message); }
-        }
-
-        private static int ParseEntero(string t)
-        {
-            int v;
-            return int.TryParse((t ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : 0;
         }
 
         // ---------------- Log y eventos del add-on ----------------

@@ -53,7 +53,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         Margin = new Thickness(0, 0, 0, 8),
                         HorizontalAlignment = HorizontalAlignment.Left
                     };
-                    EstiloBoton(btnFin, Color.FromRgb(0xD8, 0x8A, 0x2A), Color.FromRgb(0x8A, 0x50, 0x10));
+                    ReplicatorConfigWindow.EstiloBoton(btnFin, Color.FromRgb(0xD8, 0x8A, 0x2A), Color.FromRgb(0x8A, 0x50, 0x10));
                     btnFin.ToolTip = JBTexts.TG("Termina la guardia anti-reentradas del panico de grupo. Antes: desactiva en NT8 las estrategias de esas cuentas. Los grupos siguen PAUSADOS hasta que marques Activo y GUARDES.");
                     btnFin.Click += (s2, e2) =>
                     {
@@ -211,7 +211,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 Content = JBTexts.TG("🛑 PANICO GRUPO"), FontSize = 12, Padding = new Thickness(10, 3, 10, 3),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            EstiloBoton(btnPanico, Color.FromRgb(0xE0, 0x52, 0x4D), Color.FromRgb(0x8E, 0x21, 0x1D));
+            ReplicatorConfigWindow.EstiloBoton(btnPanico, Color.FromRgb(0xE0, 0x52, 0x4D), Color.FromRgb(0x8E, 0x21, 0x1D));
             btnPanico.ToolTip = JBTexts.TG("Aplana las cuentas de ESTE grupo (y de los grupos con la misma maestra) y los pausa. El resto de grupos sigue. Dos clics: el primero arma, el segundo dispara.");
             // armado and tArm are captured per group row. Arming one group's button therefore
             // never arms another group's button.

@@ -281,7 +281,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return rows.Any(delegate (AccountRow r) { return (r.IsMaster || r.IsSlave) && !string.IsNullOrWhiteSpace(r.Grupo); });
         }
 
-        private static List<string> PartirGrupos(string txt)
+        internal static List<string> PartirGrupos(string txt)
         {
             // Null becomes empty. " A, ,B " gives [A, B].
             return (txt ?? "").Split(',').Select(delegate (string x) { return x.Trim(); }).Where(delegate (string x) { return x.Length > 0; }).ToList();

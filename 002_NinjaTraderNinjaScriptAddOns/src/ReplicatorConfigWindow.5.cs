@@ -473,7 +473,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return string.Format(JRTexts.T("He puesto el tope de MINIS en {0}, que es el equivalente a {1} micros. Cambialo si no es lo que quieres."), minisNuevos, micros);
         }
 
-        private static int ParseEntero(string t)
+        internal static int ParseEntero(string t)
         {
             int v;
             // Empty, non-numeric or overflowing text gives 0. Negative values pass through, and

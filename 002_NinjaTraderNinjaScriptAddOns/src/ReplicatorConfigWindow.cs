@@ -79,7 +79,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         
 
-        private static void EstiloBoton(Button b, Color c1, Color c2)
+        internal static void EstiloBoton(Button b, Color c1, Color c2)
         {
             LinearGradientBrush lg = new LinearGradientBrush();
             lg.StartPoint = new Point(0,0);
