@@ -167,6 +167,11 @@ namespace ElbenoReplicator.Tests
             Assert.True(JRGrupos.EstrategiaOn(null, g, "Otra"));
             Assert.True(JRGrupos.EstrategiaOn(null, g, null));
             Assert.True(JRGrupos.EstrategiaOn(null, new JRGrupoEf(), "Scalper"));
+            // A group without its own entry follows the general filter.
+            var c = new ReplicatorConfig { Estrategias = new Dictionary<string, bool> { { "Otra", false }, { "Scalper", true } } };
+            Assert.False(JRGrupos.EstrategiaOn(c, g, "Otra"));
+            Assert.False(JRGrupos.EstrategiaOn(c, new JRGrupoEf(), "Otra"));
+            Assert.False(JRGrupos.EstrategiaOn(c, g, "Scalper"));
         }
 
         [Fact]

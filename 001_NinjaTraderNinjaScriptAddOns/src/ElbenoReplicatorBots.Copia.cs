@@ -40,6 +40,17 @@ namespace NinjaTrader.NinjaScript.AddOns
         private volatile bool topeAlcanzado;
         private string topeMotivo = "";
         private readonly HashSet<string> maestrasEnTope = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<string> cuentasEnTope = new HashSet<string>();
+        private readonly Dictionary<string, int[]> cupoBase = new Dictionary<string, int[]>();
+        private int rearmeSeq;
+        private DateTime ultimoDiaCupoContratos = DateTime.MinValue;
+
+        // ---------------- Tope de perdida ----------------
+        private bool topeDisparado;
+        private readonly HashSet<string> topeDisparadoGrupos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<string> topeSoloRegistroAvisado = new HashSet<string>();
+        private readonly Dictionary<string, double> topeBaseline = new Dictionary<string, double>();
+        private DateTime topeBaselineDia = DateTime.Today;
 
         // ---------------- Panico ----------------
         private readonly object panicoLock = new object();
@@ -161,6 +172,15 @@ namespace NinjaTrader.NinjaScript.AddOns
                     continue;
                 }
                 int qty = Math.Max(1, (int)Math.Round(m.Quantity * s.Ratio));
+                if (EstrategiaOffEnSuGrupo(s, m, bot, qty))
+                {
+                    Log("SKIP " + s.Account.Name + ": el bot '" + bot + "' esta OFF en su grupo '" + s.Grupo + "' — no se replica");
+                    continue;
+                }
+                string motivoOmitir = ElbenoReplicator.MotivoOmitir(s.Account, m, qty, Log);
+                if (motivoOmitir != null) { Log(motivoOmitir); continue; }
+                qty = LimitarPorTopeContratos(s, m, qty, "CREATE");
+                if (qty <= 0) continue;
                 if (m.OrderType == OrderType.Market)
                 {
                     // Anti-inversión: la esclava no abre en sentido contrario más de lo que
@@ -206,6 +226,15 @@ namespace NinjaTrader.NinjaScript.AddOns
             orderMap[KeyOf(m)] = mapped;
         }
 
+        // Estrategia del bot OFF en el grupo de la esclava (sin entrada en el grupo, la de la
+        // aduana general): no se le copia lo que le abriria; lo que solo reduce pasa, como en la maestra.
+        private bool EstrategiaOffEnSuGrupo(SlaveBinding s, Order m, string bot, int qty)
+        {
+            ReplicatorConfig c = config;
+            JRGrupoEf g = JRGrupos.Efectivos(c).FirstOrDefault(x => string.Equals(x.Nombre, s.Grupo, StringComparison.OrdinalIgnoreCase));
+            return !JRGrupos.EstrategiaOn(c, g, bot) && CuantoAbre(s.Account, m.Instrument?.MasterInstrument?.Name ?? "", m.OrderAction, qty, -1) > 0;
+        }
+
         // Bot de la orden: su estrategia o, si no la tiene (bracket de un ATM), la ultima
         // estrategia vista en esa maestra e instrumento.
         private string BotDeOrden(Order m)
@@ -244,6 +273,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                     }
                     // Math.Max evita qty=0
                     int desiredQty = Math.Max(1, (int)Math.Round(m.Quantity * b.Ratio));
+                    desiredQty = LimitarPorTopeContratos(b, m, desiredQty, "MOD");
+                    if (desiredQty <= 0) { continue; }
                     bool changed = false;
                     if (Math.Abs(slaveCopy.LimitPrice - m.LimitPrice) > 1e-9) { slaveCopy.LimitPriceChanged = m.LimitPrice; changed = true; }
                     if (Math.Abs(slaveCopy.StopPrice - m.StopPrice) > 1e-9) { slaveCopy.StopPriceChanged = m.StopPrice; changed = true; }
@@ -307,6 +338,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (sb.Ratio <= 0) { Log(string.Format("LATE skip {0}: ratio invalido ({1})", sb.Account.Name, sb.Ratio)); continue; }
                 if (sb.Bots != null && (bot == null || !sb.Bots.Contains(bot))) { Log("LATE skip " + sb.Account.Name + ": el bot '" + (bot ?? "(sin estrategia)") + "' no esta en su lista"); continue; }
                 int qty = Math.Max(1, (int)Math.Round(deltaQty * sb.Ratio));
+                if (EstrategiaOffEnSuGrupo(sb, m, bot, qty)) { Log("LATE skip " + sb.Account.Name + ": el bot '" + bot + "' esta OFF en su grupo '" + sb.Grupo + "'"); continue; }
+                string motivo = ElbenoReplicator.MotivoOmitir(sb.Account, m, qty, Log);
+                if (motivo != null) { Log("LATE " + motivo); continue; }
+                qty = LimitarPorTopeContratos(sb, m, qty, "LATE");
+                if (qty <= 0) continue;
                 try
                 {
                     Order mo = sb.Account.CreateOrder(
@@ -493,11 +529,32 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // ================== TOPE DE CONTRATOS ==================
-        // Cupo usado por la cuenta en la raíz: lo abierto en el día de referencia (minis x10).
-        // Este replicador no tiene REARMAR: cuenta el dia entero.
+        // Cupo usado por la cuenta en la raíz desde el ultimo REARMAR (minis x10).
         public int CupoUsadoCuenta(Account acc, string raiz)
         {
-            return ElbenoReplicator.ContratosAbiertosHoy(acc, raiz);
+            return ElbenoReplicator.CupoUsadoCuenta(cupoBase, ref rearmeSeq, acc, raiz);
+        }
+
+        private void EnsureCupoDelDia()
+        {
+            ElbenoReplicator.EnsureCupoDelDia(ref ultimoDiaCupoContratos, cuentasEnTope, cupoBase, ref rearmeSeq, Log, OnStateChanged);
+        }
+
+        // Cupo µ/mini de la esclava (el de su grupo); con su maestra (o el global) en tope solo pasa lo que no abre.
+        private int LimitarPorTopeContratos(SlaveBinding s, Order m, int qty, string quien)
+        {
+            EnsureCupoDelDia();
+            return ElbenoReplicator.LimitarPorTopeContratos(config, s.Account, m.Instrument, m.OrderAction, qty, quien,
+                TopeAlcanzadoMaestra(s.Master), cuentasEnTope, CupoUsadoCuenta, Log, OnStateChanged);
+        }
+
+        // REARMAR (al Guardar y aplicar): tope global, maestras y cuentas, con cupo nuevo.
+        private void RearmarTopeContratos()
+        {
+            if (!ElbenoReplicator.HayTopeQueRearmarEn(topeAlcanzado, maestrasEnTope, cuentasEnTope)) return;
+            topeAlcanzado = false;
+            topeMotivo = "";
+            ElbenoReplicator.RearmarTopeContratos(maestrasEnTope, cupoBase, ref rearmeSeq, cuentasEnTope, Log, OnStateChanged);
         }
 
         void MarcarTopeAlcanzado(string motivo, Account maestra = null)
@@ -525,14 +582,19 @@ namespace NinjaTrader.NinjaScript.AddOns
             lock (maestrasEnTope) return maestrasEnTope.Contains(m.Name);
         }
 
-        // True si el tope de contratos de la maestra del grupo (o el global) ya salto.
+        // ================== TOPE DE PERDIDA ==================
+        // La vigilancia del Manual sobre las cuentas, marcas y panicos de esta clase.
+        private void VigilarTope()
+        {
+            ElbenoReplicator.VigilarTope(config, () => ElbenoReplicator.CuentasVigiladas(lockObj, masterAccounts, slaveBindings.Select(b => b.Account), config),
+                CuentaEnPanico, panicoEnCurso, panicoTotal, ref topeDisparado, topeDisparadoGrupos, topeSoloRegistroAvisado,
+                topeBaseline, ref topeBaselineDia, EnsureCupoDelDia, Panico, PanicoGrupo, Log);
+        }
+
+        // True si el grupo ya disparó su PANICO por tope de pérdida.
         public bool GrupoConTopeDisparado(string grupo)
         {
-            ReplicatorConfig c = config;
-            JRGrupoEf g = c == null ? null : JRGrupos.Efectivos(c).FirstOrDefault(x => string.Equals(x.Nombre, grupo ?? "", StringComparison.OrdinalIgnoreCase));
-            if (g == null) return false;
-            if (topeAlcanzado) return true;
-            lock (maestrasEnTope) return maestrasEnTope.Contains(g.Master ?? "");
+            lock (topeDisparadoGrupos) return topeDisparadoGrupos.Contains(grupo ?? "");
         }
 
         // ================== PANICO Y GUARDIA ==================

@@ -140,6 +140,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         return;
                     try
                     {
+                        VigilarTope();
                         VigilarEntradasBots();
                         ReintentarEsclavasTardias();
                     }
@@ -288,6 +289,13 @@ namespace NinjaTrader.NinjaScript.AddOns
             JBTexts.Lang = (config.Idioma ?? "ES").ToUpperInvariant();
             if (config.Slaves == null) config.Slaves = new List<SlaveCfg>();
             NormalizarGrupos(config);
+
+            // Como el Manual: la config aplicada rearma el tope de perdida y el de contratos.
+            topeDisparado = false;
+            lock (topeDisparadoGrupos) { topeDisparadoGrupos.Clear(); }
+            lock (topeSoloRegistroAvisado) { topeSoloRegistroAvisado.Clear(); }
+            lock (topeBaseline) { topeBaseline.Clear(); }
+            RearmarTopeContratos();
 
             if (guardiaActiva)
             {

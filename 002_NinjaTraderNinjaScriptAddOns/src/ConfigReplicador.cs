@@ -279,16 +279,19 @@ namespace NinjaTrader.NinjaScript.AddOns
                 g.Slaves.Any(s => string.Equals(s.Name, cuenta ?? "", System.StringComparison.OrdinalIgnoreCase)));
         }
 
-        // Interruptor de una estrategia en un grupo. Sin entrada en el mapa = ON;
+        // Interruptor de una estrategia en un grupo. Sin entrada en el mapa del grupo = la de
+        // la aduana general (c.Estrategias); sin ninguna de las dos = ON.
         // una operacion sin nombre de estrategia siempre se replica.
         public static bool EstrategiaOn(ReplicatorConfig c, JRGrupoEf g, string strat)
         {
             if (strat == null) return true;
             bool on;
-            // Only an explicit false entry turns replication off; a null group, null map or
-            // unknown strategy name all leave it on. Keys follow the dictionary's own comparer, so
-            // matching is case-sensitive unless the map was built otherwise.
-            return g == null || g.Estrategias == null || !g.Estrategias.TryGetValue(strat, out on) || on;
+            // Only an explicit false entry turns replication off: the group's entry when it has
+            // one, else the general one; a null map or unknown strategy name leaves it on. Keys
+            // follow the dictionary's own comparer, so matching is case-sensitive unless the map
+            // was built otherwise.
+            if (g != null && g.Estrategias != null && g.Estrategias.TryGetValue(strat, out on)) return on;
+            return c == null || c.Estrategias == null || !c.Estrategias.TryGetValue(strat, out on) || on;
         }
 
         // Topes en CONTRATOS de una cuenta.

@@ -219,13 +219,20 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Todas las cuentas relevantes: maestras, esclavas y cualquiera de los grupos efectivos.
         private System.Collections.Generic.List<NinjaTrader.Cbi.Account> CuentasVigiladas()
         {
+            return CuentasVigiladas(lockObj, masterAccounts, slaveBindings.Select(b => b.Account), config);
+        }
+
+        // El de Bots lo usa con sus maestras y esclavas (las esclavas se recorren bajo lockObj).
+        internal static System.Collections.Generic.List<NinjaTrader.Cbi.Account> CuentasVigiladas(object lockObj,
+            System.Collections.Generic.IEnumerable<NinjaTrader.Cbi.Account> masterAccounts,
+            System.Collections.Generic.IEnumerable<NinjaTrader.Cbi.Account> esclavas, ReplicatorConfig c)
+        {
             var set = new System.Collections.Generic.List<NinjaTrader.Cbi.Account>();
             lock (lockObj)
             {
                 foreach (var m in masterAccounts) if (!set.Contains(m)) set.Add(m);
-                foreach (var b in slaveBindings) if (!set.Contains(b.Account)) set.Add(b.Account);
+                foreach (var a in esclavas) if (!set.Contains(a)) set.Add(a);
             }
-            var c = config;
             if (c != null)
             {
                 var nombres = new System.Collections.Generic.List<string>();
@@ -245,7 +252,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // Cuentas de los grupos dados (11.52: motor por grupo — cada grupo con los suyos).
-        private System.Collections.Generic.List<NinjaTrader.Cbi.Account> CuentasDeGrupos(
+        internal static System.Collections.Generic.List<NinjaTrader.Cbi.Account> CuentasDeGrupos(
             System.Collections.Generic.IEnumerable<JRGrupoEf> grupos)
         {
             var set = new System.Collections.Generic.List<NinjaTrader.Cbi.Account>();
@@ -268,6 +275,13 @@ namespace NinjaTrader.NinjaScript.AddOns
         // bloqueadas para que solo vuelvan a tapar si REALMENTE vuelven a llegar al tope.
         private void EnsureCupoDelDia()
         {
+            EnsureCupoDelDia(ref ultimoDiaCupoContratos, cuentasEnTope, cupoBase, ref rearmeSeq, Log, OnStateChanged);
+        }
+
+        // El de Bots lo usa con sus propias marcas.
+        internal static void EnsureCupoDelDia(ref DateTime ultimoDiaCupoContratos, System.Collections.Generic.HashSet<string> cuentasEnTope,
+            System.Collections.Generic.Dictionary<string, int[]> cupoBase, ref int rearmeSeq, Action<string> log, Action onStateChanged)
+        {
             DateTime hoy = DateTime.Now.Date;
             // Runs once per calendar day on the local clock. Accounts blocked at their cap are
             // released when the date changes, not when the program restarts.
@@ -280,8 +294,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             ultimoDiaCupoContratos = hoy;
             if (hubo)
             {
-                Log("TOPE CONTRATOS: nuevo dia — cuentas bloqueadas por cupo agotado, liberadas automaticamente.");
-                try { OnStateChanged?.Invoke(); } catch { }
+                log("TOPE CONTRATOS: nuevo dia — cuentas bloqueadas por cupo agotado, liberadas automaticamente.");
+                try { onStateChanged?.Invoke(); } catch { }
             }
         }
 
@@ -293,21 +307,32 @@ namespace NinjaTrader.NinjaScript.AddOns
         private int LimitarPorTopeContratos(NinjaTrader.Cbi.Account acc, NinjaTrader.Cbi.Instrument instr,
                                             NinjaTrader.Cbi.OrderAction accion, int qty, double ratio, string quien)
         {
+            var c = config;
+            EnsureCupoDelDia();
+            return LimitarPorTopeContratos(c, acc, instr, accion, qty, quien, topeAlcanzado || MaestraEnTopeDe(acc),
+                cuentasEnTope, CupoUsadoCuenta, Log, OnStateChanged);
+        }
+
+        // El de Bots lo usa con sus propias marcas: maestraEnTope = el tope global o el de la
+        // maestra de la cuenta.
+        internal static int LimitarPorTopeContratos(ReplicatorConfig c, NinjaTrader.Cbi.Account acc, NinjaTrader.Cbi.Instrument instr,
+            NinjaTrader.Cbi.OrderAction accion, int qty, string quien, bool maestraEnTope,
+            System.Collections.Generic.HashSet<string> cuentasEnTope, Func<NinjaTrader.Cbi.Account, string, int> cupoUsado,
+            Action<string> log, Action onStateChanged)
+        {
             try
             {
-                var c = config;
-                EnsureCupoDelDia();
                 bool enTope; lock (cuentasEnTope) enTope = cuentasEnTope.Contains(acc.Name);
                 // If the global flag, this account, or its master is at the cap, only orders that
                 // open something are blocked. Reductions always pass.
-                if (topeAlcanzado || enTope || MaestraEnTopeDe(acc))
+                if (maestraEnTope || enTope)
                 {
                     // Passing 0 as the fallback means an unreadable position counts as opening
                     // nothing. A blocked account can still send closes and stops even when its
                     // positions cannot be read.
                     if (CuantoAbre(acc, instr?.MasterInstrument?.Name ?? "", accion, qty, 0) <= 0)
                         return qty; // no abre nada: cierres y stops pasan
-                    Log("TOPE CONTRATOS: " + acc.Name + " sin cupo y pendiente de REARMAR - " + quien + " BLOQUEADA. Las demas cuentas siguen.");
+                    log("TOPE CONTRATOS: " + acc.Name + " sin cupo y pendiente de REARMAR - " + quien + " BLOQUEADA. Las demas cuentas siguen.");
                     return 0;
                 }
                 int cm = 0, cmi = 0;
@@ -330,7 +355,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // with minis off". It runs after the null check above, so c is not null here.
                 if (esMicro && !c.UsarMicros || !esMicro && !c.UsarMinis)
                 {
-                    Log("⛔ TOPE CONTRATOS: " + raiz + " es " + JRContratos.Etiqueta(raiz)
+                    log("⛔ TOPE CONTRATOS: " + raiz + " es " + JRContratos.Etiqueta(raiz)
                         + " y ese tipo esta APAGADO en Ajustes — " + quien + " BLOQUEADA.");
                     return 0;
                 }
@@ -338,7 +363,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // MOVIDA: no se deduce nada de la otra unidad, la cuenta queda bloqueada.
                 if (esMicro && cm <= 0 || !esMicro && cmi <= 0)
                 {
-                    Log("⛔ TOPE CONTRATOS: " + raiz + " es " + JRContratos.Etiqueta(raiz)
+                    log("⛔ TOPE CONTRATOS: " + raiz + " es " + JRContratos.Etiqueta(raiz)
                         + " y no tiene tope propio. No deduzco nada — " + quien
                         + " BLOQUEADA. Escribe el tope de " + JRContratos.Etiqueta(raiz)
                         + " en Ajustes.");
@@ -347,30 +372,30 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // El contador trabaja en MICROS: un Mini son 10 Micros, así que el tope de Minis
                 // se pasa a micros y lo que quede se vuelve a la unidad de la orden.
                 if (!JRContratos.EsMicro(raiz)) topeOInst *= 10;
-                var abierta = CupoUsadoCuenta(acc, raiz);
+                var abierta = cupoUsado(acc, raiz);
                 var quedan = topeOInst - abierta;
                 // Integer division truncates toward zero. A leftover below one mini, or a negative
                 // one, ends up at zero or below and blocks the order.
                 if (!JRContratos.EsMicro(raiz)) quedan /= 10;
                 if (quedan <= 0)
                 {
-                    Log(string.Format("⛔ TOPE CONTRATOS {0}: {1} ya en {2} ({3}, tope {4}) — {5} BLOQUEADA",
+                    log(string.Format("⛔ TOPE CONTRATOS {0}: {1} ya en {2} ({3}, tope {4}) — {5} BLOQUEADA",
                         acc.Name, raiz, abierta, JRContratos.Etiqueta(raiz), topeOInst, quien));
                     // Only a full exhaustion marks the account. A trimmed order leaves it
                     // unmarked, so later orders are checked again.
                     lock (cuentasEnTope) cuentasEnTope.Add(acc.Name);
-                    try { OnStateChanged?.Invoke(); } catch { }
+                    try { onStateChanged?.Invoke(); } catch { }
                     return 0;
                 }
                 if (qty > quedan)
                 {
-                    Log(string.Format("⚠ TOPE CONTRATOS {0}: {1} recortado {2}→{3} (abierta {4}, tope {5} {6})",
+                    log(string.Format("⚠ TOPE CONTRATOS {0}: {1} recortado {2}→{3} (abierta {4}, tope {5} {6})",
                         acc.Name, raiz, qty, quedan, abierta, topeOInst, JRContratos.Etiqueta(raiz)));
                     return quedan;
                 }
                 return qty;
             }
-            catch (Exception ex) { Log("TOPE CONTRATOS error: " + ex.Message); return qty; }
+            catch (Exception ex) { log("TOPE CONTRATOS error: " + ex.Message); return qty; }
         }
 
         // 11.19 — Anota contratos + P&L por cuenta como mucho una vez por minuto (no spamea: la

@@ -63,6 +63,12 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// en el primer chequeo tras cada REARMAR; la primera vez de la cuenta cuenta todo el día.</summary>
         public int CupoUsadoCuenta(Account acc, string raiz)
         {
+            return CupoUsadoCuenta(cupoBase, ref rearmeSeq, acc, raiz);
+        }
+
+        // El de Bots lo usa con sus propias marcas.
+        internal static int CupoUsadoCuenta(Dictionary<string, int[]> cupoBase, ref int rearmeSeq, Account acc, string raiz)
+        {
             int abiertos = ContratosAbiertosHoy(acc, raiz);
             string key = acc.Name + "|" + raiz;
             lock (cupoBase)
@@ -138,7 +144,11 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
         public bool HayTopeQueRearmar
         {
-            get { if (topeAlcanzado) return true; lock (maestrasEnTope) { if (maestrasEnTope.Count > 0) return true; } lock (cuentasEnTope) return cuentasEnTope.Count > 0; }
+            get { return HayTopeQueRearmarEn(topeAlcanzado, maestrasEnTope, cuentasEnTope); }
+        }
+        internal static bool HayTopeQueRearmarEn(bool topeAlcanzado, HashSet<string> maestrasEnTope, HashSet<string> cuentasEnTope)
+        {
+            if (topeAlcanzado) return true; lock (maestrasEnTope) { if (maestrasEnTope.Count > 0) return true; } lock (cuentasEnTope) return cuentasEnTope.Count > 0;
         }
         public void RearmarTopeContratos()
         {
@@ -146,44 +156,60 @@ namespace NinjaTrader.NinjaScript.AddOns
             // bases are not reset needlessly.
             if (!HayTopeQueRearmar) return;
             topeAlcanzado = false;
-            lock (maestrasEnTope) maestrasEnTope.Clear();
             topeMotivo = "";
+            RearmarTopeContratos(maestrasEnTope, cupoBase, ref rearmeSeq, cuentasEnTope, Log, OnStateChanged);
+        }
+
+        // El de Bots lo usa con sus propias marcas (el tope global y el motivo los limpia quien llama).
+        internal static void RearmarTopeContratos(HashSet<string> maestrasEnTope, Dictionary<string, int[]> cupoBase, ref int rearmeSeq,
+            HashSet<string> cuentasEnTope, Action<string> log, Action onStateChanged)
+        {
+            lock (maestrasEnTope) maestrasEnTope.Clear();
             // rearmeSeq is raised under the cupoBase lock, the same lock CupoUsadoCuenta reads it
             // under, so each check sees either the old or the new sequence.
             lock (cupoBase) rearmeSeq++;       // el cupo nuevo nace 0 usado en cada cuenta
             lock (cuentasEnTope) cuentasEnTope.Clear();
-            Log("TOPE CONTRATOS rearmado a mano - cupo nuevo, se vuelve a permitir abrir.");
-            try { OnStateChanged?.Invoke(); } catch { }
+            log("TOPE CONTRATOS rearmado a mano - cupo nuevo, se vuelve a permitir abrir.");
+            try { onStateChanged?.Invoke(); } catch { }
         }
 
         void VigilarTope()
         {
+            VigilarTope(config, CuentasVigiladas, CuentaEnPanico, panicoEnCurso, panicoTotal, ref topeDisparado, topeDisparadoGrupos,
+                topeSoloRegistroAvisado, topeBaseline, ref topeBaselineDia, EnsureCupoDelDia, Panico, PanicoGrupo, Log);
+        }
+
+        // El de Bots lo usa con sus propias cuentas, marcas y panicos.
+        internal static void VigilarTope(ReplicatorConfig cfg, Func<List<Account>> cuentasVigiladas, Func<Account, bool> cuentaEnPanico,
+            bool panicoEnCurso, bool panicoTotal, ref bool topeDisparado, HashSet<string> topeDisparadoGrupos,
+            HashSet<string> topeSoloRegistroAvisado, Dictionary<string, double> topeBaseline, ref DateTime topeBaselineDia,
+            Action ensureCupoDelDia, Action panico, Action<string> panicoGrupo, Action<string> log)
+        {
             try
             {
-            EnsureCupoDelDia();
-            ReplicatorConfig cfg = config;
+            ensureCupoDelDia();
             if (cfg == null) return;
             if (!JRGrupos.HayGrupos(cfg))     // sin grupos: tope global
             {
                 if (cfg.MaxPerdidaCuenta <= 0) return;
                 if (panicoEnCurso || topeDisparado) return;
-                foreach (Account acc in CuentasVigiladas())
+                foreach (Account acc in cuentasVigiladas())
                 {
                     double perd, tot;
-                    if (!LeerPerdidaDesdeRearme(acc, out perd, out tot)) continue;
+                    if (!LeerPerdidaDesdeRearme(topeBaseline, ref topeBaselineDia, acc, out perd, out tot, log)) continue;
                     if (perd <= -cfg.MaxPerdidaCuenta)
                     {
                         // Cuenta sellada por el Centinela: solo se avisa en el Log.
-                        if (CentinelaSoloRegistro(acc.Name, perd, cfg.MaxPerdidaCuenta)) continue;
+                        if (CentinelaSoloRegistro(topeSoloRegistroAvisado, acc.Name, perd, cfg.MaxPerdidaCuenta, log)) continue;
                         // The flag is set before Panico so later cycles do nothing while the
                         // flatten runs. Only the first account that breaks the cap is logged.
                         topeDisparado = true;
-                        Log("================================================================");
-                        Log(string.Format("🛑 TOPE DE SEGURIDAD ROTO: {0} en {1:0.00}$ desde el rearme (dia: {2:0.00}$, tope -{3:0}$)",
+                        log("================================================================");
+                        log(string.Format("🛑 TOPE DE SEGURIDAD ROTO: {0} en {1:0.00}$ desde el rearme (dia: {2:0.00}$, tope -{3:0}$)",
                             acc.Name, perd, tot, cfg.MaxPerdidaCuenta));
-                        Log("   Disparo PANICO automatico. Hoy no se recupera: se revisa y punto.");
-                        Log("================================================================");
-                        Panico();
+                        log("   Disparo PANICO automatico. Hoy no se recupera: se revisa y punto.");
+                        log("================================================================");
+                        panico();
                         return;
                     }
                 }
@@ -201,11 +227,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                 foreach (Account acc in CuentasDeGrupos(new[] { g }))
                 {
                     // Accounts already in panic are skipped so they cannot trigger another one.
-                    if (CuentaEnPanico(acc)) continue;
+                    if (cuentaEnPanico(acc)) continue;
                     double perd, tot;
-                    if (!LeerPerdidaDesdeRearme(acc, out perd, out tot)) continue;
+                    if (!LeerPerdidaDesdeRearme(topeBaseline, ref topeBaselineDia, acc, out perd, out tot, log)) continue;
                     if (perd > -tope) continue;
-                    if (CentinelaSoloRegistro(acc.Name, perd, tope)) continue;
+                    if (CentinelaSoloRegistro(topeSoloRegistroAvisado, acc.Name, perd, tope, log)) continue;
                     // SOLO-REGISTRO en el grupo → NO dispara panico: un aviso por
                     // grupo, cuenta y dia en el Log.
                     if (g.TopeSoloRegistro)
@@ -216,7 +242,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         bool primera;
                         lock (topeSoloRegistroAvisado) primera = topeSoloRegistroAvisado.Add(kk);
                         if (primera)
-                            Log(string.Format("📝 TOPE (solo aviso) grupo '{0}': {1} en {2:0.00}$ desde el rearme (tope -{3:0}$). Este grupo tiene el tope en SOLO REGISTRO: no disparo panico."
+                            log(string.Format("📝 TOPE (solo aviso) grupo '{0}': {1} en {2:0.00}$ desde el rearme (tope -{3:0}$). Este grupo tiene el tope en SOLO REGISTRO: no disparo panico."
                                 , g.Nombre, acc.Name, perd, tope));
                         continue;
                     }
@@ -227,20 +253,20 @@ namespace NinjaTrader.NinjaScript.AddOns
                         // those groups do not send a second panic in this cycle or later ones.
                         foreach (JRGrupoEf hg in JRGrupos.Familia(cfg, g.Nombre)) topeDisparadoGrupos.Add(hg.Nombre);
                     }
-                    Log("================================================================");
-                    Log(string.Format("🛑 TOPE DE SEGURIDAD ROTO grupo '{0}': {1} en {2:0.00}$ desde el rearme (dia: {3:0.00}$, tope -{4:0}$)",
+                    log("================================================================");
+                    log(string.Format("🛑 TOPE DE SEGURIDAD ROTO grupo '{0}': {1} en {2:0.00}$ desde el rearme (dia: {3:0.00}$, tope -{4:0}$)",
                         g.Nombre, acc.Name, perd, tot, tope));
-                    Log("   Disparo PANICO del GRUPO (su familia). Los demas grupos siguen. Hoy no se recupera: se revisa y punto.");
-                    Log("================================================================");
-                    PanicoGrupo(g.Nombre);   // solo cancela/cierra/apaga las cuentas de ese grupo
+                    log("   Disparo PANICO del GRUPO (su familia). Los demas grupos siguen. Hoy no se recupera: se revisa y punto.");
+                    log("================================================================");
+                    panicoGrupo(g.Nombre);   // solo cancela/cierra/apaga las cuentas de ese grupo
                     return;
                 }
             }
             }
-            catch (Exception ex) { try { Log("VigilarTope ERROR: " + ex.Message); } catch { } }
+            catch (Exception ex) { try { log("VigilarTope ERROR: " + ex.Message); } catch { } }
         }
 
-        bool CentinelaSoloRegistro(string cuenta, double perdida, double tope)
+        static bool CentinelaSoloRegistro(HashSet<string> topeSoloRegistroAvisado, string cuenta, double perdida, double tope, Action<string> log)
         {
             try
             {
@@ -250,7 +276,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 bool primera;
                 lock (topeSoloRegistroAvisado) primera = topeSoloRegistroAvisado.Add(key);
                 if (primera)
-                    Log(string.Format("📝 TOPE (solo registro): {0} en {1:0.00}$ (tope Guardian -{2:0}$). Esta cuenta la SELLA el Centinela: el corte del dia es suyo; Guardian no dispara panico por ella."
+                    log(string.Format("📝 TOPE (solo registro): {0} en {1:0.00}$ (tope Guardian -{2:0}$). Esta cuenta la SELLA el Centinela: el corte del dia es suyo; Guardian no dispara panico por ella."
                         , cuenta, perdida, tope));
                 return true;
             }
@@ -266,7 +292,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         /// <summary>Pérdida desde la foto del día: total (realizado + flotante) menos el realizado
         /// de la primera lectura del día. False en la primera lectura o si no se puede leer.</summary>
-        bool LeerPerdidaDesdeRearme(Account acc, out double perdida, out double total)
+        static bool LeerPerdidaDesdeRearme(Dictionary<string, double> topeBaseline, ref DateTime topeBaselineDia, Account acc,
+            out double perdida, out double total, Action<string> log)
         {
             perdida = 0; total = 0;
             double realizado, flotante;
@@ -282,14 +309,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // Día nuevo: nueva foto en todas las cuentas.
                 if (topeBaselineDia != DateTime.Today)
                 {
-                    topeBaselineDia = DateTime.Today; if (topeBaseline.Count > 0) Log("TOPE base: dia nuevo, nueva foto de PnL en todas las cuentas");
+                    topeBaselineDia = DateTime.Today; if (topeBaseline.Count > 0) log("TOPE base: dia nuevo, nueva foto de PnL en todas las cuentas");
                     topeBaseline.Clear();
                 }
                 double bl;
                 if (!topeBaseline.TryGetValue(acc.Name, out bl))
                 {
                     topeBaseline[acc.Name] = realizado;     // 1ra vez para esta cuenta en este día, snapshot
-                    if (Math.Abs(realizado) > 0.005) Log(string.Format("TOPE base {0}: realizado {1:0.00}$ (vigilo lo que empeore desde aqui; el flotante cuenta entero)", acc.Name, realizado));
+                    if (Math.Abs(realizado) > 0.005) log(string.Format("TOPE base {0}: realizado {1:0.00}$ (vigilo lo que empeore desde aqui; el flotante cuenta entero)", acc.Name, realizado));
                     // The first read of the day only records the snapshot and never triggers, so a
                     // cap can break no earlier than the second cycle.
                     return false;
@@ -369,24 +396,30 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// y la orden abriría contratos; null si no aplica.</summary>
         string MotivoOmitir(SlaveBinding sb, Order m, string strat, int qty)
         {
+            return MotivoOmitir(sb.Account, m, qty, Log);
+        }
+
+        // El de Bots lo usa con sus esclavas.
+        internal static string MotivoOmitir(Account esclava, Order m, int qty, Action<string> log)
+        {
             try
             {
                 string raiz = m.Instrument?.MasterInstrument?.Name ?? "";
                 // Only orders that would open contracts are held back, so closing orders still
                 // replicate to a sealed account.
-                if (CuantoAbre(sb.Account, raiz, m.OrderAction, qty, -1) > 0)
+                if (CuantoAbre(esclava, raiz, m.OrderAction, qty, -1) > 0)
                 {
                     JRCentinelaEstado ce = JRCentinela.Estado();
                     string mm;
-                    if (ce.CerradasHoy.TryGetValue(sb.Account.Name, out mm))
-                        return "🔒 CENTINELA: " + sb.Account.Name + " esta CERRADA hoy por el Centinela (" + mm + ") — no le replico " +
+                    if (ce.CerradasHoy.TryGetValue(esclava.Name, out mm))
+                        return "🔒 CENTINELA: " + esclava.Name + " esta CERRADA hoy por el Centinela (" + mm + ") — no le replico " +
                             m.OrderAction + " " + qty + " " + raiz + ". El resto sigue.";
                     // The slave is checked first, so when both are closed the message names the
                     // slave.
                     if (m.Account != null && ce.CerradasHoy.TryGetValue(m.Account.Name, out mm))
-                        return "🔒 CENTINELA: la maestra " + m.Account.Name + " esta CERRADA hoy por el Centinela (" + mm + ") — no replico sus aperturas en " + sb.Account.Name + " (seria un eco).";
+                        return "🔒 CENTINELA: la maestra " + m.Account.Name + " esta CERRADA hoy por el Centinela (" + mm + ") — no replico sus aperturas en " + esclava.Name + " (seria un eco).";
                 }
-            } catch (Exception e) { Log("MotivoOmitir ERROR: " + e.Message); }
+            } catch (Exception e) { log("MotivoOmitir ERROR: " + e.Message); }
             return null;
         }
     }
