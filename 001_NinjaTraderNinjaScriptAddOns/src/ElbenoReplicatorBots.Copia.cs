@@ -480,7 +480,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // ATMs YA deshechos (las entradas de más de 60 s se purgan): sus brackets se filtran
-        private bool EsBracketDeAtmDeshecho(Order o) { object d = DuenoAtm(o); if (d == null) return false; lock (atmsDeshechos) { foreach (object k in atmsDeshechos.Where(x => (DateTime.Now - x.Value).TotalSeconds > 60).Select(x => x.Key).ToList()) atmsDeshechos.Remove(k); return atmsDeshechos.ContainsKey(d); } }
+        private bool EsBracketDeAtmDeshecho(Order o) { return ElbenoReplicator.EsBracketDeAtmDeshecho(atmsDeshechos, o); }
 
         // Aduana general (estrategia -> aprobada), copiada; vacia si aun no hay ninguna.
         public Dictionary<string, bool> GetEstrategias()

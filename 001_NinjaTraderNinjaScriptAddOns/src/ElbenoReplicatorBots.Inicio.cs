@@ -52,19 +52,6 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         public ReplicatorConfig Config { get { return config; } }
 
-        // Cuentas con conexion activa, ordenadas por nombre.
-        public List<string> GetAvailableAccounts()
-        {
-            lock (Account.All)
-            {
-                return Account.All
-                    .Where(a => a.Connection != null && a.Connection.Status == ConnectionStatus.Connected)
-                    .Select(a => a.Name)
-                    .OrderBy(n => n)
-                    .ToList();
-            }
-        }
-
         // ---------------- Enganche ----------------
         private readonly object lockObj = new object();
         private volatile Account[] masterAccounts = new Account[0];
@@ -506,28 +493,10 @@ namespace NinjaTrader.NinjaScript.AddOns
             OnStateChanged?.Invoke();
         }
 
-        // El check LIMPIO antes de enganchar: ninguna cuenta con posicion abierta ni orden viva.
-        // Si una coleccion cambia mientras se copia, la cuenta se da por sucia.
+        // El check LIMPIO antes de enganchar: el del Manual, con el log de esta clase.
         private string CheckAccountsClean(List<Account> accounts)
         {
-            foreach (Account a in accounts)
-            {
-                try
-                {
-                    List<Position> posSnap;
-                    try { posSnap = a.Positions?.ToList() ?? new List<Position>(); } catch (InvalidOperationException) { return a.Name + ": Positions modificado durante check (asumir sucio)"; }
-                    Position p = posSnap.FirstOrDefault(x => x != null && x.MarketPosition != MarketPosition.Flat);
-                    if (p != null)
-                        return string.Format("{0} con posicion {1} {2} {3}", a.Name, p.MarketPosition, Math.Abs(p.Quantity), p.Instrument?.MasterInstrument?.Name);
-                    List<Order> ordSnap;
-                    try { ordSnap = a.Orders?.ToList() ?? new List<Order>(); } catch (InvalidOperationException) { return a.Name + ": Orders modificado durante check (asumir sucio)"; }
-                    Order vivo = ordSnap.FirstOrDefault(o => o != null && IsActiveState(o.OrderState));
-                    if (vivo != null)
-                        return string.Format("{0} con orden viva '{1}' ({2})", a.Name, vivo.Name, vivo.OrderState);
-                }
-                catch (Exception ex) { Log("CheckAccountsClean ERROR " + a.Name + ": " + ex.Message); }
-            }
-            return null;
+            return ElbenoReplicator.CheckAccountsClean(accounts, Log);
         }
 
         // Desenganche TOTAL: maestras, esclavas y el seguimiento de ordenes.
@@ -595,34 +564,13 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Lista de desalineos con el Centinela para la interfaz: vacia si todo alineado.
         public List<string> AvisosAlineado()
         {
-            var res = new List<string>();
-            try
-            {
-                var c = config; if (c == null) return res;
-                var est = JRCentinela.Estado();
-                if (!est.Sellado) return res;
-                foreach (var g in JRGrupos.Efectivos(c).Where(x => !string.IsNullOrWhiteSpace(x.Master))
-                             .GroupBy(x => x.Master, StringComparer.OrdinalIgnoreCase))
-                    res.AddRange(JRCentinela.Desalineos(c, est, g.SelectMany(x => x.Cuentas())));
-            }
-            catch { }
-            return res;
+            return ElbenoReplicator.AvisosAlineado(config);
         }
 
         // Cuentas presentes de los grupos dados.
         private List<Account> CuentasDeGrupos(IEnumerable<JRGrupoEf> grupos)
         {
-            var set = new List<Account>();
-            var nombres = grupos.SelectMany(g => g.Cuentas()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            lock (Account.All)
-            {
-                foreach (var nombre in nombres)
-                {
-                    var a = Account.All.FirstOrDefault(x => x.Name == nombre);
-                    if (a != null && !set.Contains(a)) set.Add(a);
-                }
-            }
-            return set;
+            return ElbenoReplicator.CuentasDeGrupos(grupos);
         }
     }
 }

@@ -125,6 +125,12 @@ namespace NinjaTrader.NinjaScript.AddOns
         // ---------------------------------------------------------------
         public System.Collections.Generic.List<string> AvisosAlineado()
         {
+            return AvisosAlineado(config);
+        }
+
+        // El de Bots lo usa con su propia config.
+        internal static System.Collections.Generic.List<string> AvisosAlineado(ReplicatorConfig config)
+        {
             var res = new System.Collections.Generic.List<string>();
             try
             {
@@ -245,7 +251,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // Cuentas de los grupos dados (11.52: motor por grupo — cada grupo con los suyos).
-        private System.Collections.Generic.List<NinjaTrader.Cbi.Account> CuentasDeGrupos(
+        internal static System.Collections.Generic.List<NinjaTrader.Cbi.Account> CuentasDeGrupos(
             System.Collections.Generic.IEnumerable<JRGrupoEf> grupos)
         {
             var set = new System.Collections.Generic.List<NinjaTrader.Cbi.Account>();

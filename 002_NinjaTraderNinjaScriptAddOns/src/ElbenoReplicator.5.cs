@@ -377,6 +377,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Dueño ATM (estrategia propietaria de la orden); null si no hay o si la consulta falla
         internal static object DuenoAtm(Order o) { try { return o?.GetOwnerStrategy(); } catch { return null; } }
         // ATMs YA deshechos (las entradas de más de 60 s se purgan): sus brackets se filtran
-        private bool EsBracketDeAtmDeshecho(Order o) { object d = DuenoAtm(o); if (d == null) return false; lock (atmsDeshechos) { foreach (object k in atmsDeshechos.Where(x => (DateTime.Now - x.Value).TotalSeconds > 60).Select(x => x.Key).ToList()) atmsDeshechos.Remove(k); return atmsDeshechos.ContainsKey(d); } }
+        private bool EsBracketDeAtmDeshecho(Order o) { return EsBracketDeAtmDeshecho(atmsDeshechos, o); }
+        internal static bool EsBracketDeAtmDeshecho(Dictionary<object, DateTime> atmsDeshechos, Order o) { object d = DuenoAtm(o); if (d == null) return false; lock (atmsDeshechos) { foreach (object k in atmsDeshechos.Where(x => (DateTime.Now - x.Value).TotalSeconds > 60).Select(x => x.Key).ToList()) atmsDeshechos.Remove(k); return atmsDeshechos.ContainsKey(d); } }
     } // cierre de class
 } // cierre de namespace

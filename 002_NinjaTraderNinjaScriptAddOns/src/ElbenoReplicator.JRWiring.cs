@@ -434,6 +434,11 @@ namespace NinjaTrader.NinjaScript.AddOns
         // copia, la cuenta se da por sucia.
         private string CheckAccountsClean(List<Account> accounts)
         {
+            return CheckAccountsClean(accounts, Log);
+        }
+
+        internal static string CheckAccountsClean(List<Account> accounts, Action<string> log)
+        {
             foreach (Account a in accounts)
             {
                 try
@@ -454,7 +459,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     if (vivo != null)
                         return string.Format("{0} con orden viva '{1}' ({2})", a.Name, vivo.Name, vivo.OrderState);
                 }
-                catch (Exception ex) { Log("CheckAccountsClean ERROR " + a.Name + ": " + ex.Message); }
+                catch (Exception ex) { log("CheckAccountsClean ERROR " + a.Name + ": " + ex.Message); }
             }
             // Null means every account was seen with no open position and no live order.
             return null;

@@ -200,7 +200,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // Cuentas con conexion activa, ordenadas por nombre.
-        public System.Collections.Generic.List<string> GetAvailableAccounts()
+        internal static System.Collections.Generic.List<string> GetAvailableAccounts()
         {
             // Locks Account.All while enumerating, since the platform can change the collection
             // from other threads.

@@ -415,7 +415,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             try
             {
-                List<string> names = addon.GetAvailableAccounts();
+                List<string> names = ElbenoReplicator.GetAvailableAccounts();
                 ReplicatorConfig cfg = addon.Config ?? ReplicatorConfig.Default();
 
                 rows.Clear();
