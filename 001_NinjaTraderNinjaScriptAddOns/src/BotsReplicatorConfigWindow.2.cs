@@ -25,7 +25,6 @@ namespace NinjaTrader.NinjaScript.AddOns
         private DataGrid grid;
         private CheckBox enabledCheck;
         private TextBox topeBox;
-        private TextBox instrumentosBox;
         private CheckBox minisCheck;
         private CheckBox microsCheck;
         private TextBox topeMinisBox;
@@ -70,13 +69,6 @@ namespace NinjaTrader.NinjaScript.AddOns
         private static readonly SolidColorBrush Gold = new SolidColorBrush(Color.FromRgb(0xE8, 0xC3, 0x6A));
         private static readonly FontFamily UiFont = new FontFamily("Segoe UI");
 
-        private class GrupoUi
-        {
-            public string Nombre;
-            public string Master;
-            public List<AccountRow> Esclavas = new List<AccountRow>();
-        }
-
         public BotsReplicatorConfigWindow(ElbenoReplicatorBots addon)
         {
             this.addon = addon;
@@ -92,7 +84,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             FontSize = 12.5;
 
             // Los ajustes de grupo se cargan antes de BuildUi: el panel de grupos los lee al pintarse.
-            CargarAjustesGrupo();
+            ReplicatorConfigWindow.CargarAjustesGrupo(ajustesGrupo, addon.Config);
             BuildUi();
             ReloadAccounts();
             BindLog();
@@ -160,9 +152,6 @@ namespace NinjaTrader.NinjaScript.AddOns
             topeBox = Caja(cfg.MaxPerdidaCuenta > 0 ? cfg.MaxPerdidaCuenta.ToString("0.##", CultureInfo.InvariantCulture) : "", 70);
             topeBox.ToolTip = JBTexts.TG("Perdida maxima del dia por cuenta, en $. Vacio o 0 = sin tope.");
             ajustes.Children.Add(Rotulado(JBTexts.TG("Tope $/cuenta"), topeBox));
-            instrumentosBox = Caja(cfg.Instrumentos ?? "", 150);
-            instrumentosBox.ToolTip = JBTexts.TG("Instrumentos que se replican, separados por coma (ej.: NQ,ES,GC). Vacio = TODOS.");
-            ajustes.Children.Add(Rotulado(JBTexts.TG("Instrumentos"), instrumentosBox));
             minisCheck = new CheckBox
             {
                 Content = JBTexts.TG("Minis"), IsChecked = cfg.UsarMinis, Foreground = TextMain,

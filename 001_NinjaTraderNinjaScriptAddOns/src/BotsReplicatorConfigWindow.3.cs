@@ -5,9 +5,9 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using NinjaTrader.Cbi;
+using GrupoUi = NinjaTrader.NinjaScript.AddOns.ReplicatorConfigWindow.GrupoUi;
 
 namespace NinjaTrader.NinjaScript.AddOns
 {
@@ -43,35 +43,11 @@ namespace NinjaTrader.NinjaScript.AddOns
             return rows.Any(r => (r.IsMaster || r.IsSlave) && !string.IsNullOrWhiteSpace(r.Grupo));
         }
 
-        // Devuelve los ajustes del grupo; si no los hay, crea unos (activo) y los guarda.
+        // Ajustes de grupo, grupos y topes escritos: la logica es la de ReplicatorConfigWindow,
+        // sobre los diccionarios y filas de esta ventana.
         private GrupoCfg AjustesDe(string nombre)
         {
-            GrupoCfg g;
-            if (!ajustesGrupo.TryGetValue(nombre, out g))
-            {
-                g = new GrupoCfg { Nombre = nombre, Activo = true };
-                ajustesGrupo[nombre] = g;
-            }
-            return g;
-        }
-
-        private void CargarAjustesGrupo()
-        {
-            ajustesGrupo.Clear();
-            ReplicatorConfig c = addon.Config;
-            if (!JRGrupos.HayGrupos(c)) return;
-            // Copias: lo que se toque aqui no cambia la config del motor hasta GUARDAR.
-            foreach (GrupoCfg g in c.Grupos.Where(x => x != null && !string.IsNullOrWhiteSpace(x.Nombre)))
-                ajustesGrupo[g.Nombre.Trim()] = new GrupoCfg
-                {
-                    Nombre = g.Nombre.Trim(),
-                    Activo = g.Activo,
-                    Estrategias = g.Estrategias != null ? new Dictionary<string, bool>(g.Estrategias) : null,
-                    TopeMicros = g.TopeMicros,
-                    TopeMinis = g.TopeMinis,
-                    MaxPerdidaCuenta = g.MaxPerdidaCuenta,
-                    TopeSoloRegistro = g.TopeSoloRegistro
-                };
+            return ReplicatorConfigWindow.AjustesDe(ajustesGrupo, nombre);
         }
 
         // Si el motor ya ha pausado un grupo, que la ventana no se olvide y lo muestre pausado.
@@ -93,50 +69,9 @@ namespace NinjaTrader.NinjaScript.AddOns
             catch { }
         }
 
-        // Interpreta las filas como grupos: cada maestra lleva el nombre de su grupo (o varios, separados por coma); cada esclava, uno.
-        // Devuelve los grupos y un mensaje de error (null si todo esta bien).
         private List<GrupoUi> GruposDesdeFilas(out string error)
         {
-            error = null;
-            List<GrupoUi> grupos = new List<GrupoUi>();
-            Func<string, GrupoUi> obtener = nombre =>
-            {
-                GrupoUi g = grupos.FirstOrDefault(x => string.Equals(x.Nombre, nombre, StringComparison.OrdinalIgnoreCase));
-                if (g == null) { g = new GrupoUi { Nombre = nombre }; grupos.Add(g); }
-                return g;
-            };
-
-            foreach (AccountRow fila in rows)
-            {
-                if (fila.IsMaster)
-                {
-                    List<string> esteGrupo = ReplicatorConfigWindow.PartirGrupos(fila.Grupo);
-                    if (esteGrupo.Count == 0 && error == null)
-                        error = string.Format(JBTexts.TG("La maestra {0} no tiene grupo. Con grupos, cada maestra lleva el nombre de su grupo (o varios, separados por coma)."), fila.Name);
-                    foreach (string g in esteGrupo)
-                    {
-                        GrupoUi gr = obtener(g);
-                        if (gr.Master != null && gr.Master != fila.Name && error == null)
-                            error = string.Format(JBTexts.TG("El grupo '{0}' tiene dos maestras ({1} y {2}). Cada grupo lleva una sola."), g, gr.Master, fila.Name);
-                        gr.Master = fila.Name;
-                    }
-                    continue;
-                }
-                if (fila.IsSlave)
-                {
-                    List<string> suGrupo = ReplicatorConfigWindow.PartirGrupos(fila.Grupo);
-                    if (suGrupo.Count != 1)
-                    {
-                        if (error == null) error = string.Format(JBTexts.TG("La esclava {0} debe estar en UN grupo (ahora: '{1}')."), fila.Name, fila.Grupo ?? "");
-                    }
-                    else
-                        obtener(suGrupo[0]).Esclavas.Add(fila);
-                }
-            }
-            foreach (GrupoUi gr in grupos)
-                if (gr.Master == null && error == null)
-                    error = string.Format(JBTexts.TG("El grupo '{0}' no tiene maestra: marca una cuenta como MASTER y escribe '{0}' en su columna Grupo."), gr.Nombre);
-            return grupos;
+            return ReplicatorConfigWindow.GruposDesdeFilas(rows, JBTexts.TG, out error);
         }
 
         private void PedirRefrescoGrupos()
@@ -151,36 +86,9 @@ namespace NinjaTrader.NinjaScript.AddOns
             }));
         }
 
-        // Vuelca los topes escritos a mano al diccionario. Devuelve los grupos que tenian texto sin entender, sin tocar el que habia.
         private string GuardarTopesEscritos()
         {
-            List<string> mal = new List<string>();
-            foreach (KeyValuePair<string, TextBox> kv in grupoTopeBox)
-            {
-                string txt = (kv.Value.Text ?? "").Trim().Replace(',', '.');
-                double valor = 0;
-                if (txt.Length > 0 && (!double.TryParse(txt, NumberStyles.Any, CultureInfo.InvariantCulture, out valor) || valor < 0))
-                {
-                    mal.Add(kv.Key);
-                    continue;
-                }
-                AjustesDe(kv.Key).MaxPerdidaCuenta = valor;
-            }
-            Dictionary<string, TextBox>[] cupos = { grupoCupoMicBox, grupoCupoMinBox };
-            foreach (Dictionary<string, TextBox> dic in cupos)
-                foreach (KeyValuePair<string, TextBox> kv in dic)
-                {
-                    string txt = (kv.Value.Text ?? "").Trim();
-                    int valor = 0;
-                    if (txt.Length > 0 && (!int.TryParse(txt, out valor) || valor < 0))
-                    {
-                        if (!mal.Contains(kv.Key)) mal.Add(kv.Key);
-                        continue;
-                    }
-                    if (dic == grupoCupoMicBox) AjustesDe(kv.Key).TopeMicros = txt.Length > 0 ? (int?)valor : (int?)null;
-                    else AjustesDe(kv.Key).TopeMinis = txt.Length > 0 ? (int?)valor : (int?)null;
-                }
-            return mal.Count > 0 ? string.Join(", ", mal) : null;
+            return ReplicatorConfigWindow.GuardarTopesEscritos(ajustesGrupo, grupoTopeBox, grupoCupoMicBox, grupoCupoMinBox);
         }
 
         // ---------------- Cuentas ----------------
@@ -193,35 +101,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 
                 rows.Clear();
                 botsEsclava.Clear();
-                bool modoGrupos = JRGrupos.HayGrupos(cfg);
-                // Con grupos, la maestra/esclava y el grupo de cada cuenta se derivan de los grupos guardados.
                 foreach (string n in names)
                 {
                     SlaveCfg sc;
-                    bool isM;
-                    string grupoNom = "";
-                    if (modoGrupos)
-                    {
-                        GrupoCfg gp = cfg.Grupos.FirstOrDefault(g => g != null && g.Slaves != null && g.Slaves.Any(x => x != null && x.Name == n));
-                        sc = gp != null ? gp.Slaves.First(x => x != null && x.Name == n) : null;
-                        List<string> gobierna = cfg.Grupos.Where(g => g != null && g.Master == n).Select(g => g.Nombre).ToList();
-                        isM = gobierna.Count > 0 && gp == null;
-                        grupoNom = isM ? string.Join(", ", gobierna) : (gp != null ? gp.Nombre : "");
-                    }
-                    else
-                    {
-                        sc = cfg.Slaves?.FirstOrDefault(x => x.Name == n);
-                        isM = cfg.Master == n;
-                    }
-                    var row = new AccountRow
-                    {
-                        Name = n,
-                        IsMaster = isM,
-                        IsSlave = sc != null,
-                        IsActive = sc?.Active ?? true,
-                        Ratio = sc?.Ratio ?? 1,
-                        Grupo = grupoNom
-                    };
+                    var row = ReplicatorConfigWindow.FilaDeCuenta(n, cfg, out sc);
                     // Los bots que copia la esclava (lista vacia o null = todos).
                     if (sc != null && sc.Bots != null && sc.Bots.Count > 0)
                         botsEsclava[n] = new List<string>(sc.Bots);
@@ -433,13 +316,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                     UsarMinis = minisCheck.IsChecked == true, UsarMicros = microsCheck.IsChecked == true,
                     TopeMinis = Math.Max(0, ReplicatorConfigWindow.ParseEntero(topeMinisBox.Text)),
                     TopeMicros = Math.Max(0, ReplicatorConfigWindow.ParseEntero(topeMicrosBox.Text)),
-                    Instrumentos = string.Join(",", (instrumentosBox.Text ?? "").ToUpperInvariant()
-                                   .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                                   .Select(x => x.Trim())),
                     Licencia = (licenciaBox.Password ?? "").Trim().ToUpperInvariant(),
                     Estrategias = EstrategiasVistas(),
                     // Lo que esta ventana no muestra sigue como estaba.
                     AvisarEntradas = actual != null && actual.AvisarEntradas,
+                    Instrumentos = actual != null ? actual.Instrumentos : "",
                     Idioma = actual != null ? actual.Idioma : "ES",
                 };
                 if (!cfg.UsarMinis && !cfg.UsarMicros)

@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using NinjaTrader.Cbi;
 using NinjaTrader.Gui.Tools;
+using GrupoUi = NinjaTrader.NinjaScript.AddOns.ReplicatorConfigWindow.GrupoUi;
 
 namespace NinjaTrader.NinjaScript.AddOns
 {

@@ -76,8 +76,6 @@ namespace NinjaTrader.NinjaScript.AddOns
             {"Ajustes","Settings"},
             {"Replicacion activa","Replication on"},
             {"Perdida maxima del dia por cuenta, en $. Vacio o 0 = sin tope.","Maximum daily loss per account, in $. Empty or 0 = no cap."},
-            {"Instrumentos que se replican, separados por coma (ej.: NQ,ES,GC). Vacio = TODOS.","Instruments that are replicated, separated by commas (e.g. NQ,ES,GC). Empty = ALL."},
-            {"Instrumentos","Instruments"},
             {"Minis","Minis"},
             {"Micros","Micros"},
             {"Cupo de contratos por cuenta y dia (minis / micros). 0 = sin cupo.","Contract quota per account per day (minis / micros). 0 = no quota."},

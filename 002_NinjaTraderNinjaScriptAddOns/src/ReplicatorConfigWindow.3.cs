@@ -293,6 +293,12 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// </summary>
         private GrupoCfg AjustesDe(string nombre)
         {
+            return AjustesDe(ajustesGrupo, nombre);
+        }
+
+        // El de Bots lo usa con sus propios ajustes de grupo.
+        internal static GrupoCfg AjustesDe(Dictionary<string, GrupoCfg> ajustesGrupo, string nombre)
+        {
             GrupoCfg g;
             if (!ajustesGrupo.TryGetValue(nombre, out g))
             {
@@ -304,10 +310,14 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private void CargarAjustesGrupo()
         {
+            CargarAjustesGrupo(ajustesGrupo, addon.Config);
+        }
+
+        internal static void CargarAjustesGrupo(Dictionary<string, GrupoCfg> ajustesGrupo, ReplicatorConfig c)
+        {
             // Cleared first so that groups removed from the config disappear. Names are trimmed,
             // so two entries equal after trimming collapse into the last one.
             ajustesGrupo.Clear();
-            ReplicatorConfig c = addon.Config;
             if (!JRGrupos.HayGrupos(c)) return;
             // Estrategias is copied into a new dictionary, so edits made here do not touch the
             // config's own dictionary.
@@ -350,6 +360,12 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Devuelve los grupos y un mensaje de error (null si todo está bien).
         private List<GrupoUi> GruposDesdeFilas(out string error)
         {
+            return GruposDesdeFilas(rows, JRTexts.TG, out error);
+        }
+
+        // tg: la funcion de textos de la ventana que llama (JRTexts.TG o JBTexts.TG).
+        internal static List<GrupoUi> GruposDesdeFilas(IEnumerable<AccountRow> rows, Func<string, string> tg, out string error)
+        {
             // Only the first problem found is kept in error. Parsing continues, so the groups are
             // still returned along with the message.
             error = null;
@@ -369,14 +385,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     List<string> esteGrupo = PartirGrupos(fila.Grupo);
                     if (esteGrupo.Count == 0 && error == null)
-                        error = string.Format(JRTexts.TG("La maestra {0} no tiene grupo. Con grupos, cada maestra lleva el nombre de su grupo (o varios, separados por coma)."), fila.Name);
+                        error = string.Format(tg("La maestra {0} no tiene grupo. Con grupos, cada maestra lleva el nombre de su grupo (o varios, separados por coma)."), fila.Name);
                     foreach (string g in esteGrupo)
                     {
                         GrupoUi gr = obtener(g);
                         // A master that lists the same group twice does not count as two masters.
                         // On a real conflict, the later row still overwrites Master.
                         if (gr.Master != null && gr.Master != fila.Name && error == null)
-                            error = string.Format(JRTexts.TG("El grupo '{0}' tiene dos maestras ({1} y {2}). Cada grupo lleva una sola."), g, gr.Master, fila.Name);
+                            error = string.Format(tg("El grupo '{0}' tiene dos maestras ({1} y {2}). Cada grupo lleva una sola."), g, gr.Master, fila.Name);
                         gr.Master = fila.Name;
                     }
                     continue;
@@ -387,7 +403,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // A slave with zero or several groups is reported and added to no group.
                     if (suGrupo.Count != 1)
                     {
-                        if (error == null) error = string.Format(JRTexts.TG("La esclava {0} debe estar en UN grupo (ahora: '{1}')."), fila.Name, fila.Grupo ?? "");
+                        if (error == null) error = string.Format(tg("La esclava {0} debe estar en UN grupo (ahora: '{1}')."), fila.Name, fila.Grupo ?? "");
                     }
                     else
                         obtener(suGrupo[0]).Esclavas.Add(fila);
@@ -396,7 +412,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Catches groups created only by slaves, which never get a master.
             foreach (GrupoUi gr in grupos)
                 if (gr.Master == null && error == null)
-                    error = string.Format(JRTexts.TG("El grupo '{0}' no tiene maestra: marca una cuenta como MASTER y escribe '{0}' en su columna Grupo."), gr.Nombre);
+                    error = string.Format(tg("El grupo '{0}' no tiene maestra: marca una cuenta como MASTER y escribe '{0}' en su columna Grupo."), gr.Nombre);
             return grupos;
         }
 
@@ -417,6 +433,12 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Vuelca los topes escritos a mano al diccionario. Devuelve los grupos que tenían texto sin entender, sin tocar el que había.
         private string GuardarTopesEscritos()
         {
+            return GuardarTopesEscritos(ajustesGrupo, grupoTopeBox, grupoCupoMicBox, grupoCupoMinBox);
+        }
+
+        internal static string GuardarTopesEscritos(Dictionary<string, GrupoCfg> ajustesGrupo, Dictionary<string, TextBox> grupoTopeBox,
+            Dictionary<string, TextBox> grupoCupoMicBox, Dictionary<string, TextBox> grupoCupoMinBox)
+        {
             List<string> mal = new List<string>();
             foreach (KeyValuePair<string, TextBox> kv in grupoTopeBox)
             {
@@ -431,7 +453,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     mal.Add(kv.Key);
                     continue;
                 }
-                AjustesDe(kv.Key).MaxPerdidaCuenta = valor;
+                AjustesDe(ajustesGrupo, kv.Key).MaxPerdidaCuenta = valor;
             }
             Dictionary<string, TextBox>[] cupos = new Dictionary<string, TextBox>[] { grupoCupoMicBox, grupoCupoMinBox };
             foreach (Dictionary<string, TextBox> dic in cupos)
@@ -446,8 +468,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                         if (!mal.Contains(kv.Key)) mal.Add(kv.Key);
                         continue;
                     }
-                    if (dic == grupoCupoMicBox) AjustesDe(kv.Key).TopeMicros = txt.Length > 0 ? (int?)valor : (int?)null;
-                    else AjustesDe(kv.Key).TopeMinis = txt.Length > 0 ? (int?)valor : (int?)null;
+                    if (dic == grupoCupoMicBox) AjustesDe(ajustesGrupo, kv.Key).TopeMicros = txt.Length > 0 ? (int?)valor : (int?)null;
+                    else AjustesDe(ajustesGrupo, kv.Key).TopeMinis = txt.Length > 0 ? (int?)valor : (int?)null;
                 }
             // Returns null when every box was understood; otherwise returns the group names joined
             // by ", ".

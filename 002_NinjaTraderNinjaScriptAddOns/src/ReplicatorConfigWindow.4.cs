@@ -419,42 +419,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                 ReplicatorConfig cfg = addon.Config ?? ReplicatorConfig.Default();
 
                 rows.Clear();
-                bool modoGrupos = JRGrupos.HayGrupos(cfg);
-                // Con grupos, la maestra/esclava y el grupo de cada cuenta se derivan de los grupos guardados.
                 foreach (string n in names)
                 {
                     SlaveCfg sc;
-                    bool isM;
-                    string grupoNom = "";
-                    if (modoGrupos)
-                    {
-                        // In group mode a slave's settings come from the first group that lists
-                        // it. If an account is a slave anywhere, it is never marked as a master,
-                        // even if it also leads a group.
-                        GrupoCfg gp = cfg.Grupos.FirstOrDefault(g => g != null && g.Slaves != null && g.Slaves.Any(x => x != null && x.Name == n));
-                        sc = gp != null ? gp.Slaves.First(x => x != null && x.Name == n) : null;
-                        List<string> gobierna = cfg.Grupos.Where(g => g != null && g.Master == n).Select(g => g.Nombre).ToList();
-                        isM = gobierna.Count > 0 && gp == null;
-                        // A master's Grupo cell lists every group it leads, separated by commas,
-                        // in the same format the user types in the column.
-                        grupoNom = isM ? string.Join(", ", gobierna) : (gp != null ? gp.Nombre : "");
-                    }
-                    else
-                    {
-                        // In classic mode the account roles come from the single Master and Slaves
-                        // list in the config.
-                        sc = cfg.Slaves?.FirstOrDefault(x => x.Name == n);
-                        isM = cfg.Master == n;
-                    }
-                    var row = new AccountRow
-                    {
-                        Name = n,
-                        IsMaster = isM,
-                        IsSlave = sc != null,
-                        IsActive = sc?.Active ?? true,
-                        Ratio = sc?.Ratio ?? 1,
-                        Grupo = grupoNom
-                    };
+                    var row = FilaDeCuenta(n, cfg, out sc);
                     // Each row is subscribed so edits in the table reach the window; rows are
                     // cleared before this loop, so they are rebuilt from scratch every time.
                     row.PropertyChanged += Row_PropertyChanged;
@@ -467,6 +435,46 @@ namespace NinjaTrader.NinjaScript.AddOns
                 LogLocal(JRTexts.T("Cuentas detectadas") + ": " + rows.Count);
             }
             catch (Exception ex) { LogLocal("ReloadAccounts ERROR: " + ex.Message); }
+        }
+
+        // Fila de la tabla para la cuenta n segun la config guardada; sc = sus ajustes de esclava
+        // (null si no lo es). La ventana de Bots la usa igual.
+        internal static AccountRow FilaDeCuenta(string n, ReplicatorConfig cfg, out SlaveCfg sc)
+        {
+            bool modoGrupos = JRGrupos.HayGrupos(cfg);
+            // Con grupos, la maestra/esclava y el grupo de cada cuenta se derivan de los grupos guardados.
+            bool isM;
+            string grupoNom = "";
+            if (modoGrupos)
+            {
+                // In group mode a slave's settings come from the first group that lists
+                // it. If an account is a slave anywhere, it is never marked as a master,
+                // even if it also leads a group.
+                GrupoCfg gp = cfg.Grupos.FirstOrDefault(g => g != null && g.Slaves != null && g.Slaves.Any(x => x != null && x.Name == n));
+                sc = gp != null ? gp.Slaves.First(x => x != null && x.Name == n) : null;
+                List<string> gobierna = cfg.Grupos.Where(g => g != null && g.Master == n).Select(g => g.Nombre).ToList();
+                isM = gobierna.Count > 0 && gp == null;
+                // A master's Grupo cell lists every group it leads, separated by commas,
+                // in the same format the user types in the column.
+                grupoNom = isM ? string.Join(", ", gobierna) : (gp != null ? gp.Nombre : "");
+            }
+            else
+            {
+                // In classic mode the account roles come from the single Master and Slaves
+                // list in the config.
+                sc = cfg.Slaves?.FirstOrDefault(x => x.Name == n);
+                isM = cfg.Master == n;
+            }
+            var row = new AccountRow
+            {
+                Name = n,
+                IsMaster = isM,
+                IsSlave = sc != null,
+                IsActive = sc?.Active ?? true,
+                Ratio = sc?.Ratio ?? 1,
+                Grupo = grupoNom
+            };
+            return row;
         }
 
         // ---------------- LIMITES CONTRATOS DIARIOS (v3.1.0, lote B) ----------------

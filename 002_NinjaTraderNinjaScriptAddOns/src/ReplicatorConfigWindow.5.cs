@@ -51,7 +51,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private static readonly PnlColorBrushConverter PnlConv = new PnlColorBrushConverter();
 
-        private class GrupoUi
+        internal class GrupoUi
         {
             public string Nombre;
             public string Master;
