@@ -125,6 +125,12 @@ namespace NinjaTrader.NinjaScript.AddOns
         // ---------------------------------------------------------------
         public System.Collections.Generic.List<string> AvisosAlineado()
         {
+            return AvisosAlineado(config);
+        }
+
+        // El de Bots lo usa con su propia config.
+        internal static System.Collections.Generic.List<string> AvisosAlineado(ReplicatorConfig config)
+        {
             var res = new System.Collections.Generic.List<string>();
             try
             {
