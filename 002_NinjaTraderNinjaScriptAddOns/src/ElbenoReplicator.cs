@@ -93,6 +93,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         internal const int ESPERA_ESTANCADO_SEG = 30;
 
         private long ultimoPanicoRemotoTs;        // trazabilidad: ultima version recibida
+        private volatile bool baseComandosFijada; // la primera respuesta de /api/comandos tras arrancar solo fija la base
 
         private bool HayFamiliasPendientes
         {

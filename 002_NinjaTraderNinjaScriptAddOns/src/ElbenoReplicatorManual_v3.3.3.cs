@@ -543,7 +543,8 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // Recoge del servidor central los comandos remotos (contraparte de EmpujarAvisoCentral):
-        // un PANICO remoto mas nuevo que el ultimo recibido dispara Panico(). Solo con licencia,
+        // la primera respuesta tras arrancar solo fija la base (un PANICO ya atendido no se repite);
+        // despues, un PANICO remoto mas nuevo que el ultimo recibido dispara Panico(). Solo con licencia,
         // como mucho cada 5 s y fuera del hilo del timer.
         private void RecogerComandosCentral()
         {
@@ -566,6 +567,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         string json;
                         using (WebResponse rp = rq.GetResponse()) using (StreamReader sr = new StreamReader(rp.GetResponseStream())) json = sr.ReadToEnd();
                         Dictionary<string, object> r = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
+                        bool primera = !baseComandosFijada; baseComandosFijada = true;
                         object v;
                         long ts;
                         // "panico" = marca (version) del ultimo PANICO remoto; sin ella no hay nada que hacer.
@@ -573,6 +575,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                             || !long.TryParse(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture), out ts)) return;
                         // Solo uno mas nuevo que el ultimo recibido; si dos recogidas lo ven a la vez, solo una lo ejecuta.
                         if (ts <= desde || Interlocked.CompareExchange(ref ultimoPanicoRemotoTs, ts, desde) != desde) return;
+                        if (primera) return;   // la primera respuesta solo fija la base
                         Log("🛑 PANICO REMOTO recibido del servidor central (" + ts + ") — replicacion OFF + aplanar TODAS las cuentas.");
                         Panico();
                     }
