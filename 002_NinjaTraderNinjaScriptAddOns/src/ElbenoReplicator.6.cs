@@ -581,7 +581,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         // abierta con la de la pasada anterior (qtyPasadaGuardia): si baja, el cierre esta
         // llenando y no se encola otro. Si deja de bajar, se sigue esperando hasta
         // ESPERA_ESTANCADO_SEG desde la ultima bajada (cicloCierre); pasado eso, estancada:
-        // se puede volver a aplanar.
+        // se puede volver a aplanar. Si sube (re-entrada), no es un cierre: se suelta el ciclo.
         private bool HayProgresoDeCierre(Account acc, List<Position> posiciones)
         {
             return HayProgresoDeCierre(qtyPasadaGuardia, cicloCierre, acc, posiciones, Log);
@@ -602,7 +602,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
             lock (cicloCierre)
             {
-                if (qty == 0)
+                if (qty == 0 || (habia && qty > previa))
                 {
                     cicloCierre.Remove(acc.Name);
                     return false;
