@@ -24,6 +24,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         // ── Ajustes (se cargan de addon.Config y se escriben al GUARDAR Y APLICAR)
         private DataGrid grid;
         private CheckBox enabledCheck;
+        private bool enabledMotor;   // ultimo Enabled visto en la config del motor
         private TextBox topeBox;
         private TextBox instrumentosBox;
         private CheckBox minisCheck;
@@ -156,6 +157,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 Content = JBTexts.TG("Replicacion activa"), IsChecked = cfg.Enabled, Foreground = TextMain,
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 4, 16, 4)
             };
+            enabledMotor = cfg.Enabled;
             ajustes.Children.Add(enabledCheck);
             topeBox = Caja(cfg.MaxPerdidaCuenta > 0 ? cfg.MaxPerdidaCuenta.ToString("0.##", CultureInfo.InvariantCulture) : "", 70);
             topeBox.ToolTip = JBTexts.TG("Perdida maxima del dia por cuenta, en $. Vacio o 0 = sin tope.");

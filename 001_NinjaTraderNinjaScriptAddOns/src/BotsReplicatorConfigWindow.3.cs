@@ -476,6 +476,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 RefrescarPanicBtn();
                 SincronizarPausasDesdeMotor();
+                if (ReplicatorConfigWindow.EnabledCambiado(addon.Config, ref enabledMotor)) enabledCheck.IsChecked = enabledMotor;
                 bool panicoGrupo = addon.IsGuardiaActiva && addon.IsPanicoDeGrupo;
                 if (panicoGrupo != ultimoPanicoGrupoUi)
                 {

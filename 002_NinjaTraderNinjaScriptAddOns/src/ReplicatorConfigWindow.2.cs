@@ -404,7 +404,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             };
         }
 
-        // El conmutador iOS de la cabecera refleja el estado real del replicador.
+        // El conmutador iOS de la cabecera refleja replEnabled: lo que rige al GUARDAR, o el
+        // Enabled del motor cuando este cambia (EnabledCambiado, en AddonStateChanged).
         private void UpdateReplToggle()
         {
             if (replToggle == null) return;
@@ -431,6 +432,16 @@ namespace NinjaTrader.NinjaScript.AddOns
                 replToggleText.Text = JRTexts.T("■ REPLICACIÓN PARADA");
                 replToggleText.Foreground = Brushes.White;
             }
+        }
+
+        // ¿Cambio el Enabled de la config del motor (un PANICO lo apaga: boton, tope o remoto)?
+        // Entonces la ventana toma el nuevo valor; si no, el GUARDAR siguiente lo reencenderia.
+        // El de Bots lo usa con su propia marca.
+        internal static bool EnabledCambiado(ReplicatorConfig c, ref bool enabledMotor)
+        {
+            if (c == null || c.Enabled == enabledMotor) return false;
+            enabledMotor = c.Enabled;
+            return true;
         }
 
         #endregion

@@ -378,7 +378,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             // Invoke blocks the caller until the UI has updated. The group section is refreshed
             // only when the combined guard-and-group-panic state flips, not on every state change.
-            Dispatcher.Invoke((Action)(() => { ActualizarPill(); RefrescarPanicBtn(); RefrescarCintaTope(); SincronizarPausasDesdeMotor(); if (((addon.IsGuardiaActiva && addon.IsPanicoDeGrupo) != ultimoPanicoGrupoUi)) { ultimoPanicoGrupoUi = (addon.IsGuardiaActiva && addon.IsPanicoDeGrupo);
+            Dispatcher.Invoke((Action)(() => { ActualizarPill(); RefrescarPanicBtn(); RefrescarCintaTope(); SincronizarPausasDesdeMotor(); if (EnabledCambiado(addon.Config, ref enabledMotor)) { replEnabled = enabledMotor; UpdateReplToggle(); } if (((addon.IsGuardiaActiva && addon.IsPanicoDeGrupo) != ultimoPanicoGrupoUi)) { ultimoPanicoGrupoUi = (addon.IsGuardiaActiva && addon.IsPanicoDeGrupo);
             PedirRefrescoGrupos(); } }));
         }
 

@@ -24,6 +24,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		private DataGrid grid;
         private TextBox logBox;
         private bool replEnabled;
+        private bool enabledMotor;   // ultimo Enabled visto en la config del motor
         private TextBox topeBox;
         private TextBox slGuardBox;
         private ComboBox instrumentosBox;
