@@ -32,13 +32,13 @@ namespace ElbenoReplicator.Tests
         }
 
         [Fact]
-        public void IsMasterSilentChangesTheRoleWithoutRaising()
+        public void IsMasterSilentChangesTheRoleAndRaisesIsMaster()
         {
             var fila = new AccountRow { Name = "SIM1", IsMaster = true };
             List<string> nombres = Avisos(fila);
             fila.IsMasterSilent(false);
             Assert.False(fila.IsMaster);
-            Assert.Empty(nombres);
+            Assert.Equal(new[] { "IsMaster" }, nombres);
         }
 
         [Fact]

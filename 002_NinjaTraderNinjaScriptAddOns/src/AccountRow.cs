@@ -42,11 +42,11 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         public IEnumerable<KeyValuePair<DateTime, double>> Historial { get { return historial; } }
 
-        // Desmarca/marca el master sin avisar: así Row_PropertyChanged no se llama a sí mismo
-        // al desmarcar los demás masters.
+        // Desmarca/marca el master avisando "IsMaster", para que la tabla lo repinte. No hace
+        // bucle: Row_PropertyChanged solo desmarca a los demás cuando IsMaster queda en true.
         public void IsMasterSilent(bool v)
         {
-            isMaster = v;
+            Fijar(ref isMaster, v, "IsMaster");
         }
 
         // Guarda una muestra del P&L; si la anterior es de hace menos de un segundo, no hace nada.
