@@ -361,7 +361,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     logWriter.WriteLine(line);
                 }
             }
-            catch { try { logWriter = null; } catch { } try { lock (logFileLock) { File.AppendAllText(LogPath, line + Environment.NewLine, new UTF8Encoding(false)); } } catch { } }
+            catch { try { lock (logFileLock) { var w = logWriter; logWriter = null; w?.Dispose(); } } catch { } try { lock (logFileLock) { File.AppendAllText(LogPath, line + Environment.NewLine, new UTF8Encoding(false)); } } catch { } }
             try { EmpujarAvisoCentral(line); } catch { }
         }
 

@@ -225,8 +225,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 					return;
 				}
 
-				// ¿alguna de versión SUPERIOR? → esta es la vieja y sigue funcionando.
-				if (probables.Any(a => VersionDeEnsamblado(a.GetName().Name) > vMia)) return;
+				// ¿alguna de versión SUPERIOR? → esta es la vieja y sigue funcionando. A igual versión
+				// (o ninguna legible) desempata el nombre: solo una de las dos se tiene por la nueva.
+				if (probables.Any(a => { string n = a.GetName().Name; Version v = VersionDeEnsamblado(n);
+					return v > vMia || v == vMia && string.CompareOrdinal(n, miNombre) > 0; })) return;
 
 				// Esta es la más nueva: programar el borrado de las viejas al cerrar NinjaTrader.
 				LanzarLimpiezaDuplicado(miNombre);

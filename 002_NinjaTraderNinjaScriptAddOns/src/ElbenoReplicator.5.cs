@@ -125,13 +125,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                     string clavePreg = ClavePreguntaSinSl(_cfgV, acc.Name, instr);
                     // Dialogo cerrado a mano (X/Escape): durante GRACIA_SIN_SL_SEG no se vuelve a
                     // preguntar por esa clave; pasada la calma, la marca se borra.
-                    bool enCalma;
-                    lock (lockObj)
-                    {
-                        DateTime tCalma;
-                        enCalma = sinSlEnCalma.TryGetValue(clavePreg, out tCalma) && (DateTime.Now - tCalma).TotalSeconds < GRACIA_SIN_SL_SEG;
-                        if (!enCalma) sinSlEnCalma.Remove(clavePreg);
-                    }
+                    DateTime tCalma;
+                    bool enCalma = sinSlEnCalma.TryGetValue(clavePreg, out tCalma) && (DateTime.Now - tCalma).TotalSeconds < GRACIA_SIN_SL_SEG;
+                    if (!enCalma) sinSlEnCalma.Remove(clavePreg);
                     // Only one dialog per question key can be open. In group mode the key is
                     // shared by a whole family, and without groups by every account, so one
                     // account's dialog suppresses the others.
@@ -228,18 +224,14 @@ namespace NinjaTrader.NinjaScript.AddOns
             // The flag is set before the snapshot, so code that checks terminandoDialogos can see
             // the shutdown while the windows are still closing.
             terminandoDialogos = true;
-            // The list is copied and cleared under the lock, and the windows are closed afterwards
-            // on the UI dispatcher, because they must close on their own thread.
+            // The list is copied and cleared under the lock, and each window is closed afterwards
+            // on its own dispatcher, because it was built on a random dispatcher thread.
             lock (dialogosSinSl) { abiertos = dialogosSinSl.ToArray(); dialogosSinSl.Clear(); }
             if (abiertos.Length == 0) return;
-            try
+            foreach (System.Windows.Window w in abiertos)
             {
-                System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    foreach (System.Windows.Window w in abiertos) { try { w.Close(); } catch { } } // Closed del dialogo limpia sinSlPreguntado
-                }));
+                try { w.Dispatcher.BeginInvoke(new Action(() => { try { w.Close(); } catch { } })); } catch { } // Closed del dialogo limpia sinSlPreguntado
             }
-            catch { }
         }
 
         // Pregunta por posición sin ATM con una ventana WPF no modal, siempre encima:
@@ -279,19 +271,19 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     // Remove and then Add keeps the key marked as asked while the close runs, so
                     // the watcher does not open a second dialog.
-                    lock (lockObj) { sinSlPreguntado.Remove(clavePreg); sinSlPreguntado.Add(clavePreg); }
+                    lock (lockSinSl) { sinSlPreguntado.Remove(clavePreg); sinSlPreguntado.Add(clavePreg); }
                     CerrarInstrumentoTodas(instr, accName);
                     cerraPorCodigo = true; win.Close();
                     // This runs after the close request, so a position that never reaches Flat
                     // starts a fresh no-stop timer.
-                    lock (lockObj) { sinSlDesde.Remove(accName + "|" + instr); } // por si el cierre no llegó a Flat, reempieza limpio
+                    lock (lockSinSl) { sinSlDesde.Remove(accName + "|" + instr); } // por si el cierre no llegó a Flat, reempieza limpio
                 };
                 win.Closed += (s, e) => // Voy / X / Escape — desbloquear, limpiar
                 {
                     // The window is removed from the list on every close path, so
                     // CerrarDialogosSinSl never holds a closed window.
                     lock (dialogosSinSl) { dialogosSinSl.Remove(win); }
-                    lock (lockObj)
+                    lock (lockSinSl)
                     {
                         sinSlPreguntado.Remove(clavePreg); // permite re-preguntar
                         if (!cerraPorCodigo) sinSlEnCalma[clavePreg] = DateTime.Now;
@@ -301,7 +293,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 lock (dialogosSinSl) { dialogosSinSl.Add(win); }
                 win.Show();
             }
-            catch (Exception ex) { Log("SIN-SL dialogo ERROR: " + ex.Message); lock (lockObj) sinSlPreguntado.Remove(clavePreg); }
+            catch (Exception ex) { Log("SIN-SL dialogo ERROR: " + ex.Message); lock (lockSinSl) sinSlPreguntado.Remove(clavePreg); }
         }
 
         // Cierra a mercado TODAS las posiciones del instrumento dado en las cuentas del replicador

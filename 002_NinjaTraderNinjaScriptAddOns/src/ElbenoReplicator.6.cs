@@ -59,11 +59,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                         // SOLO se tocan las ordenes con el mismo DuenoAtm.
                         Collection<Order> osk = ord.Account.Orders;
                         // The entry itself is excluded. Only orders with the same ATM owner in the
-                        // Initialized, Accepted or Submitted states are canceled.
+                        // Initialized, Accepted, Submitted, Working or TriggerPending states are canceled.
                         Order[] dbs = osk == null ? null : osk.ToArray().Where(o => o != null && o.Id != ord.Id
                             && DuenoAtm(o) == dueno
                             && (o.OrderState == OrderState.Initialized || o.OrderState == OrderState.Accepted
-                                || o.OrderState == OrderState.Submitted)).ToArray();
+                                || o.OrderState == OrderState.Submitted || o.OrderState == OrderState.Working
+                                || o.OrderState == OrderState.TriggerPending)).ToArray();
                         if (dbs != null && dbs.Length > 0)
                         {
                             // The brackets are canceled before the reverse order is submitted, so

@@ -141,7 +141,7 @@ void ModifySlaveOrders(Order m)
                     logWriter.WriteLine(line);
                 }
             }
-            catch { try { logWriter = null; } catch {} try { lock (logFileLock) { System.IO.File.AppendAllText(LogPath, line + Environment.NewLine, new System.Text.UTF8Encoding(false)); } } catch {} }
+            catch { try { lock (logFileLock) { var w = logWriter; logWriter = null; w?.Dispose(); } } catch {} try { lock (logFileLock) { System.IO.File.AppendAllText(LogPath, line + Environment.NewLine, new System.Text.UTF8Encoding(false)); } } catch {} }
             try { EmpujarAvisoCentral(line); } catch {}
 		}
 

@@ -115,9 +115,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                         if (abajo > enContra) enContra = abajo;
                     }
 
-                    ponKpi(JRTexts.T("P&L ahora"), ahora.ToString("+#,##0.00 $;-#,##0.00 $;0,00 $"), colorPnl(ahora));
-                    ponKpi(JRTexts.T("Mejor momento"), mejor.ToString("+#,##0.00 $;-#,##0.00 $;0,00 $"), colorPnl(mejor));
-                    ponKpi(JRTexts.T("Peor momento"), peor.ToString("+#,##0.00 $;-#,##0.00 $;0,00 $"), colorPnl(peor));
+                    ponKpi(JRTexts.T("P&L ahora"), ahora.ToString("+#,##0.00 $;-#,##0.00 $;0.00 $"), colorPnl(ahora));
+                    ponKpi(JRTexts.T("Mejor momento"), mejor.ToString("+#,##0.00 $;-#,##0.00 $;0.00 $"), colorPnl(mejor));
+                    ponKpi(JRTexts.T("Peor momento"), peor.ToString("+#,##0.00 $;-#,##0.00 $;0.00 $"), colorPnl(peor));
                     // enContra is never negative, so it is always shown with a leading minus,
                     // including "-0.00" when there was no drop.
                     ponKpi(JRTexts.T("Racha máx. en contra"), "-" + enContra.ToString("#,##0.00 $"), new SolidColorBrush(Color.FromRgb(255, 107, 102)));

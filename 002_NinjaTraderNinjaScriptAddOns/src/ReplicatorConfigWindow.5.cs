@@ -147,7 +147,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                             }
                         }
                     }
-                    catch { }
+                    // Si el calculo falla, la fila no sigue mostrando el tope de la pasada anterior.
+                    catch { row.TopeTexto = "?"; }
                     try { row.AccountTotal = acc.Get(AccountItem.CashValue, Currency.UsDollar); } catch { }
                     try
                     {

@@ -156,9 +156,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                     sb.AppendLine("  Unblock-File $nuevo.FullName"); // por si la DLL entra con la marca de descargada de internet
                     // Borrar lo viejo con comprobación: si NinjaTrader siguiera bloqueando la DLL, avisamos en vez de
                     // fingir que se ha actualizado.
-                    sb.AppendLine("  Get-ChildItem $custom -Filter " + L(patron) + " | ForEach-Object { Remove-Item $_.FullName -Force; if (Test-Path $_.FullName) { L ('AVISO: no se pudo borrar ' + $_.Name) } }");
-                    sb.AppendLine("  Copy-Item $nuevo.FullName -Destination (Join-Path $custom $nuevo.Name) -Force");
-                    sb.AppendLine("  L ('Actualizado correctamente: ' + $nuevo.Name)");
+                    sb.AppendLine("  $fallo=$false; Get-ChildItem $custom -Filter " + L(patron) + " | ForEach-Object { Remove-Item $_.FullName -Force; if (Test-Path $_.FullName) { $fallo=$true; L ('AVISO: no se pudo borrar ' + $_.Name) } }");
+                    sb.AppendLine("  Copy-Item $nuevo.FullName -Destination (Join-Path $custom $nuevo.Name) -Force; if (-not $?) { $fallo=$true }");
+                    sb.AppendLine("  if ($fallo) { L 'La actualizacion NO se completo (ver avisos). Reintentalo / The update did NOT complete (see warnings). Try again.' } else { L ('Actualizado correctamente: ' + $nuevo.Name) }");
                     sb.AppendLine("} else { L 'No se encontro el archivo nuevo en el zip.' }");
                     sb.AppendLine("Start-Sleep 1");
                     sb.AppendLine("if (-not (Get-Process NinjaTrader -ErrorAction SilentlyContinue)) { L 'Abriendo NinjaTrader...'; Start-Process " + L(exe) + " }");
