@@ -301,11 +301,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                             // strategy keeps its general state and only the clicked one flips.
                             if (aj.Estrategias == null)
                                 aj.Estrategias = new Dictionary<string, bool>(addon.GetEstrategias());
-                            // Once this group has its own map, a strategy missing from it counts
-                            // as ON when toggled. The copy taken just above holds every strategy
-                            // the addon knows, so this fallback only matters for a name added
-                            // after the copy was made.
-                            bool cur = aj.Estrategias.TryGetValue(nom, out bool x) ? x : true;
+                            // Once this group has its own map, a strategy missing from it takes
+                            // its general value when toggled, as the check and the summary show it.
+                            // The copy taken just above holds every strategy the addon knows, so
+                            // this fallback only matters for a name added after the copy was made.
+                            bool cur = aj.Estrategias.TryGetValue(nom, out bool x) ? x : kv.Value;
                             aj.Estrategias[nom] = !cur;
                             btn.Content = EstrResumenGrupo(aj);
                         };

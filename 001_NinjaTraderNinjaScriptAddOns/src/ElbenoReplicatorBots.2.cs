@@ -56,8 +56,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                                     // lock left behind by a stopped flattener gets old enough to
                                     // delete.
                                     string lock1 = Path.Combine(Globals.UserDataDir, "guardian-panico.lock");
-                                    // Un candado huerfano se borra pasados 120s.
-                                    try { if (File.Exists(lock1) && (DateTime.UtcNow - File.GetLastWriteTimeUtc(lock1)).TotalSeconds > 120.0) File.Delete(lock1); } catch { }
+                                    // Un candado huerfano se borra pasados 120s. La edad se mira con el
+                                    // candado abierto en exclusiva: otro vigilante que lo vio caducado a
+                                    // la vez no puede borrar el que acaba de crear quien se promociono.
+                                    try { if (File.Exists(lock1)) using (new FileStream(lock1, FileMode.Open, FileAccess.Read, FileShare.Delete)) if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(lock1)).TotalSeconds > 120.0) File.Delete(lock1); } catch { }
                                     // FileMode.CreateNew throws if the lock file already exists,
                                     // so when several replicators try to promote in the same
                                     // instant only one creates it. The others land in the empty

@@ -128,6 +128,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 						if (bloquearEstrategia || bloquearBracket)
 						{
 							int posNeta = 0;
+							bool posLeida = true;
 							try
 							{
 								Position pos = ord.Account.Positions?.ToList().FirstOrDefault(p =>
@@ -137,13 +138,15 @@ namespace NinjaTrader.NinjaScript.AddOns
 							}
 							catch
 							{
+								posLeida = false;
 							}
 							bool esCompra = ord.OrderAction == OrderAction.Buy || ord.OrderAction == OrderAction.BuyToCover;
 							// An order counts as reducing only if a position exists, the order is
 							// on the opposite side and it is no larger than that position.
 							// Example: long 3, sell 2 reduces; long 3, sell 5 would flip the
-							// position, so it is blocked.
-							bool reduce = posNeta != 0 && (posNeta > 0) != esCompra && ord.Quantity <= Math.Abs(posNeta);
+							// position, so it is blocked. A position that can't be read lets the
+							// order pass, as the manual gate does: a possible exit is never cancelled.
+							bool reduce = !posLeida || posNeta != 0 && (posNeta > 0) != esCompra && ord.Quantity <= Math.Abs(posNeta);
 							if (!reduce)
 							{
 								bloqueadasEstrategia.Add(keyEstrategia);
@@ -302,7 +305,11 @@ namespace NinjaTrader.NinjaScript.AddOns
 									int colocada = 0;
 									try
 									{
-										List<Order> ordenes = ord.Account.Orders?.ToList();
+										// The collection can change while it is copied, so the copy is
+										// tried up to three times, as the position reads are.
+										List<Order> ordenes = null;
+										for (int intento = 0; intento < 3 && ordenes == null; intento++)
+											try { ordenes = ord.Account.Orders?.ToList() ?? new List<Order>(); } catch (InvalidOperationException) { Thread.Sleep(15); }
 										if (ordenes != null)
 										{
 											foreach (Order otra in ordenes)
@@ -506,17 +513,22 @@ namespace NinjaTrader.NinjaScript.AddOns
 						int restante = ord.Quantity - ord.Filled;
 						if (restante > 0)
 						{
-							List<Order> hermanas;
-							try
+							List<Order> hermanas = null;
+							// The collection can change while it is read, so the read is tried up
+							// to three times before this update resizes nothing.
+							for (int intento = 0; intento < 3 && hermanas == null; intento++)
 							{
-								hermanas = ord.Account.Orders.Where(o =>
-									o != null && o != ord && o.Oco == ord.Oco && IsActiveState(o.OrderState) && o.Quantity != restante).ToList();
+								try
+								{
+									hermanas = ord.Account.Orders.Where(o =>
+										o != null && o != ord && o.Oco == ord.Oco && IsActiveState(o.OrderState) && o.Quantity != restante).ToList();
+								}
+								catch (InvalidOperationException)
+								{
+									Thread.Sleep(15);
+								}
 							}
-							catch (InvalidOperationException)
-							{
-								hermanas = new List<Order>();
-							}
-							foreach (Order hermana in hermanas)
+							foreach (Order hermana in hermanas ?? new List<Order>())
 							{
 								try
 								{

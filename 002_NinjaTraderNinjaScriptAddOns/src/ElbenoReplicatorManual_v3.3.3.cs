@@ -70,8 +70,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                                 // A lock whose last write is more than 120 seconds old is treated
                                 // as abandoned and removed, so the CreateNew below can succeed.
                                 // The flattener refreshes the timestamp on every pass (500 ms or 3
-                                // s), which keeps a live lock far below that age.
-                                try { if (File.Exists(other) && (DateTime.UtcNow - File.GetLastWriteTimeUtc(other)).TotalSeconds > 120) File.Delete(other); } catch { }
+                                // s), which keeps a live lock far below that age. The age is read
+                                // while the lock is held open exclusively, so another watcher that
+                                // saw it stale at the same time cannot delete the fresh lock of the
+                                // one that promoted first.
+                                try { if (File.Exists(other)) using (new FileStream(other, FileMode.Open, FileAccess.Read, FileShare.Delete)) if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(other)).TotalSeconds > 120) File.Delete(other); } catch { }
                                 // FileMode.CreateNew fails if the lock file already exists, so
                                 // only one replicator can win the promotion. The loser lands in
                                 // the empty catch and stays a watcher until a later pass.
