@@ -180,7 +180,11 @@ namespace NinjaTrader.NinjaScript.AddOns
 					return;
 				}
 
-				if (config != null && config.Enabled && ord.OrderEntry == OrderEntry.Manual && ord.Filled == 0)
+				// An order already copied to the slaves is never cancelled on the master alone (a
+				// price change brings it back here), so master and slaves stay in step.
+				bool yaReplicadaP;
+				lock (lockObj) yaReplicadaP = orderMap.ContainsKey(keyPortero);
+				if (config != null && config.Enabled && ord.OrderEntry == OrderEntry.Manual && ord.Filled == 0 && !yaReplicadaP)
 				{
 					if (ord.OrderState == OrderState.Submitted || ord.OrderState == OrderState.Accepted || ord.OrderState == OrderState.Working)
 					{
@@ -249,7 +253,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				{
 					// This block runs only when a cap, a disabled contract class or an already
 					// reached cap applies, and only to orders with nothing filled.
-					if ((topeMinis > 0 || topeMicros > 0 || !config.UsarMinis || !config.UsarMicros || topeAlcanzado) && ord.Filled == 0)
+					if ((topeMinis > 0 || topeMicros > 0 || !config.UsarMinis || !config.UsarMicros || topeAlcanzado) && ord.Filled == 0 && !yaReplicadaP)
 					{
 						if (ord.OrderState == OrderState.Submitted || ord.OrderState == OrderState.Accepted || ord.OrderState == OrderState.Working)
 						{
@@ -532,7 +536,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 							{
 								try
 								{
-									hermana.Quantity = restante;
+									hermana.QuantityChanged = restante;
 									ord.Account.Change(new[] { hermana });
 									Log(string.Format("[SLAVE] PARCIAL {0} '{1}' {2}/{3}: recorto hermana '{4}' a {5}", ord.Account.Name, ord.Name, ord.Filled, ord.Quantity, hermana.Name, restante));
 								}

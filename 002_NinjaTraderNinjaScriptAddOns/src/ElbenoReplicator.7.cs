@@ -82,9 +82,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                             {
                                 try
                                 {
-                                    // The quantity is set on the live order object before Change
-                                    // is called, because Change sends the order's current values.
-                                    other.Quantity = restante;
+                                    // The new quantity goes in QuantityChanged before Change is
+                                    // called, because Change sends the order's changed values.
+                                    other.QuantityChanged = restante;
                                     ord.Account.Change(new[] { other });
                                     Log(string.Format("[SLAVE] PARCIAL {0} '{1}' {2}/{3}: recorto hermana '{4}' a {5}",
                                         ord.Account.Name, ord.Name, ord.Filled, ord.Quantity, other.Name, restante));
