@@ -39,9 +39,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 foreach (Order g in ordenesVivas.Where(o => (o.Name ?? "").StartsWith("JREPL_SLGUARD_")))
                 {
                     string instrG = g.Instrument?.MasterInstrument?.Name;
-                    // Matching is by master instrument name only, so a guard on one contract month
-                    // stays alive while any contract of the same master is open.
-                    if (!posicionesHoy.Any(p => p != null && p.MarketPosition != MarketPosition.Flat && p.Instrument?.MasterInstrument?.Name == instrG))
+                    // Matching is by master instrument name, so a guard on one contract month
+                    // stays alive while any contract of the same master is open on the side it
+                    // protects and at least as large as what it still has to fill. A guard left
+                    // larger than a reduced position, or on the wrong side after a reversal, is
+                    // cancelled too: filled, it would open a position the other way.
+                    if (!posicionesHoy.Any(p => p != null && p.MarketPosition != MarketPosition.Flat && p.Instrument?.MasterInstrument?.Name == instrG
+                        && (p.MarketPosition == MarketPosition.Long) == (g.OrderAction == OrderAction.Sell)
+                        && Math.Abs(p.Quantity) >= g.Quantity - g.Filled))
                     {
                         Log("SIN-SL " + acc.Name + ": cancelo SL de emergencia huerfano (" + instrG + ")");
                         try { acc.Cancel(new[] { g }); } catch { }
