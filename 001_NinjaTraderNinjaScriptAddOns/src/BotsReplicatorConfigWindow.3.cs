@@ -98,6 +98,9 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 List<string> names = ElbenoReplicator.GetAvailableAccounts();
                 ReplicatorConfig cfg = addon.Config ?? ReplicatorConfig.Default();
+                // Las cuentas de la config sin conexion ahora tambien tienen fila: si no, al guardar
+                // se borrarian de la config.
+                names = names.Union(JRGrupos.Efectivos(cfg).SelectMany(g => g.Cuentas())).OrderBy(n => n).ToList();
 
                 rows.Clear();
                 botsEsclava.Clear();
@@ -353,7 +356,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private void AddonStateChanged()
         {
-            Dispatcher.Invoke((Action)(() =>
+            // Sin esperar a la UI: el motor avisa con su lock tomado.
+            Dispatcher.BeginInvoke((Action)(() =>
             {
                 RefrescarPanicBtn();
                 SincronizarPausasDesdeMotor();

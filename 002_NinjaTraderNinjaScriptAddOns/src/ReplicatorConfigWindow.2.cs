@@ -200,13 +200,13 @@ namespace NinjaTrader.NinjaScript.AddOns
                 double pnlPeor = 0.0, pct = 0.0;
                 if (JRGrupos.HayGrupos(addon.Config))
                 {
-                    double peorPct = -1;
+                    double peorPct = -1, topeGeneral = tope;
                     foreach (JRGrupoEf g in JRGrupos.Efectivos(addon.Config))
                     {
                         // A group without its own cap falls back to the account-wide cap, and a
                         // group left with no positive cap is skipped entirely rather than counted
                         // as 0%.
-                        double t = g.MaxPerdidaCuenta > 0 ? g.MaxPerdidaCuenta : tope;
+                        double t = g.MaxPerdidaCuenta > 0 ? g.MaxPerdidaCuenta : topeGeneral;
                         if (t <= 0) continue;
                         var mias = new HashSet<string>(g.Cuentas());
                         // Starts at zero, so only losses move it; an account in profit never
@@ -240,8 +240,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                         topeFill.Width = 0;
                         return;
                     }
+                    // Solo cuentan la maestra y sus esclavas, las que vigila el tope.
+                    var vigiladas = new HashSet<string>(JRGrupos.Efectivos(addon.Config).SelectMany(g => g.Cuentas()));
                     foreach (AccountRow r in rows)
-                        if (r.PnlTotal < pnlPeor) pnlPeor = r.PnlTotal;
+                        if (vigiladas.Contains(r.Name) && r.PnlTotal < pnlPeor) pnlPeor = r.PnlTotal;
                     pct = Math.Min(1.0, Math.Max(0.0, -pnlPeor) / tope);
                 }
                 // Two pixels are taken off the track width, presumably for its border; the

@@ -417,6 +417,9 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 List<string> names = ElbenoReplicator.GetAvailableAccounts();
                 ReplicatorConfig cfg = addon.Config ?? ReplicatorConfig.Default();
+                // Las cuentas de la config sin conexion ahora tambien tienen fila: si no, al guardar
+                // se borrarian de la config.
+                names = names.Union(JRGrupos.Efectivos(cfg).SelectMany(g => g.Cuentas())).OrderBy(n => n).ToList();
 
                 rows.Clear();
                 foreach (string n in names)

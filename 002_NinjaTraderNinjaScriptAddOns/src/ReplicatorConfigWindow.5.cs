@@ -377,9 +377,11 @@ namespace NinjaTrader.NinjaScript.AddOns
         private void UnbindLog() { addon.OnLogLine -= AppendLog; addon.OnStateChanged -= AddonStateChanged; }
         private void AddonStateChanged()
         {
-            // Invoke blocks the caller until the UI has updated. The group section is refreshed
-            // only when the combined guard-and-group-panic state flips, not on every state change.
-            Dispatcher.Invoke((Action)(() => { ActualizarPill(); RefrescarPanicBtn(); RefrescarCintaTope(); SincronizarPausasDesdeMotor(); if (EnabledCambiado(addon.Config, ref enabledMotor)) { replEnabled = enabledMotor; UpdateReplToggle(); } if (((addon.IsGuardiaActiva && addon.IsPanicoDeGrupo) != ultimoPanicoGrupoUi)) { ultimoPanicoGrupoUi = (addon.IsGuardiaActiva && addon.IsPanicoDeGrupo);
+            // BeginInvoke does not wait for the UI: the add-on raises this event while holding its
+            // lock, which the refresh reads, so waiting would hang both. The group section is
+            // refreshed only when the combined guard-and-group-panic state flips, not on every
+            // state change.
+            Dispatcher.BeginInvoke((Action)(() => { ActualizarPill(); RefrescarPanicBtn(); RefrescarCintaTope(); SincronizarPausasDesdeMotor(); if (EnabledCambiado(addon.Config, ref enabledMotor)) { replEnabled = enabledMotor; UpdateReplToggle(); } if (((addon.IsGuardiaActiva && addon.IsPanicoDeGrupo) != ultimoPanicoGrupoUi)) { ultimoPanicoGrupoUi = (addon.IsGuardiaActiva && addon.IsPanicoDeGrupo);
             PedirRefrescoGrupos(); } }));
         }
 
