@@ -309,11 +309,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 									int colocada = 0;
 									try
 									{
-										// The collection can change while it is copied, so the copy is
-										// tried up to three times, as the position reads are.
-										List<Order> ordenes = null;
-										for (int intento = 0; intento < 3 && ordenes == null; intento++)
-											try { ordenes = ord.Account.Orders?.ToList() ?? new List<Order>(); } catch (InvalidOperationException) { Thread.Sleep(15); }
+										// OrdenesDe reads again, up to three times, a collection that changes while it is copied.
+										List<Order> ordenes = ElbenoReplicator.OrdenesDe(ord.Account);
 										if (ordenes != null)
 										{
 											foreach (Order otra in ordenes)
@@ -517,21 +514,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 						int restante = ord.Quantity - ord.Filled;
 						if (restante > 0)
 						{
-							List<Order> hermanas = null;
-							// The collection can change while it is read, so the read is tried up
-							// to three times before this update resizes nothing.
-							for (int intento = 0; intento < 3 && hermanas == null; intento++)
-							{
-								try
-								{
-									hermanas = ord.Account.Orders.Where(o =>
-										o != null && o != ord && o.Oco == ord.Oco && IsActiveState(o.OrderState) && o.Quantity != restante).ToList();
-								}
-								catch (InvalidOperationException)
-								{
-									Thread.Sleep(15);
-								}
-							}
+							// OrdenesDe reads again, up to three times, a collection that changes
+							// while it is read; only then does this update resize nothing.
+							List<Order> hermanas = ElbenoReplicator.OrdenesDe(ord.Account)?.Where(o =>
+								o != null && o != ord && o.Oco == ord.Oco && IsActiveState(o.OrderState) && o.Quantity != restante).ToList();
 							foreach (Order hermana in hermanas ?? new List<Order>())
 							{
 								try

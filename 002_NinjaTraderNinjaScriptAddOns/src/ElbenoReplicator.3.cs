@@ -446,6 +446,18 @@ namespace NinjaTrader.NinjaScript.AddOns
         public bool TopeContratosAlcanzado { get { if (topeAlcanzado) return true; lock (maestrasEnTope) { return maestrasEnTope.Count > 0; } } }
         public string TopeContratosMotivo { get { return topeMotivo; } }
 
+        // Copia de las ordenes de la cuenta. La coleccion puede cambiar mientras se lee, asi que
+        // se intenta hasta 3 veces, como las posiciones en CuantoAbre; null si no se pudo leer.
+        internal static List<Order> OrdenesDe(NinjaTrader.Cbi.Account acc)
+        {
+            for (int intento = 0; intento < 3; intento++)
+            {
+                try { return acc.Orders?.ToList() ?? new List<Order>(); }
+                catch (InvalidOperationException) { Thread.Sleep(15); }
+            }
+            return null;
+        }
+
         // 11.23 — ¿Cuánto de la orden ABRE en la cuenta? Se lee el neto de la raíz en sus
         // posiciones (hasta 3 intentos: la lectura puede fallar); lo que solo reduce el neto no
         // cuenta. Si no se puede leer: siNoSeLee si se da (>= 0), si no la qty entera.

@@ -54,30 +54,17 @@ namespace NinjaTrader.NinjaScript.AddOns
                         // the siblings.
                         if (restante > 0)
                         {
-                            List<Order> siblingsParciales = null;
-                            for (int intento = 0; intento < 3 && siblingsParciales == null; intento++)
-                            {
-                                try
-                                {
-                                    // The o.Quantity != restante filter skips siblings that are
-                                    // already resized, so repeated partial-fill events do not send
-                                    // redundant Change requests.
-                                    siblingsParciales = ord.Account.Orders
-                                        .Where(o => o != null
-                                                 && o != ord
-                                                 && o.Oco == ord.Oco
-                                                 && IsActiveState(o.OrderState)
-                                                 && o.Quantity != restante)
-                                        .ToList();
-                                }
-                                catch (InvalidOperationException)
-                                {
-                                    // If the account's order collection changes during enumeration,
-                                    // it is read again, up to three times; only then does this
-                                    // event resize nothing.
-                                    System.Threading.Thread.Sleep(15);
-                                }
-                            }
+                            // The o.Quantity != restante filter skips siblings that are
+                            // already resized, so repeated partial-fill events do not send
+                            // redundant Change requests. If the account's order collection keeps
+                            // changing through OrdenesDe's three reads, this event resizes nothing.
+                            List<Order> siblingsParciales = OrdenesDe(ord.Account)?
+                                .Where(o => o != null
+                                         && o != ord
+                                         && o.Oco == ord.Oco
+                                         && IsActiveState(o.OrderState)
+                                         && o.Quantity != restante)
+                                .ToList();
                             foreach (Order other in siblingsParciales ?? new List<Order>())
                             {
                                 try
