@@ -21,7 +21,7 @@ namespace NinjaTrader.NinjaScript.AddOns
     {
         private void UnwireMaster()
         {
-            // 11.60 — Vaciado TOTAL al desenganchar la maestra: todo el estado lleva el nombre
+            // Vaciado TOTAL al desenganchar la maestra: todo el estado lleva el nombre
             // de la cuenta vieja, así que si el arranque salta a mitad de trade, la señal se
             // descarta por "inválida" en vez de llegar a órdenes vivas de la cuenta nueva con
             // qty de la vieja. El Centinela y la alineación ya no aplican.
@@ -57,7 +57,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // ---------------------------------------------------------------
-        // Desengancha SOLO la familia de una cuenta maestra (11.50). Las demás familias
+        // Desengancha SOLO la familia de una cuenta maestra. Las demás familias
         // siguen enganchadas: borrar TODAS las suscripciones aquí era el fallo (una cuenta
         // inconexa arrastraba a las sanas y se echaban las copias abajo todas juntas).
         // ---------------------------------------------------------------
@@ -83,7 +83,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // outside it. This keeps lockObj from being held while the platform raises or
                 // removes events.
                 foreach (var b in qs) slaveBindings.Remove(b);
-                // 11.56 — Estado de la familia desenganchada (orderMap lleva la cuenta en sus
+                // Estado de la familia desenganchada (orderMap lleva la cuenta en sus
                 // claves "OCO|esclava" y en las claves de REVERT, todas con el nombre).
                 var nombresEsc = new HashSet<string>(qs.Select(b => b.Account.Name),
                     StringComparer.Ordinal);
@@ -120,7 +120,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // ---------------------------------------------------------------
-        // 11.57 — Lista de desalineos para la interfaz: vacía si todo alineado o Centinela
+        // Lista de desalineos para la interfaz: vacía si todo alineado o Centinela
         // inactivo; si no, una línea por grupo con la razón (BLOQUEADO = no replicará).
         // ---------------------------------------------------------------
         public System.Collections.Generic.List<string> AvisosAlineado()
@@ -148,7 +148,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // ---------------------------------------------------------------
-        // 11.56 — Alineación CONSTANTE con el Centinela. Mientras la familia esté enganchada
+        // Alineación CONSTANTE con el Centinela. Mientras la familia esté enganchada
         // se vigila cada ~10s; si deja de estar alineada con el sello y está plana, se
         // DESENGANCHA en ese mismo tick.
         // ---------------------------------------------------------------
@@ -176,7 +176,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     }
                     var malas = JRCentinela.Desalineos(c, est, miembros.Select(a => a.Name));
                     if (malas.Count == 0) { avisoDesalineadaConPos.Remove(m.Name); continue; }
-                    // 11.57 — CON POSICIONES no se desengancha: avisa (como mucho cada 5 min)
+                    // CON POSICIONES no se desengancha: avisa (como mucho cada 5 min)
                     // y sigue replicando hasta que queden planas (se desengancha entonces).
                     // Sin posiciones, como siempre.
                     bool conPos = miembros.Any(a =>
@@ -257,7 +257,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return set;
         }
 
-        // Cuentas de los grupos dados (11.52: motor por grupo — cada grupo con los suyos).
+        // Cuentas de los grupos dados (motor por grupo — cada grupo con los suyos).
         internal static System.Collections.Generic.List<NinjaTrader.Cbi.Account> CuentasDeGrupos(
             System.Collections.Generic.IEnumerable<JRGrupoEf> grupos)
         {
@@ -306,7 +306,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // ---------------------------------------------------------------
-        // 11.6 — TOPE DE CONTRATOS POR CUENTA (por-cuenta si está marcado, si no el GLOBAL de
+        // TOPE DE CONTRATOS POR CUENTA (por-cuenta si está marcado, si no el GLOBAL de
         // Ajustes→Cuentas). Devuelve la qty que aún cabe hasta el tope; el resto se
         // recorta (el traspié desaparece: en vez de COE rechazado) y siguen las demás cuentas.
         // ---------------------------------------------------------------
@@ -347,7 +347,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // quantity passes.
                 if (c == null || (cm <= 0 && cmi <= 0)) return qty; // apagado o sin contratos
                 var raiz = instr?.MasterInstrument?.Name ?? "";
-                // 11.47 — Lo que no abre (solo reduce o cierra posición) no se frena nunca por tope.
+                // Lo que no abre (solo reduce o cierra posición) no se frena nunca por tope.
                 if (CuantoAbre(acc, raiz, accion, qty, 0) <= 0) return qty;
                 int topeOInst = JRContratos.TopeDe(raiz, cm, cmi);
                 // A zero or negative cap for this root means no limit applies to it.
@@ -404,7 +404,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             catch (Exception ex) { log("TOPE CONTRATOS error: " + ex.Message); return qty; }
         }
 
-        // 11.19 — Anota contratos + P&L por cuenta como mucho una vez por minuto (no spamea: la
+        // Anota contratos + P&L por cuenta como mucho una vez por minuto (no spamea: la
         // curva se muestrea cada minuto, no por cada orden).
         private void MuestrearHistorial()
         {
@@ -458,7 +458,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return null;
         }
 
-        // 11.23 — ¿Cuánto de la orden ABRE en la cuenta? Se lee el neto de la raíz en sus
+        // ¿Cuánto de la orden ABRE en la cuenta? Se lee el neto de la raíz en sus
         // posiciones (hasta 3 intentos: la lectura puede fallar); lo que solo reduce el neto no
         // cuenta. Si no se puede leer: siNoSeLee si se da (>= 0), si no la qty entera.
         internal static int CuantoAbre(NinjaTrader.Cbi.Account acc, string raiz,

@@ -15,7 +15,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 	public partial class ElbenoReplicator : AddOnBase
 	{
 		// Firma que identifica el wiring efectivo que el exterior puede cambiar SIN re-sync.
-		// AUDIT-r §B3: la clave de reajustes era solo Symbol+Qty+Ratio(+Activo); una familia nueva,
+		// La clave de reajustes era solo Symbol+Qty+Ratio(+Activo); una familia nueva,
 		// un re-ratio, un activa/desactiva o un renombrar el Virtual dejaban la copia fantasma vieja
 		// hasta el próximo cambio de posición. Ahora cada foto incluye ESCLAVAS, RATIO y ACTIVO.
 		internal static string FirmaWiring(ReplicatorConfig c)
@@ -35,7 +35,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		{
 			try
 			{
-				// AUDIT-r §B8: también recalcular el Grupo de cada binding para el UI por grupo
+				// También recalcular el Grupo de cada binding para el UI por grupo
 				// (las suscripciones siguen intactas — NO se toca TargetAccounts ni se re-sincroniza).
 				var grupos = JRGrupos.Efectivos(config).Where(g => g.Activo).ToList();
 				lock (lockObj)
@@ -78,7 +78,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			}
 			catch { }
 			// The rewire also runs when wiring is only partial, meaning some master did not load.
-			if (!wired || HayFamiliasPendientes) // AUDIT-r#2 B3: engancho PARCIAL = una maestra no cargó; reintentar
+			if (!wired || HayFamiliasPendientes) // engancho PARCIAL = una maestra no cargó; reintentar
 			{
 				// Retries are throttled to one every 2000 ms, because account status events can
 				// arrive in bursts.
@@ -90,13 +90,13 @@ namespace NinjaTrader.NinjaScript.AddOns
 			}
 		}
 
-		// AUDIT-r §B4: watchdog de conexión de maestras y esclavas. Al reconectar re-arma los
+		// Watchdog de conexión de maestras y esclavas. Al reconectar re-arma los
 		// OrderUpdate; al desconectar solo avisa (log + UI).
 		private void OnConnectionStatusUpdate(object sender, ConnectionStatusEventArgs e)
 		{
 			try
 			{
-				Account[] mInst = masterAccounts; // AUDIT-r#2 B10: instantánea anti-race
+				Account[] mInst = masterAccounts; // instantánea anti-race
 				Account master = mInst.FirstOrDefault(m => m.Connection != null && sender == m.Connection);
 				// With no masters there is nothing to watch. The snapshot in mInst keeps the
 				// lookup and this check on the same array.
@@ -125,7 +125,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					{
 						lock (lockObj)
 						{
-							// Guardia: solo se re-arma si hay algo que re-armar (alguna maestra cargó). AUDIT §3.
+							// Guardia: solo se re-arma si hay algo que re-armar (alguna maestra cargó).
 							if (mastersWired.Length > 0 && wired)
 							{
 								// Re-enganche LIGERO: NO llamamos ApplyConfig entero ni UnwireMaster.
@@ -161,7 +161,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				}
 				else if (e.Status == ConnectionStatus.Disconnected || e.Status == ConnectionStatus.Disconnecting)
 				{
-					// AUDIT-r #2 A3: maestra desconectada NO cierra las esclavas. Solo log + UI.
+					// Maestra desconectada NO cierra las esclavas. Solo log + UI.
 					Log(isMaster
 						? string.Format("CONN(estatico) MASTER DESCONECTADO ({0}) — las esclavas NO se cierran solas", e.Status)
 						: string.Format("CONN(estatico) ESCLAVA {0} DESCONECTADA ({1}) — esa cuenta no replicara hasta que vuelva", slave.Account.Name, e.Status));

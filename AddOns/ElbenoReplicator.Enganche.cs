@@ -11,7 +11,7 @@ using System.Windows;
 namespace NinjaTrader.NinjaScript.AddOns
 {
     // ==========================================================
-    // PARTIAL · ATADURA: enganche de maestras y esclavas
+    // Enganche de maestras y esclavas
     // ==========================================================
     public partial class ElbenoReplicator : AddOnBase
     {

@@ -16,7 +16,7 @@ using NinjaTrader.Gui;
 namespace NinjaTrader.NinjaScript.AddOns
 {
     // ==========================================================
-    // PARTIAL · ARRANQUE: ciclo de vida, configuracion, log, estado
+    // Ciclo de vida, configuracion, log, estado
     // del enganche y licencia del replicador de BOTS.
     // ==========================================================
     public partial class ElbenoReplicatorBots : AddOnBase

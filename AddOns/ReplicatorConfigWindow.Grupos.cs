@@ -15,7 +15,7 @@ namespace NinjaTrader.NinjaScript.AddOns
     // Ventana de configuración y panel de monitorización del replicador.
     public partial class ReplicatorConfigWindow : Window
     {
-        // ===== Sección GRUPOS (v3.3.3, lote C) =====
+        // ===== Sección GRUPOS (v3.3.3) =====
         // GRUPOS: se pinta la sección. Estructura: fila de grupo (Nombre, maestra/esclavas, Tope propio,
         // Cupo propio, Activo) + los botones PANICO DE GRUPO y TERMINAR GUARDIA DE GRUPO.
         // Los grupos se crean nombrándolos en la COLUMNA "Grupo" de la tabla de cuentas: cada esclava apunta
@@ -480,7 +480,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return row;
         }
 
-        // ---------------- LIMITES CONTRATOS DIARIOS (v3.1.0, lote B) ----------------
+        // ---------------- LIMITES CONTRATOS DIARIOS (v3.1.0) ----------------
         // Cupo efectivo de contratos (micros / minis) de una cuenta, tal como lo calcula el motor.
         private bool CupoEfectivo(string cuenta, out int micros, out int minis)
         {
