@@ -25,7 +25,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // de la cuenta vieja, así que si el arranque salta a mitad de trade, la señal se
             // descarta por "inválida" en vez de llegar a órdenes vivas de la cuenta nueva con
             // qty de la vieja. El Centinela y la alineación ya no aplican.
-            List<SlaveBinding> slavesAEscuchar;
+            List<SlaveBinding> slavesADesenganchar;
             lock (lockObj)
             {
                 // Both arrays are merged and deduplicated, so every master is detached once,
@@ -39,14 +39,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 familiasPendientes.Clear();
                 // Bindings are copied under the lock so the slave handlers can be detached after
                 // it is released.
-                slavesAEscuchar = new List<SlaveBinding>(slaveBindings);
+                slavesADesenganchar = new List<SlaveBinding>(slaveBindings);
                 finishedMasterFilled.Clear();
                 orderMap.Clear();
                 masterToSlaveOco.Clear();
                 slaveNetPos.Clear();
                 countedSlaveQty.Clear();
             }
-            foreach (var b in slavesAEscuchar)
+            foreach (var b in slavesADesenganchar)
                 try { b.Account.OrderUpdate -= OnSlaveOrderUpdate; } catch { }
             wired = false;
             lastBlockReason = null;
@@ -64,7 +64,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         private void DesengancharFamilia(string nombreMaestra)
         {
             NinjaTrader.Cbi.Account maestra;
-            List<SlaveBinding> qs;
+            List<SlaveBinding> bindingsFamilia;
             lock (lockObj)
             {
                 maestra = mastersWired.Concat(masterAccounts)
@@ -78,14 +78,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 masterAccounts = masterAccounts.Where(m => m != maestra).ToArray();
                 wiredAtPorMaestra.Remove(maestra.Name);
                 familiasPendientes.Remove(maestra.Name);
-                qs = slaveBindings.Where(sb => sb.Master == maestra).ToList();
+                bindingsFamilia = slaveBindings.Where(sb => sb.Master == maestra).ToList();
                 // Bindings are removed inside the lock, but the slave handlers are detached
                 // outside it. This keeps lockObj from being held while the platform raises or
                 // removes events.
-                foreach (var b in qs) slaveBindings.Remove(b);
+                foreach (var b in bindingsFamilia) slaveBindings.Remove(b);
                 // Estado de la familia desenganchada (orderMap lleva la cuenta en sus
                 // claves "OCO|esclava" y en las claves de REVERT, todas con el nombre).
-                var nombresEsc = new HashSet<string>(qs.Select(b => b.Account.Name),
+                var nombresEsc = new HashSet<string>(bindingsFamilia.Select(b => b.Account.Name),
                     StringComparer.Ordinal);
                 // orderMap entries are removed when any mapped order belongs to one of the
                 // family's followers. The keys themselves are not parsed, so both the
@@ -110,9 +110,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                     masterToSlaveOco.Remove(k);
                 // finishedMasterFilled NO se toca: es por maestra y el nombre no se reusa.
             }
-            foreach (var b in qs)
+            foreach (var b in bindingsFamilia)
                 try { b.Account.OrderUpdate -= OnSlaveOrderUpdate; } catch { }
-            Log("GRUPOS: familia de '" + nombreMaestra + "' DESENGANCHADA (" + qs.Count
+            Log("GRUPOS: familia de '" + nombreMaestra + "' DESENGANCHADA (" + bindingsFamilia.Count
                 + " esclava(s)); el resto de grupos sigue enganchado.");
             // Only the families that are still wired keep wired true. Once the last family is
             // unhooked, the add-on counts as unwired.
@@ -213,11 +213,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                     MarcarPendiente(m.Name, "ALINEADO: " + string.Join(" ", malas),
                         malas.Select(x => "   · " + x).ToArray());
                 }
-                bool hayAlineados;
+                bool hayPendientesAlineado;
                 // Any family pending for an alignment reason triggers a rewire attempt. Whether it
                 // actually gets rewired is decided inside TryWireAccounts.
-                lock (lockObj) hayAlineados = familiasPendientes.Values.Any(v => v.StartsWith("ALINEADO"));
-                if (hayAlineados) TryWireAccounts();
+                lock (lockObj) hayPendientesAlineado = familiasPendientes.Values.Any(v => v.StartsWith("ALINEADO"));
+                if (hayPendientesAlineado) TryWireAccounts();
             }
             catch (Exception ex) { try { Log("VigilarCentinela ERROR: " + ex.Message); } catch { } }
         }
@@ -349,9 +349,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 var raiz = instr?.MasterInstrument?.Name ?? "";
                 // Lo que no abre (solo reduce o cierra posición) no se frena nunca por tope.
                 if (CuantoAbre(acc, raiz, accion, qty, 0) <= 0) return qty;
-                int topeOInst = JRContratos.TopeDe(raiz, cm, cmi);
+                int tope = JRContratos.TopeDe(raiz, cm, cmi);
                 // A zero or negative cap for this root means no limit applies to it.
-                if (topeOInst <= 0) return qty;
+                if (tope <= 0) return qty;
                 // Apagado GLOBAL del tipo (Ajustes → Cuentas): MNQ/MYM o NQ/YM sin capital para
                 // Micros/Minis. Apagarlo aquí manda SIEMPRE — aunque la cuenta lleve el tope en la
                 // otra unidad y aunque el conteo diga 0 —, que si no se abriría igual mandando la
@@ -377,16 +377,16 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
                 // El contador trabaja en MICROS: un Mini son 10 Micros, así que el tope de Minis
                 // se pasa a micros y lo que quede se vuelve a la unidad de la orden.
-                if (!JRContratos.EsMicro(raiz)) topeOInst *= 10;
+                if (!JRContratos.EsMicro(raiz)) tope *= 10;
                 var abierta = cupoUsado(acc, raiz);
-                var quedan = topeOInst - abierta;
+                var quedan = tope - abierta;
                 // Integer division truncates toward zero. A leftover below one mini, or a negative
                 // one, ends up at zero or below and blocks the order.
                 if (!JRContratos.EsMicro(raiz)) quedan /= 10;
                 if (quedan <= 0)
                 {
                     log(string.Format("⛔ TOPE CONTRATOS {0}: {1} ya en {2} ({3}, tope {4}) — {5} BLOQUEADA",
-                        acc.Name, raiz, abierta, JRContratos.Etiqueta(raiz), topeOInst, quien));
+                        acc.Name, raiz, abierta, JRContratos.Etiqueta(raiz), tope, quien));
                     // Only a full exhaustion marks the account. A trimmed order leaves it
                     // unmarked, so later orders are checked again.
                     lock (cuentasEnTope) cuentasEnTope.Add(acc.Name);
@@ -396,7 +396,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (qty > quedan)
                 {
                     log(string.Format("⚠ TOPE CONTRATOS {0}: {1} recortado {2}→{3} (abierta {4}, tope {5} {6})",
-                        acc.Name, raiz, qty, quedan, abierta, topeOInst, JRContratos.Etiqueta(raiz)));
+                        acc.Name, raiz, qty, quedan, abierta, tope, JRContratos.Etiqueta(raiz)));
                     return quedan;
                 }
                 return qty;
@@ -424,16 +424,16 @@ namespace NinjaTrader.NinjaScript.AddOns
                     NinjaTrader.Cbi.Account acc;
                     lock (NinjaTrader.Cbi.Account.All) acc = NinjaTrader.Cbi.Account.All.FirstOrDefault(a => a.Name == nombre);
                     if (acc == null) continue;
-                    double rPnL = 0, dPnL = 0, prof = 0;
+                    double rPnL = 0, uPnL = 0, cash = 0;
                     // Each value is read separately and stays 0 if its read fails. A failure in
                     // one metric does not drop the others.
                     try { rPnL = acc.Get(NinjaTrader.Cbi.AccountItem.RealizedProfitLoss, NinjaTrader.Cbi.Currency.UsDollar); } catch { }
-                    try { dPnL = acc.Get(NinjaTrader.Cbi.AccountItem.UnrealizedProfitLoss, NinjaTrader.Cbi.Currency.UsDollar); } catch { }
-                    try { prof = acc.Get(NinjaTrader.Cbi.AccountItem.CashValue, NinjaTrader.Cbi.Currency.UsDollar); } catch { }
+                    try { uPnL = acc.Get(NinjaTrader.Cbi.AccountItem.UnrealizedProfitLoss, NinjaTrader.Cbi.Currency.UsDollar); } catch { }
+                    try { cash = acc.Get(NinjaTrader.Cbi.AccountItem.CashValue, NinjaTrader.Cbi.Currency.UsDollar); } catch { }
                     int[] conteo = JRHistorial.LeerConteo(nombre);
                     // The total passed is realized plus unrealized P&L. For example, realized 120
                     // and unrealized -45 give 75.
-                    JRHistorial.Anotar(nombre, ahora, rPnL + dPnL, rPnL, dPnL, prof, conteo[0], conteo[1]);
+                    JRHistorial.Anotar(nombre, ahora, rPnL + uPnL, rPnL, uPnL, cash, conteo[0], conteo[1]);
                 }
             }
             catch { }

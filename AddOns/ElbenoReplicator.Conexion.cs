@@ -208,8 +208,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		{
 			try
 			{
-				var asmMia = typeof(ElbenoReplicator).Assembly.GetName();
-				string miNombre = asmMia.Name ?? "";
+				string miNombre = typeof(ElbenoReplicator).Assembly.GetName().Name ?? "";
 				// A copy whose own name lacks the prefix never takes part in duplicate handling.
 				if (!miNombre.StartsWith(PREFIJO_DLL, StringComparison.OrdinalIgnoreCase)) return;
 				Version vMia = VersionDeEnsamblado(miNombre);
@@ -316,7 +315,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				sb.AppendLine("Start-Sleep 2"); // que suelte el handle de la DLL
 				// The filter compares the file's base name with this assembly's name, so only the
 				// running DLL survives. Every other matching DLL in Custom is deleted.
-				sb.AppendLine("Get-ChildItem " + q(custom) + " -Filter " + q("ElbenoGuardianManual*.dll") + " | Where-Object { $_.BaseName -ne " + q(mia) + " } | ForEach-Object { Remove-Item $_.FullName -Force; L ('Borrada version vieja: ' + $_.Name) }");
+				sb.AppendLine("Get-ChildItem " + q(custom) + " -Filter " + q(PREFIJO_DLL + "*.dll") + " | Where-Object { $_.BaseName -ne " + q(mia) + " } | ForEach-Object { Remove-Item $_.FullName -Force; L ('Borrada version vieja: ' + $_.Name) }");
 				sb.AppendLine("L 'Limpieza terminada.'");
 				File.WriteAllText(script, sb.ToString());
 				// The script runs hidden as a separate process, so it outlives NinjaTrader and can

@@ -231,21 +231,21 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
             }
             // Enganchar las TARDIAS que ya estan conectadas.
-            foreach (var afterMaster in candidatesLate)
+            foreach (var tardia in candidatesLate)
             {
                 // The clean check for a late slave covers the master, every slave already bound to
                 // it and the newcomer, because attaching into a family that is not flat would
                 // leave the copies out of step.
-                var slaveSpanAfter = new List<Account> { afterMaster.Master };
-                lock (lockObj) { slaveSpanAfter.AddRange(slaveBindings.Where(m3 => ReferenceEquals(m3.Master, afterMaster.Master)).Select(m3 => m3.Account)); }
-                slaveSpanAfter.Add(afterMaster.Account);
-                string motivoPost3 = CheckAccountsClean(slaveSpanAfter);
-                if (motivoPost3 != null) {
+                var famTardia = new List<Account> { tardia.Master };
+                lock (lockObj) { famTardia.AddRange(slaveBindings.Where(sb => ReferenceEquals(sb.Master, tardia.Master)).Select(sb => sb.Account)); }
+                famTardia.Add(tardia.Account);
+                string motivoTardia = CheckAccountsClean(famTardia);
+                if (motivoTardia != null) {
                     // La familia se mira junta: hasta que este plana, esta esclava queda pendiente.
-                    esclavasPendientesNuevo.Add(afterMaster.Account.Name);
-                    if (AvisoEsclava(true, "TAR:" + afterMaster.Account.Name))
-                        Log("⏳ ESCLAVA TARDIA: '" + afterMaster.Account.Name + "' ya esta conectada, pero la familia de "
-                            + afterMaster.Master.Name + " no esta plana (" + motivoPost3 + "). La engancho en cuanto lo este; hasta entonces NO se le replica nada.");
+                    esclavasPendientesNuevo.Add(tardia.Account.Name);
+                    if (AvisoEsclava(true, "TAR:" + tardia.Account.Name))
+                        Log("⏳ ESCLAVA TARDIA: '" + tardia.Account.Name + "' ya esta conectada, pero la familia de "
+                            + tardia.Master.Name + " no esta plana (" + motivoTardia + "). La engancho en cuanto lo este; hasta entonces NO se le replica nada.");
                     continue;
                 }
                 bool engancho = false;
@@ -253,14 +253,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     // These are checked again under the lock because the master may have been
                     // unwired, or the slave bound, since the snapshot was taken outside it.
-                    if (!EsMaestraEnganchada(afterMaster.Master))
+                    if (!EsMaestraEnganchada(tardia.Master))
                         continue; // la maestra aun no esta enganchada
-                    if (slaveBindings.Any(mm => mm.Account.Name.Equals(afterMaster.Account.Name, StringComparison.OrdinalIgnoreCase)))
+                    if (slaveBindings.Any(sb => sb.Account.Name.Equals(tardia.Account.Name, StringComparison.OrdinalIgnoreCase)))
                         continue;
                     try
                     {
-                        afterMaster.Account.OrderUpdate += OnSlaveOrderUpdate;
-                        slaveBindings.Add(afterMaster);
+                        tardia.Account.OrderUpdate += OnSlaveOrderUpdate;
+                        slaveBindings.Add(tardia);
                         engancho = true;
                     }
                     catch (Exception ex)
@@ -268,19 +268,19 @@ namespace NinjaTrader.NinjaScript.AddOns
                         // If the subscription throws, the handler is removed again and the slave
                         // stays pending, so a later attempt can try once more without double
                         // subscription.
-                        try { afterMaster.Account.OrderUpdate -= OnSlaveOrderUpdate; } catch {}
-                        Log("ERROR enganchando esclava tardia " + afterMaster.Account.Name + ": " + ex.Message);
-                        esclavasPendientesNuevo.Add(afterMaster.Account.Name);
+                        try { tardia.Account.OrderUpdate -= OnSlaveOrderUpdate; } catch {}
+                        Log("ERROR enganchando esclava tardia " + tardia.Account.Name + ": " + ex.Message);
+                        esclavasPendientesNuevo.Add(tardia.Account.Name);
                     }
                 }
                 // Efectos DESPUES del lock.
                 if (engancho)
                 {
                     // Una vez enganchada, los avisos de ausente/tardia dejan de valer.
-                    AvisoEsclava(false, "AUS:" + afterMaster.Account.Name);
-                    AvisoEsclava(false, "TAR:" + afterMaster.Account.Name);
-                    Log("✅ ESCLAVA TARDIA enganchada: " + afterMaster.Account.Name + ":" + afterMaster.Ratio + (afterMaster.Active ? "" : "(PAUSED)")
-                        + " → maestra " + afterMaster.Master.Name + (string.IsNullOrEmpty(afterMaster.Grupo) ? "" : " · grupo '" + afterMaster.Grupo + "'"));
+                    AvisoEsclava(false, "AUS:" + tardia.Account.Name);
+                    AvisoEsclava(false, "TAR:" + tardia.Account.Name);
+                    Log("✅ ESCLAVA TARDIA enganchada: " + tardia.Account.Name + ":" + tardia.Ratio + (tardia.Active ? "" : "(PAUSED)")
+                        + " → maestra " + tardia.Master.Name + (string.IsNullOrEmpty(tardia.Grupo) ? "" : " · grupo '" + tardia.Grupo + "'"));
                     if (OnStateChanged != null) OnStateChanged();
                 }
             }
@@ -291,21 +291,21 @@ namespace NinjaTrader.NinjaScript.AddOns
             // ---- para cada maestra que debe engancharse, halla SUS slaves
             //      vivos y corre el chequeo limpio. Si esa familia esta sucia
             //      se salta: las demas seguiran conectando en su iteracion. ----
-            var cGuard = JRCentinela.Estado(); // estado del Centinela (1 lectura por intento)
+            var centinela = JRCentinela.Estado(); // estado del Centinela (1 lectura por intento)
             foreach (var m2 in masterAccounts)
             {
                 // A master that is already wired is skipped; only masters that still need hooking
                 // run the alignment and clean checks.
                 if (EsMaestraEnganchada(m2))
                     continue;
-                var slaveSpan = new List<Account> { m2 };
-                lock (lockObj) { slaveSpan.AddRange(slaveBindings.Where(m3 => ReferenceEquals(m3.Master, m2)).Select(m3 => m3.Account)); }
+                var fam = new List<Account> { m2 };
+                lock (lockObj) { fam.AddRange(slaveBindings.Where(sb => ReferenceEquals(sb.Master, m2)).Select(sb => sb.Account)); }
                 // Si esta familia no esta alineada con el Centinela, NO se engancha y se avisa.
                 string instrumentosFam = string.Join(", ", gruposAct.Where(gr => string.Equals(gr.Master, m2.Name, StringComparison.OrdinalIgnoreCase)).Select(gr => gr.Etiqueta));
                 // Each family is checked against the Centinela state read once above; any
                 // misalignment blocks only this family and is reported through MarcarPendiente,
                 // which stays quiet while the reason is unchanged.
-                var desalineos = JRCentinela.Desalineos(config, cGuard, slaveSpan.Select(ac => ac.Name));
+                var desalineos = JRCentinela.Desalineos(config, centinela, fam.Select(ac => ac.Name));
                 if (desalineos.Count > 0)
                 {
                     var lineasGuard = new List<string>
@@ -317,7 +317,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     MarcarPendiente(m2.Name, "ALINEADO: " + string.Join(" ", desalineos), lineasGuard.ToArray());
                     continue;
                 }
-                string motivoPost = CheckAccountsClean(slaveSpan);
+                string motivoPost = CheckAccountsClean(fam);
                 if (motivoPost != null)
                 {
                     if (soloUnoSinGrupos)
@@ -353,7 +353,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // subscribe the same master.
                     if (EsMaestraEnganchada(m2))
                         continue;
-                    var attachedSlaves = slaveBindings.Where(m3 => ReferenceEquals(m3.Master, m2)).ToList();
+                    var attachedSlaves = slaveBindings.Where(sb => ReferenceEquals(sb.Master, m2)).ToList();
                     try
                     {
                         m2.OrderUpdate += OnMasterOrderUpdate;
@@ -447,12 +447,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // The collection is copied to a list before it is read; if it changes during
                     // the copy the account is reported dirty, never assumed flat. A null
                     // collection counts as empty.
-                    try { ICollection<Position> best = a.Positions; posSnap = (best == null) ? null : best.ToList(); if (posSnap == null) posSnap = new List<Position>(); } catch (InvalidOperationException) { return a.Name + ": Positions modificado durante check (asumir sucio)"; }
+                    try { ICollection<Position> posiciones = a.Positions; posSnap = (posiciones == null) ? null : posiciones.ToList(); if (posSnap == null) posSnap = new List<Position>(); } catch (InvalidOperationException) { return a.Name + ": Positions modificado durante check (asumir sucio)"; }
                     Position p = posSnap.FirstOrDefault(x => x != null && x.MarketPosition != MarketPosition.Flat);
                     if (p != null)
                         return string.Format("{0} con posicion {1} {2} {3}", a.Name, p.MarketPosition, Math.Abs(p.Quantity), p.Instrument?.MasterInstrument?.Name);
                     List<Order> ordSnap;
-                    try { ICollection<Order> best = a.Orders; ordSnap = (best == null) ? null : best.ToList(); if (ordSnap == null) ordSnap = new List<Order>(); } catch (InvalidOperationException) { return a.Name + ": Orders modificado durante check (asumir sucio)"; }
+                    try { ICollection<Order> ordenes = a.Orders; ordSnap = (ordenes == null) ? null : ordenes.ToList(); if (ordSnap == null) ordSnap = new List<Order>(); } catch (InvalidOperationException) { return a.Name + ": Orders modificado durante check (asumir sucio)"; }
                     // Only orders in a state that IsActiveState accepts make the account dirty;
                     // filled or cancelled orders left in the collection do not.
                     Order vivo = ordSnap.FirstOrDefault(o => o != null && IsActiveState(o.OrderState));

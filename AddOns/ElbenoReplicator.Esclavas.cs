@@ -76,9 +76,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                                     Log(string.Format("[SLAVE] PARCIAL {0} '{1}' {2}/{3}: recorto hermana '{4}' a {5}",
                                         ord.Account.Name, ord.Name, ord.Filled, ord.Quantity, other.Name, restante));
                                 }
-                                catch (Exception exX)
+                                catch (Exception ex)
                                 {
-                                    Log("[SLAVE] PARCIAL recorte FAIL " + other.Name + ": " + exX.Message);
+                                    Log("[SLAVE] PARCIAL recorte FAIL " + other.Name + ": " + ex.Message);
                                 }
                             }
                         }

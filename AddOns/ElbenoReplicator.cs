@@ -63,14 +63,14 @@ namespace NinjaTrader.NinjaScript.AddOns
         public bool IsWired { get { return wired; } }
 
         // Si hay dos versiones de la DLL cargadas a la vez, solo opera una.
-        private const string PREFIJO_DLL = "ElbenoGuardianManual";
+        internal const string PREFIJO_DLL = "ElbenoGuardianManual";
         private const string TIT_DOBLE = "Elbeno Guardian — actualización a medias";
         private const string TXT_DOBLE = "Hay dos versiones de Elbeno Guardian cargadas a la vez (lo dejó una actualización a medias). Para no replicar dos veces, la versión nueva se queda en pausa y sigue funcionando la anterior.\n\nCierra NinjaTrader y vuelve a abrirlo: al cerrarlo se borra la versión vieja y arrancará solo la nueva.";
         private volatile bool retiradoPorDuplicado;
         private bool limpiezaDuplicadoLanzada;
         private int ticksDuplicado;
         private bool diagDobleHecho;
-        private Timer topeTimer;
+        private Timer vigiaTimer;
         // Segundo plano del tope: guardia de solape y marca de disparo.
         private int  tickEnCurso;
         private bool topeDisparado;
@@ -246,7 +246,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         try { instance.UnwireMaster(); }                       catch { }
                         try { instance.Account_AccountStatusUpdate_Unsubscribe(); } catch { }
                         try { instance.Connection_ConnectionStatusUpdate_Unsubscribe(); } catch { }
-                        try { instance.topeTimer?.Dispose(); instance.topeTimer = null; } catch { }
+                        try { instance.vigiaTimer?.Dispose(); instance.vigiaTimer = null; } catch { }
                         try { instance.guardiaActiva = false; }                catch { }
                     }
                     instance = this;
@@ -269,7 +269,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 Log("Configure: addon cargado");
 
                 // Timer 500 ms: vigila tope basado en estado real
-                topeTimer = new Timer(_ =>
+                vigiaTimer = new Timer(_ =>
                 {
                     // Returns when the previous tick still holds the flag, so a slow cycle never
                     // overlaps the next one; every path after this point must reset tickEnCurso to
@@ -333,7 +333,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         }));
                     }
                 }
-                catch (Exception exX) { Log("setup CC existente ERROR: " + exX.Message); }
+                catch (Exception ex) { Log("setup CC existente ERROR: " + ex.Message); }
             }
             else if (State == State.Terminated)
             {
@@ -343,7 +343,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 try { NinjaTrader.Cbi.Account.AccountStatusUpdate -= OnAccountStatus; } catch { }
                 try { UnwireMaster(); } catch { }
                 try { CerrarDialogosSinSl(); } catch { }
-                try { topeTimer?.Dispose(); topeTimer = null; } catch { }
+                try { vigiaTimer?.Dispose(); vigiaTimer = null; } catch { }
                 try { lock (instanceLock) { if (instance == this) instance = null; } } catch { }
                 try { lock (logFileLock) { logWriter?.Dispose(); logWriter = null; } } catch { }
             }

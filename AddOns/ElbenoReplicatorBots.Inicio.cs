@@ -510,7 +510,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Desenganche TOTAL: maestras, esclavas y el seguimiento de ordenes.
         private void UnwireMaster()
         {
-            List<SlaveBinding> slavesAEscuchar;
+            List<SlaveBinding> slavesADesenganchar;
             lock (lockObj)
             {
                 foreach (var m in masterAccounts.Concat(mastersWired).Distinct())
@@ -519,14 +519,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 mastersWired = new Account[0];
                 wiredAtPorMaestra.Clear();
                 familiasPendientes.Clear();
-                slavesAEscuchar = new List<SlaveBinding>(slaveBindings);
+                slavesADesenganchar = new List<SlaveBinding>(slaveBindings);
                 finishedMasterFilled.Clear();
                 orderMap.Clear();
                 masterToSlaveOco.Clear();
                 slaveNetPos.Clear();
                 countedSlaveQty.Clear();
             }
-            foreach (var b in slavesAEscuchar)
+            foreach (var b in slavesADesenganchar)
                 try { b.Account.OrderUpdate -= OnSlaveOrderUpdate; } catch { }
             wired = false;
             lastBlockReason = null;
@@ -536,7 +536,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         private void DesengancharFamilia(string nombreMaestra)
         {
             Account maestra;
-            List<SlaveBinding> qs;
+            List<SlaveBinding> bindingsFamilia;
             lock (lockObj)
             {
                 maestra = mastersWired.Concat(masterAccounts)
@@ -547,10 +547,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                 masterAccounts = masterAccounts.Where(m => m != maestra).ToArray();
                 wiredAtPorMaestra.Remove(maestra.Name);
                 familiasPendientes.Remove(maestra.Name);
-                qs = slaveBindings.Where(sb => sb.Master == maestra).ToList();
-                foreach (var b in qs) slaveBindings.Remove(b);
+                bindingsFamilia = slaveBindings.Where(sb => sb.Master == maestra).ToList();
+                foreach (var b in bindingsFamilia) slaveBindings.Remove(b);
                 // Seguimiento de ordenes de las esclavas de la familia (claves con su nombre).
-                var nombresEsc = new HashSet<string>(qs.Select(b => b.Account.Name), StringComparer.Ordinal);
+                var nombresEsc = new HashSet<string>(bindingsFamilia.Select(b => b.Account.Name), StringComparer.Ordinal);
                 foreach (var k in orderMap.Where(kv => kv.Value != null && kv.Value.Any(o =>
                              o != null && o.Account != null && nombresEsc.Contains(o.Account.Name))).Select(kv => kv.Key).ToList())
                     orderMap.Remove(k);
@@ -562,9 +562,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 foreach (var k in masterToSlaveOco.Keys.Where(k2 => k2.StartsWith(maestra.Name + "|", StringComparison.Ordinal)).ToList())
                     masterToSlaveOco.Remove(k);
             }
-            foreach (var b in qs)
+            foreach (var b in bindingsFamilia)
                 try { b.Account.OrderUpdate -= OnSlaveOrderUpdate; } catch { }
-            Log("GRUPOS: familia de '" + nombreMaestra + "' DESENGANCHADA (" + qs.Count
+            Log("GRUPOS: familia de '" + nombreMaestra + "' DESENGANCHADA (" + bindingsFamilia.Count
                 + " esclava(s)); el resto de grupos sigue enganchado.");
             wired = mastersWired.Length > 0;
         }

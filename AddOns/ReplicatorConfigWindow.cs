@@ -133,7 +133,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     string exe = Process.GetCurrentProcess().MainModule.FileName;
 
                     string script = System.IO.Path.Combine(tmp, "actualizar.ps1");
-                    string patron = (string.IsNullOrWhiteSpace(nombreDll) ? "ElbenoGuardianManual" : nombreDll) + "*.dll";
+                    string patron = (string.IsNullOrWhiteSpace(nombreDll) ? ElbenoReplicator.PREFIJO_DLL : nombreDll) + "*.dll";
                     // Comillas simples dobladas = escape oficial de PowerShell dentro de una cadena literal.
                     Func<string, string> L = (t) => "'" + t.Replace("'", "''") + "'";
 
