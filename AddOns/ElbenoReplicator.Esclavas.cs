@@ -342,9 +342,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (kv.Key == exceptKey) continue;
                 // This matches on the master account's snapshot, so only entries whose master
                 // order is still listed can be moved.
-                Order sam = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
-                if (sam == null || sam.Oco != filledMaster.Oco) continue;
-                toMove.Add(new KeyValuePair<string, int>(kv.Key, sam.Filled));
+                Order hermana = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
+                if (hermana == null || hermana.Oco != filledMaster.Oco) continue;
+                toMove.Add(new KeyValuePair<string, int>(kv.Key, hermana.Filled));
             }
             // Removals are deferred to this loop because orderMap cannot change while it is being
             // enumerated.
@@ -386,9 +386,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 foreach (KeyValuePair<string, List<Order>> kv in orderMap)
                 {
                     if (kv.Key == exceptKey) continue;
-                    Order sam = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
-                    if (sam == null || sam.Oco != filledMaster.Oco) continue;
-                    toCancelOco.Add(new KeyValuePair<string, int>(kv.Key, sam.Filled));
+                    Order hermana = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
+                    if (hermana == null || hermana.Oco != filledMaster.Oco) continue;
+                    toCancelOco.Add(new KeyValuePair<string, int>(kv.Key, hermana.Filled));
                 }
                 Log(string.Format("DIAG → hermanas por OCO: {0}", toCancelOco.Count));
                 foreach (var p in toCancelOco)
@@ -415,19 +415,19 @@ namespace NinjaTrader.NinjaScript.AddOns
             foreach (KeyValuePair<string, List<Order>> kv in orderMap)
             {
                 if (kv.Key == exceptKey) continue;
-                Order sam = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
-                if (sam == null) continue;
-                if (sam.Instrument?.MasterInstrument?.Name != mInstr) continue;
-                if (sam.OrderAction != mAction) continue;
-                if (sam.Quantity != mQty) continue;
+                Order hermana = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
+                if (hermana == null) continue;
+                if (hermana.Instrument?.MasterInstrument?.Name != mInstr) continue;
+                if (hermana.OrderAction != mAction) continue;
+                if (hermana.Quantity != mQty) continue;
                 // The 5-second window compares creation times. It limits matching to orders placed
                 // together as one bracket.
-                if (Math.Abs((sam.Time - mTime).TotalSeconds) > 5.0) continue; // solo entrada CREATE reciente
+                if (Math.Abs((hermana.Time - mTime).TotalSeconds) > 5.0) continue; // solo entrada CREATE reciente
                 // No reclamar una hermana ya filled.
-                if (sam.Filled > 0) continue;
+                if (hermana.Filled > 0) continue;
                 // The Filled value recorded here is always 0, because filled candidates are
                 // skipped above.
-                toCancelHeur.Add(new KeyValuePair<string, int>(kv.Key, sam.Filled));
+                toCancelHeur.Add(new KeyValuePair<string, int>(kv.Key, hermana.Filled));
             }
             Log(string.Format("DIAG → hermanas heurísticas: {0}", toCancelHeur.Count));
             foreach (var p in toCancelHeur)
@@ -451,11 +451,11 @@ namespace NinjaTrader.NinjaScript.AddOns
         private void CreateSlaveOrders(Order m)
         {
             // Detectar CLOSE_POSITION: Market order manual sin OCO con name de cierre de posición.
-            bool isMarketNoOco = m.OrderEntry == OrderEntry.Manual
+            bool esClosePosition = m.OrderEntry == OrderEntry.Manual
                 && m.OrderType == OrderType.Market
                 && string.IsNullOrEmpty(m.Oco)
                 && (m.Name == "Cerrar" || m.Name == "Close" || m.Name == "Close position");
-            if (isMarketNoOco)
+            if (esClosePosition)
             {
                 string masterInstr = m.Instrument?.MasterInstrument?.Name ?? "?";
                 Log(string.Format("DIAG → CLOSE_POSITION detectada de master ({0} {1} {2})",

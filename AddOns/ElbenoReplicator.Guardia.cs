@@ -66,7 +66,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         {
                             try
                             {
-                                string other = Path.Combine(Globals.UserDataDir, "guardian-panico.lock");
+                                string lockFile = Path.Combine(Globals.UserDataDir, "guardian-panico.lock");
                                 // A lock whose last write is more than 120 seconds old is treated
                                 // as abandoned and removed, so the CreateNew below can succeed.
                                 // The flattener refreshes the timestamp on every pass (500 ms or 3
@@ -74,11 +74,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                                 // while the lock is held open exclusively, so another watcher that
                                 // saw it stale at the same time cannot delete the fresh lock of the
                                 // one that promoted first.
-                                try { if (File.Exists(other)) using (new FileStream(other, FileMode.Open, FileAccess.Read, FileShare.Delete)) if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(other)).TotalSeconds > 120) File.Delete(other); } catch { }
+                                try { if (File.Exists(lockFile)) using (new FileStream(lockFile, FileMode.Open, FileAccess.Read, FileShare.Delete)) if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(lockFile)).TotalSeconds > 120) File.Delete(lockFile); } catch { }
                                 // FileMode.CreateNew fails if the lock file already exists, so
                                 // only one replicator can win the promotion. The loser lands in
                                 // the empty catch and stays a watcher until a later pass.
-                                using (FileStream fs = new FileStream(other, FileMode.CreateNew, FileAccess.Write))
+                                using (FileStream fs = new FileStream(lockFile, FileMode.CreateNew, FileAccess.Write))
                                 using (StreamWriter w = new StreamWriter(fs)) { w.Write(GetType().Name); }
                                 soyAplanador = true;
                                 Log("PANICO: el aplanador anterior desaparecio sin plano confirmado — ME PROMOCIONO a aplanador y termino el trabajo.");
@@ -99,7 +99,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                                 var vivas = ords.Where(o => o != null && IsActiveState(o.OrderState)
                                         && !(o.OrderType == NinjaTrader.Cbi.OrderType.Market && EsOrdenDeCierre(o))).ToList();
                                 // cierre a mercado ya en vuelo: no se encola otro encima
-                                bool penaltyEnVuelo = ords.Any(o => o != null && IsActiveState(o.OrderState)
+                                bool cierreEnVuelo = ords.Any(o => o != null && IsActiveState(o.OrderState)
                                     && o.OrderType == NinjaTrader.Cbi.OrderType.Market && EsOrdenDeCierre(o));
                                 if (vivas.Count > 0)
                                 {
@@ -130,7 +130,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                                     // While a market close is working or the position is
                                     // shrinking, no new flatten is queued, which avoids double
                                     // closes.
-                                    if (penaltyEnVuelo | bajando)
+                                    if (cierreEnVuelo | bajando)
                                     {
                                         // This reuses the shared 30 s throttle so the waiting
                                         // message does not flood the log. ultimoAviso is only

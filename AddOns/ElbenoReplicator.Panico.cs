@@ -82,7 +82,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // The reverse order is for the filled quantity only. It is submitted even when the
                 // bracket cancel above failed, because that failure is caught separately.
                 Order u = ord.Account.CreateOrder(ord.Instrument, rev, OrderType.Market, OrderEntry.Manual, TimeInForce.Day,
-                    ord.Filled, 0, 0, string.Empty, "JREPL_PORTERO_UNDO", Globals.MaxDate, null);
+                    ord.Filled, 0, 0, string.Empty, TAG_PREFIX + "PORTERO_UNDO", Globals.MaxDate, null);
                 ord.Account.Submit(new[] { u });
                 Log("🚫 PORTERO SIN-ATM: UNDO " + rev + " " + ord.Filled + " " + ord.Instrument?.MasterInstrument?.Name + " en " + ord.Account.Name);
             }
@@ -420,7 +420,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                             }
 
                             // b) ¿Ya hay una orden de cierre a mercado viva? Entonces no se aplana otra vez.
-                            bool protHechaPorExec = snapO.Any(o => o != null && IsActiveState(o.OrderState)
+                            bool cierreEnVuelo = snapO.Any(o => o != null && IsActiveState(o.OrderState)
                                 && o.OrderType == OrderType.Market && EsOrdenDeCierre(o));
 
                             // c) Posiciones abiertas, un instrumento por grupo.
@@ -445,7 +445,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                             // The account is flattened only if it has an open position, no live
                             // market close, no close already in progress, and PuedoAplanar allows
                             // it.
-                            if (insts.Count > 0 && ! protHechaPorExec && ! HayProgresoDeCierre(acc, snapP)
+                            if (insts.Count > 0 && ! cierreEnVuelo && ! HayProgresoDeCierre(acc, snapP)
                                 && PuedoAplanar(acc.Name))
                             {
                                 foreach (Position pa in snapP.Where(p => p != null && p.MarketPosition != MarketPosition.Flat))

@@ -16,15 +16,15 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             // LOCK en todo el cuerpo: PosicionSinConfirmar y estos diccionarios también se usan desde CerrarInstrumentoTodas
             lock (lockSinSl) { try {
-            var _cfgV = config;
-            if (_cfgV == null) return;
+            var cfg = config;
+            if (cfg == null) return;
             // During a full-scope panic every order belongs to the panic, including guards and
             // orphans, so this sweep makes no changes.
             if (panicoEnCurso && panicoTotal) return; // ALCANCE TOTAL: todo suyo, también los golpes/huérfanos sobre huérfanas
             if (HayPanicoActivoEnOtroReplicador() && !LockEsDeMiPanicoDeGrupo()) return; // el pánico de otro replicador es dueño del cierre
             List<Account> cuentasVigiladas = CuentasVigiladas();
             // claves de pregunta con posición viva en alguna cuenta: al quedar plana se borra la pregunta y, si reabre, vuelve a preguntar
-            var instrVivos = new HashSet<string>();
+            var clavesPregVivas = new HashSet<string>();
             foreach (Account acc in cuentasVigiladas)
             {
                 // An account in panic is skipped entirely, including the orphan cancels below.
@@ -36,7 +36,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 List<Order> ordenesVivas = ordenesHoy.Where(o => o != null && IsActiveState(o.OrderState)).ToList();
                 RegistrarPosYFills(acc, posicionesHoy, ordenesHoy); // re-sync de contadores por lo que NT ya reporta
                 // Limpiar SL de emergencia huérfanos (la posición que protegían ya no existe) — si no, al reabrir se dispararían solos contra posiciones
-                foreach (Order g in ordenesVivas.Where(o => (o.Name ?? "").StartsWith("JREPL_SLGUARD_")))
+                foreach (Order g in ordenesVivas.Where(o => (o.Name ?? "").StartsWith(TAG_PREFIX + "SLGUARD_")))
                 {
                     string instrG = g.Instrument?.MasterInstrument?.Name;
                     // Matching is by master instrument name, so a guard on one contract month
@@ -54,7 +54,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
                 // Brackets huérfanos (OCO: stop/objetivo sin su executor): si llevan 3 s sin posición en su instrumento se cancelan
                 // (la broker puede confirmar el fill antes que el update de posición; disparados habrían abierto posición inversa).
-                foreach (Order o in ordenesVivas.Where(o => !string.IsNullOrEmpty(o.Oco) && !((o.Name ?? "").StartsWith("JREPL_SLGUARD_"))))
+                foreach (Order o in ordenesVivas.Where(o => !string.IsNullOrEmpty(o.Oco) && !((o.Name ?? "").StartsWith(TAG_PREFIX + "SLGUARD_"))))
                 {
                     string instrB = o.Instrument?.MasterInstrument?.Name;
                     // This check also ignores direction: any open position on the instrument keeps
@@ -80,7 +80,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     string instr = p.Instrument.MasterInstrument?.Name ?? "?";
                     // filtro de instrumentos: si config.Instrumentos no los limita (null) -> todos; si no -> solo esos
-                    HashSet<string> filtroInstr = ParseInstrumentos(_cfgV?.Instrumentos);
+                    HashSet<string> filtroInstr = ParseInstrumentos(cfg?.Instrumentos);
                     if (filtroInstr != null && !filtroInstr.Contains(instr)) continue;
                     string key = acc.Name + "|" + instr;
                     bool esLong = p.MarketPosition == MarketPosition.Long;
@@ -90,8 +90,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                     {
                         sinSlDesde.Remove(key);
                         // Add returns false once the key is present, so the message is logged once
-                        // per stretch instead of on every pass. Line 81 re-arms it when the state
-                        // ends.
+                        // per stretch instead of on every pass. The Remove below re-arms it when the
+                        // state ends.
                         if (avisadoSinConfirmar.Add(key))
                             Log(string.Format("⏳ SIN-SL {0}: {1} {2} {3} ya se cerro en el broker pero NinjaTrader aun no lo confirma — no aviso, no planto stop y no cierro (evita darle la vuelta).", acc.Name, p.MarketPosition, Math.Abs(p.Quantity), instr));
                         continue;
@@ -124,10 +124,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                     if (!sinSlDesde.ContainsKey(key)) { sinSlDesde[key] = DateTime.Now; continue; }
                     // ATM parcial (cubiertos>0, no cubre todo): la PREGUNTA es rápida (3 s) — el trader ve el
                     // diálogo enseguida y puede ampliar el ATM a toda la posición. Sin ATM ninguno (cubiertos==0): 8 s.
-                    int waitSl = cubiertos > 0 ? 3 : 8;
+                    int waitSl = cubiertos > 0 ? 3 : GRACIA_SIN_SL_SEG;
                     if ((DateTime.Now - sinSlDesde[key]).TotalSeconds < waitSl)
                         continue;
-                    string clavePreg = ClavePreguntaSinSl(_cfgV, acc.Name, instr);
+                    string clavePreg = ClavePreguntaSinSl(cfg, acc.Name, instr);
                     // Dialogo cerrado a mano (X/Escape): durante GRACIA_SIN_SL_SEG no se vuelve a
                     // preguntar por esa clave; pasada la calma, la marca se borra.
                     DateTime tCalma;
@@ -153,12 +153,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                     {
                         ultimaAlertaSinSl = DateTime.Now;
                         Log(string.Format("⚠️ SIN-SL: {0} {1} {2} {3} lleva {4}+ s SIN stop de proteccion. ¡Ponle SL o cierra!",
-                            acc.Name, p.MarketPosition, Math.Abs(p.Quantity), instr, 8));
+                            acc.Name, p.MarketPosition, Math.Abs(p.Quantity), instr, GRACIA_SIN_SL_SEG));
                         try { Console.Beep(1600, 300); Console.Beep(1600, 300); } catch { }
                     }
                     // SL de EMERGENCIA: cubre SOLO los contratos pelados (cantidad − cubiertos) a SlEmergenciaTicks
                     // del precio medio — así no duplica ni se suma a un ATM medio puesto.
-                    if (_cfgV.SlEmergenciaTicks > 0)
+                    if (cfg.SlEmergenciaTicks > 0)
                     {
                         // no replantar antes de 15 s desde el último plantado
                         DateTime _slg; if (slGuardPlantadoEn.TryGetValue(key, out _slg)) { if ((DateTime.Now - _slg).TotalSeconds < 15) continue; }
@@ -172,8 +172,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                             // losing side. Example: long at 4500.00, tick 0.25, 8 ticks gives
                             // 4498.00; a short would give 4502.00.
                             double px = esLong
-                                ? p.AveragePrice - _cfgV.SlEmergenciaTicks * tick
-                                : p.AveragePrice + _cfgV.SlEmergenciaTicks * tick;
+                                ? p.AveragePrice - cfg.SlEmergenciaTicks * tick
+                                : p.AveragePrice + cfg.SlEmergenciaTicks * tick;
                             // Rounding to the tick keeps a non-tick price, produced by the
                             // floating-point product, from being submitted.
                             px = p.Instrument.MasterInstrument.RoundToTickSize(px);
@@ -186,11 +186,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                                 esLong ? OrderAction.Sell : OrderAction.BuyToCover,
                                 OrderType.StopMarket, OrderEntry.Manual, TimeInForce.Day,
                                 stopQty, 0, px, string.Empty,
-                                "JREPL_SLGUARD_" + Math.Abs(key.GetHashCode()).ToString("X"),
+                                TAG_PREFIX + "SLGUARD_" + Math.Abs(key.GetHashCode()).ToString("X"),
                                 NinjaTrader.Core.Globals.MaxDate, null);
                             acc.Submit(new[] { sg });
                             Log(string.Format("🛡️ SIN-SL {0}: PLANTO SL de emergencia StopMarket {1} {2} @ {3} (cubre los {4} desnudos; {5} ticks del medio {6})",
-                                acc.Name, stopQty, instr, px, stopQty, _cfgV.SlEmergenciaTicks, p.AveragePrice));
+                                acc.Name, stopQty, instr, px, stopQty, cfg.SlEmergenciaTicks, p.AveragePrice));
                             // Clearing the timer makes the next pass restart the 3 or 8 s count
                             // before any new warning.
                             sinSlDesde.Remove(key); // ya llevas SL; el próximo aviso llega si la posición se desnuda
@@ -205,11 +205,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                 foreach (string k in sinSlDesde.Keys.Where(k => k.StartsWith(acc.Name + "|") && !vivasKeys.Contains(k)).ToList())
                     sinSlDesde.Remove(k);
                 foreach (string vk in vivasKeys)
-                    instrVivos.Add(ClavePreguntaSinSl(_cfgV, acc.Name, vk.Substring(vk.IndexOf('|') + 1)));
+                    clavesPregVivas.Add(ClavePreguntaSinSl(cfg, acc.Name, vk.Substring(vk.IndexOf('|') + 1)));
             }
             // This runs after every account is scanned, so a key stays if any account still holds
             // the instrument.
-            sinSlPreguntado.RemoveWhere(i => !instrVivos.Contains(i)); // si quedo plana y reabre, vuelve a preguntar
+            sinSlPreguntado.RemoveWhere(i => !clavesPregVivas.Contains(i)); // si quedo plana y reabre, vuelve a preguntar
             } catch (Exception ex) { try { Log("VigilarSinSL ERROR: " + ex.Message); } catch { } } } // lock(lockSinSl)
         }
 
@@ -247,7 +247,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             try
             {
-                System.Windows.Controls.TextBlock msg = new System.Windows.Controls.TextBlock { Text = string.Format(JRTexts.T("{0}: {1} {2} {3} SIN ATM/stop de proteccion.\n\n⚠️ PONLE UN ATM/SL AHORA.\nEn cuanto detecte el stop me callo. Si en ~{4} s sigue desnuda, vuelvo a avisar."), accName, dir, qty, instr, 8) + (
+                System.Windows.Controls.TextBlock msg = new System.Windows.Controls.TextBlock { Text = string.Format(JRTexts.T("{0}: {1} {2} {3} SIN ATM/stop de proteccion.\n\n⚠️ PONLE UN ATM/SL AHORA.\nEn cuanto detecte el stop me callo. Si en ~{4} s sigue desnuda, vuelvo a avisar."), accName, dir, qty, instr, GRACIA_SIN_SL_SEG) + (
                     JRGrupos.HayGrupos(config) ? Environment.NewLine + Environment.NewLine + JRTexts.TG("Con grupos, 'CERRAR en todas' cierra este instrumento solo en las cuentas de su grupo (y los grupos con la misma maestra).") : ""),
                     TextWrapping = System.Windows.TextWrapping.Wrap,
                     Margin = new System.Windows.Thickness(16), FontSize = 14 };
@@ -268,7 +268,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     ShowActivated = true
                 };
                 // This is true only when the code closes the window (Voy or CERRAR). A close from
-                // X or Escape leaves it false, and line 231 then records a quiet period for this
+                // X or Escape leaves it false, and the Closed handler then records a quiet period for this
                 // key.
                 bool cerraPorCodigo = false;
                 btnVoy.Click += (s, e) => { cerraPorCodigo = true; win.Close(); };
@@ -310,13 +310,13 @@ namespace NinjaTrader.NinjaScript.AddOns
             try
             {
                 var cierres = new List<Account>();
-                ReplicatorConfig cfgPC = config;
+                ReplicatorConfig cfg = config;
                 // An empty familia means the close covers all replicator accounts. Scoping to a
                 // family happens only with groups and a known source account.
-                string familia = (cfgPC != null && JRGrupos.HayGrupos(cfgPC) && cuentaOrigen != null) ? JRGrupos.FamiliaDeCuenta(cfgPC, cuentaOrigen) : ""; // GRUPOS: el trader pidió cerrar ESTE instrumento desde la posición sin ATM de UNA cuenta — SOLO su grupo
+                string familia = (cfg != null && JRGrupos.HayGrupos(cfg) && cuentaOrigen != null) ? JRGrupos.FamiliaDeCuenta(cfg, cuentaOrigen) : ""; // GRUPOS: el trader pidió cerrar ESTE instrumento desde la posición sin ATM de UNA cuenta — SOLO su grupo
                 if (familia.Length > 0)
                 {
-                    var sel = JRGrupos.Efectivos(cfgPC).Where(g => string.Equals(g.Master, familia, StringComparison.OrdinalIgnoreCase));
+                    var sel = JRGrupos.Efectivos(cfg).Where(g => string.Equals(g.Master, familia, StringComparison.OrdinalIgnoreCase));
                     cierres = CuentasDeGrupos(sel);
                     Log("SIN-SL: el trader decide CERRAR " + instrName + " en la familia de '" + familia + "' (" + string.Join(", ", cierres.Select(ca => ca.Name)) + ")");
                 }
@@ -331,9 +331,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                         foreach (SlaveBinding s in slaveBindings) if (!cierres.Contains(s.Account)) cierres.Add(s.Account);
                     }
                     // + TODAS las cuentas de los grupos (aunque estén huérfanas/apagadas en vivo): "CERRAR en todas" = todas de verdad
-                    if (cfgPC != null)
+                    if (cfg != null)
                     {
-                        var extra = new List<string>(); foreach (var g in JRGrupos.Efectivos(cfgPC)) extra.AddRange(g.Cuentas());
+                        var extra = new List<string>(); foreach (var g in JRGrupos.Efectivos(cfg)) extra.AddRange(g.Cuentas());
                         // Matching is by exact account name. Names that do not resolve to an
                         // Account are skipped.
                         lock (Account.All) { foreach (string n in extra.Distinct()) { var ca = Account.All.FirstOrDefault(x => x.Name == n); if (ca != null && !cierres.Contains(ca)) cierres.Add(ca); } }
@@ -344,10 +344,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                     try
                     {
                         List<Position> ps; try { ps = a.Positions?.ToList() ?? new List<Position>(); } catch { continue; }
-                        List<Order> ordsCt; try { ordsCt = a.Orders?.ToList() ?? new List<Order>(); } catch { ordsCt = new List<Order>(); }
+                        List<Order> ords; try { ords = a.Orders?.ToList() ?? new List<Order>(); } catch { ords = new List<Order>(); }
                         // Any market close already working on this instrument skips the whole
                         // account, so a second close cannot overshoot into a reverse position.
-                        if (ordsCt.Any(o => o != null && IsActiveState(o.OrderState) && o.OrderType == OrderType.Market && (o.Instrument?.MasterInstrument?.Name ?? "") == instrName
+                        if (ords.Any(o => o != null && IsActiveState(o.OrderState) && o.OrderType == OrderType.Market && (o.Instrument?.MasterInstrument?.Name ?? "") == instrName
                             && (EsOrdenDeCierre(o) || (o.Name ?? "").Contains("SLGUARD_CLOSE")))) { Log("SIN-SL CIERRE " + a.Name + ": OMITIDO, ya hay un cierre a mercado en vuelo para " + instrName + " (evita overshoot)"); continue; }
                         foreach (Position p in ps.Where(p => p != null && p.MarketPosition != MarketPosition.Flat && (p.Instrument?.MasterInstrument?.Name ?? "") == instrName))
                         {
@@ -359,7 +359,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                             // JREPL_SLGUARD_CLOSE, which is the name the in-flight check above
                             // matches.
                             Order co = a.CreateOrder(p.Instrument, action, OrderType.Market, OrderEntry.Manual, TimeInForce.Day,
-                                Math.Abs(p.Quantity), 0, 0, string.Empty, "JREPL_SLGUARD_CLOSE",
+                                Math.Abs(p.Quantity), 0, 0, string.Empty, TAG_PREFIX + "SLGUARD_CLOSE",
                                 NinjaTrader.Core.Globals.MaxDate, null);
                             a.Submit(new[] { co });
                             Log(string.Format("SIN-SL CIERRE {0}: {1} {2} {3}", a.Name, action, Math.Abs(p.Quantity), instrName));

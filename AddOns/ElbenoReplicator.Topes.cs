@@ -40,7 +40,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 foreach (var g in deHoy.GroupBy(x => x.Instrument.MasterInstrument.Name))
                 {
                     if (filtroRaiz != null && !string.Equals(g.Key, filtroRaiz, StringComparison.OrdinalIgnoreCase)) continue;
-                    int neto = 0, peakAbs = 0;
+                    int neto = 0, abiertos = 0;
                     // Only growth in the absolute net counts, in time order. For example, buy 2,
                     // sell 1, buy 3 gives net 2, 1, 4 and adds 2 + 3 = 5. Flipping from +2 to -3
                     // adds 1.
@@ -50,10 +50,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                         neto += ex.MarketPosition == MarketPosition.Long ? ex.Quantity : -ex.Quantity;
                         // Solo cuenta lo que aumenta la posición absoluta.
                         if (Math.Abs(neto) > Math.Abs(prev))
-                            peakAbs += Math.Abs(neto) - Math.Abs(prev);
+                            abiertos += Math.Abs(neto) - Math.Abs(prev);
                     }
                     // micro = 1, mini = 10.
-                    total += JRContratos.EsMicro(g.Key) ? peakAbs : peakAbs * 10;
+                    total += JRContratos.EsMicro(g.Key) ? abiertos : abiertos * 10;
                 }
                 return total;
             }
@@ -367,9 +367,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (!fillsVistos.Add(fid)) continue;   // ya visto: no pisar hora real
                 // BuyToCover counts as positive together with Buy. The sign is the direction of
                 // the fill, not whether it opens.
-                bool abre = o.OrderAction == OrderAction.Buy || o.OrderAction == OrderAction.BuyToCover;
+                bool compra = o.OrderAction == OrderAction.Buy || o.OrderAction == OrderAction.BuyToCover;
                 string k = acc.Name + "|" + (o.Instrument.MasterInstrument?.Name ?? "?");
-                ultimoFillVisto[k] = new KeyValuePair<int, DateTime>(abre ? o.Filled : -o.Filled, ahora);
+                ultimoFillVisto[k] = new KeyValuePair<int, DateTime>(compra ? o.Filled : -o.Filled, ahora);
             }
         }
 
@@ -384,11 +384,11 @@ namespace NinjaTrader.NinjaScript.AddOns
             if ((fill.Value - vis.Value).TotalSeconds < 1.0) return false;   // fill antes o junto al cambio
             // Fills older than 180 s are ignored so that a stale fill never flags a position.
             if ((DateTime.Now - fill.Value).TotalSeconds > 180) return false; // fill viejo: no cuenta
-            bool posAbre = neto > 0;
-            bool fillAbre = fill.Key > 0;
+            bool posLarga = neto > 0;
+            bool fillCompra = fill.Key > 0;
             // A fill on the same side as the position explains it. Only a fill on the opposite
             // side with size at least the net suggests the position should be gone.
-            if (posAbre == fillAbre) return false;                            // fill del mismo lado
+            if (posLarga == fillCompra) return false;                            // fill del mismo lado
             return Math.Abs(fill.Key) >= Math.Abs(neto);
         }
 

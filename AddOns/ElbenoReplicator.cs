@@ -30,7 +30,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         private volatile bool wired;
         private static StreamWriter logWriter;
         private string lastBlockReason;
-        private const string TAG_PREFIX = "JREPL_";
+        internal const string TAG_PREFIX = "JREPL_";
 
         // Fichero con la generacion de la instancia activa
         string RutaGen { get { return System.IO.Path.Combine(NinjaTrader.Core.Globals.UserDataDir,

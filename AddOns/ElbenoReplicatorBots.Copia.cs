@@ -80,11 +80,11 @@ namespace NinjaTrader.NinjaScript.AddOns
         private void CreateSlaveOrders(Order m)
         {
             // Detectar CLOSE_POSITION: Market order manual sin OCO con name de cierre de posición.
-            bool isMarketNoOco = m.OrderEntry == OrderEntry.Manual
+            bool esClosePosition = m.OrderEntry == OrderEntry.Manual
                 && m.OrderType == OrderType.Market
                 && string.IsNullOrEmpty(m.Oco)
                 && (m.Name == "Cerrar" || m.Name == "Close" || m.Name == "Close position");
-            if (isMarketNoOco)
+            if (esClosePosition)
             {
                 string masterInstr = m.Instrument?.MasterInstrument?.Name ?? "?";
                 Log(string.Format("DIAG → CLOSE_POSITION detectada de master ({0} {1} {2})",
@@ -414,9 +414,9 @@ namespace NinjaTrader.NinjaScript.AddOns
             foreach (KeyValuePair<string, List<Order>> kv in orderMap)
             {
                 if (kv.Key == exceptKey) continue;
-                Order sam = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
-                if (sam == null || sam.Oco != filledMaster.Oco) continue;
-                toMove.Add(new KeyValuePair<string, int>(kv.Key, sam.Filled));
+                Order hermana = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
+                if (hermana == null || hermana.Oco != filledMaster.Oco) continue;
+                toMove.Add(new KeyValuePair<string, int>(kv.Key, hermana.Filled));
             }
             foreach (var p in toMove)
             {
@@ -454,9 +454,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 foreach (KeyValuePair<string, List<Order>> kv in orderMap)
                 {
                     if (kv.Key == exceptKey) continue;
-                    Order sam = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
-                    if (sam == null || sam.Oco != filledMaster.Oco) continue;
-                    toCancelOco.Add(new KeyValuePair<string, int>(kv.Key, sam.Filled));
+                    Order hermana = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
+                    if (hermana == null || hermana.Oco != filledMaster.Oco) continue;
+                    toCancelOco.Add(new KeyValuePair<string, int>(kv.Key, hermana.Filled));
                 }
                 Log(string.Format("DIAG → hermanas por OCO: {0}", toCancelOco.Count));
                 foreach (var p in toCancelOco)
@@ -479,15 +479,15 @@ namespace NinjaTrader.NinjaScript.AddOns
             foreach (KeyValuePair<string, List<Order>> kv in orderMap)
             {
                 if (kv.Key == exceptKey) continue;
-                Order sam = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
-                if (sam == null) continue;
-                if (sam.Instrument?.MasterInstrument?.Name != mInstr) continue;
-                if (sam.OrderAction != mAction) continue;
-                if (sam.Quantity != mQty) continue;
-                if (Math.Abs((sam.Time - mTime).TotalSeconds) > 5.0) continue; // solo entrada CREATE reciente
+                Order hermana = ordersSnap.FirstOrDefault(o => KeyOf(o) == kv.Key);
+                if (hermana == null) continue;
+                if (hermana.Instrument?.MasterInstrument?.Name != mInstr) continue;
+                if (hermana.OrderAction != mAction) continue;
+                if (hermana.Quantity != mQty) continue;
+                if (Math.Abs((hermana.Time - mTime).TotalSeconds) > 5.0) continue; // solo entrada CREATE reciente
                 // No reclamar una hermana ya filled.
-                if (sam.Filled > 0) continue;
-                toCancelHeur.Add(new KeyValuePair<string, int>(kv.Key, sam.Filled));
+                if (hermana.Filled > 0) continue;
+                toCancelHeur.Add(new KeyValuePair<string, int>(kv.Key, hermana.Filled));
             }
             Log(string.Format("DIAG → hermanas heurísticas: {0}", toCancelHeur.Count));
             foreach (var p in toCancelHeur)

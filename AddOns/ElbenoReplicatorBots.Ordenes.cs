@@ -21,7 +21,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					return;
 				if (!string.IsNullOrEmpty(ord.Name) && ord.Name.StartsWith(TAG_PREFIX))
 					return;
-				if (!string.IsNullOrEmpty(ord.Name) && ord.Name.StartsWith("JREPL_", StringComparison.OrdinalIgnoreCase))
+				if (!string.IsNullOrEmpty(ord.Name) && ord.Name.StartsWith(ElbenoReplicator.TAG_PREFIX, StringComparison.OrdinalIgnoreCase))
 					return;
 				if (!EsMaestraEnganchada(ord.Account))
 					return;
@@ -654,7 +654,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					}
 					Log(string.Format("RECONCILIA {0}: master llenó {1} y cancelo; esclava llenó {2}, esperado {3} → {4} {5} market", slaveRef.Account.Name, m.Filled, slaveFilled, esperado, accion, diff));
 					Order recon = slaveRef.Account.CreateOrder(m.Instrument, accion, OrderType.Market, OrderEntry.Manual, TimeInForce.Day, diff, 0, 0, string.Empty,
-						"JBOTS_RECON_" + m.Id.ToString(), Globals.MaxDate, null);
+						TAG_PREFIX + "RECON_" + m.Id.ToString(), Globals.MaxDate, null);
 					slaveRef.Account.Submit(new[] { recon });
 				}
 			}

@@ -84,7 +84,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // The quantity is ord.Filled, so a partly filled entry is undone only for the part
                 // that filled. A Filled of zero still builds a zero-quantity order.
                 Order undo = ord.Account.CreateOrder(ord.Instrument, accion, OrderType.Market, OrderEntry.Manual, TimeInForce.Day,
-                    ord.Filled, 0d, 0d, string.Empty, "JBOTS_PORTERO_UNDO", NinjaTrader.Core.Globals.MaxDate, null);
+                    ord.Filled, 0d, 0d, string.Empty, TAG_PREFIX + "PORTERO_UNDO", NinjaTrader.Core.Globals.MaxDate, null);
                 ord.Account.Submit(new[] { undo });
                 Log(string.Format("🚫 PORTERO SIN-ATM: UNDO {0} {1} {2} en {3}", accion, ord.Filled, ord.Instrument?.MasterInstrument?.Name, ord.Account.Name));
 
