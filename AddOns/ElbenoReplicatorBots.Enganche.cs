@@ -152,7 +152,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Esclava AUSENTE: las que no existen o no estan conectadas NO bloquean a
             // las demas — se replica SOLO a las que hay. El aviso se marca aqui y se
             // rearma solo (y se engancha SOLA) cuando esa cuenta aparezca plana.
-            bool namesFull = !JRGrupos.HayGrupos(config);
+            bool soloUnoSinGrupos = !JRGrupos.HayGrupos(config);
             List<Account> newMasters = new List<Account>();
             List<string> mastersFaltan = new List<string>();
             List<SlaveBinding> newBindings = new List<SlaveBinding>();
@@ -164,7 +164,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             List<string> ausentes = new List<string>();
             // Esclavas nuevas de maestras ya enganchadas: se enganchan aparte
             // (enganche tardio), tras validar su familia.
-            List<SlaveBinding> ajenas = new List<SlaveBinding>();
+            List<SlaveBinding> tardias = new List<SlaveBinding>();
             // Account.All se recorre bajo su propio bloqueo: NT la modifica al
             // conectar o desconectar cuentas.
             lock (Account.All)
@@ -178,10 +178,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // kept as the same binding objects, so their subscriptions stay intact; only
                     // slaves not yet bound go to the late-attach list instead of being wired with
                     // the whole family.
-                    bool masterPrestada = mastersPrevias.Contains(mAct); // su copia esta ya montada
+                    bool mWired = mastersPrevias.Contains(mAct); // su copia esta ya montada
                     foreach (SlaveCfg s in gr.Slaves)
                     {
-                        if (masterPrestada)
+                        if (mWired)
                         {
                             SlaveBinding prev = bindsPrevios.FirstOrDefault(x => x.Account.Name == s.Name);
                             if (prev != null) { if (!newBindings.Contains(prev)) newBindings.Add(prev); continue; }
@@ -189,15 +189,15 @@ namespace NinjaTrader.NinjaScript.AddOns
                         Account sa = Account.All.FirstOrDefault(a => a.Name == s.Name);
                         // The group name is packed after a '|' so the warning can name it; in
                         // simple mode it stays empty and the warning leaves the group out.
-                        if (sa == null) { ausentes.Add(s.Name + "|" + (namesFull ? "" : gr.Nombre)); continue; }
-                        if (masterPrestada)
+                        if (sa == null) { ausentes.Add(s.Name + "|" + (soloUnoSinGrupos ? "" : gr.Nombre)); continue; }
+                        if (mWired)
                         {
                             // A slave equal to its own master, or already bound or queued, is
                             // skipped, so each account is bound at most once per pass.
                             if (sa != mAct
                                 && !newBindings.Any(x => x.Account == sa)
-                                && !ajenas.Any(x => x.Account == sa))
-                                ajenas.Add(new SlaveBinding { Account = sa, Ratio = s.Ratio, Active = s.Active, Bots = s.Bots != null && s.Bots.Count > 0 ? new HashSet<string>(s.Bots, StringComparer.OrdinalIgnoreCase) : null, Master = mAct, Grupo = gr.Nombre });
+                                && !tardias.Any(x => x.Account == sa))
+                                tardias.Add(new SlaveBinding { Account = sa, Ratio = s.Ratio, Active = s.Active, Bots = s.Bots != null && s.Bots.Count > 0 ? new HashSet<string>(s.Bots, StringComparer.OrdinalIgnoreCase) : null, Master = mAct, Grupo = gr.Nombre });
                         }
                         else if (sa != null && sa != mAct && !newBindings.Any(x => x.Account == sa))
                             newBindings.Add(new SlaveBinding { Account = sa, Ratio = s.Ratio, Active = s.Active, Bots = s.Bots != null && s.Bots.Count > 0 ? new HashSet<string>(s.Bots, StringComparer.OrdinalIgnoreCase) : null, Master = mAct, Grupo = gr.Nombre });
@@ -220,7 +220,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
             // In simple mode a missing master leaves masterAccounts empty, so nothing is wired; in
             // group mode only the missing master's groups wait while the rest go ahead.
-            masterAccounts = (namesFull && mastersFaltan.Count > 0) ? new Account[0] : newMasters.ToArray();
+            masterAccounts = (soloUnoSinGrupos && mastersFaltan.Count > 0) ? new Account[0] : newMasters.ToArray();
             // Pending entries for masters no longer in any enabled group are removed so they stop
             // holding a warning; ToList() copies the keys before the dictionary is changed.
             foreach (string k in familiasPendientes.Keys.Where(k2 => !gruposAct.Any(g => g.Master == k2)).ToList())
@@ -232,7 +232,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
             // Simple mode with no master yet only logs the accounts present and waits for a later
             // retry.
-            if (namesFull && masterAccounts.Length == 0)
+            if (soloUnoSinGrupos && masterAccounts.Length == 0)
             {
                 // Modo simple sin la maestra en NT: se espera a que aparezca.
                 string mNombre = mastersFaltan.Count > 0 ? mastersFaltan[0] : config.Master;
@@ -271,7 +271,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // === ENGANCHE TARDIO de esclavas (v1.6.0) ===
             // Se valida la familia de cada esclava YA CONECTADA y, si esta plana,
             // se engancha SOLA y se le replica. Las ausentes se vigilan aparte.
-            foreach (SlaveBinding b in ajenas)
+            foreach (SlaveBinding b in tardias)
             {
                 // The family is master, its current slaves and the newcomer; all must be flat
                 // before the newcomer receives any copy, or it would start mid-position.
@@ -346,7 +346,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (desal.Count > 0)
                 {
                     List<string> det = new List<string>();
-                    det.Add("⛔ ALINEADO: " + (namesFull ? "el replicador" : "la familia de " + m.Name + " (" + nombres + ")") + " NO se engancha: Guardian es mas estricto que el sello del Centinela. Iguala tu stop de emergencia (y tu cupo) con el sello del Centinela y pulsa Guardar y aplicar.");
+                    det.Add("⛔ ALINEADO: " + (soloUnoSinGrupos ? "el replicador" : "la familia de " + m.Name + " (" + nombres + ")") + " NO se engancha: Guardian es mas estricto que el sello del Centinela. Iguala tu stop de emergencia (y tu cupo) con el sello del Centinela y pulsa Guardar y aplicar.");
                     det.AddRange(desal);
                     // The reason is stored per master, so one misaligned family does not hold back
                     // the others.
@@ -358,7 +358,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     // Modo simple: aviso global por lastBlockReason.
                     // Con grupos, cada familia se marca pendiente por su cuenta.
-                    if (namesFull)
+                    if (soloUnoSinGrupos)
                     {
                         // In simple mode the reason is stored and logged only when it changes, so
                         // a repeated retry does not flood the log.
@@ -377,7 +377,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
                 // In simple mode the global reason is cleared once the family passes, since the
                 // warning there was global.
-                if (namesFull) lastBlockReason = null; // ruta vieja: el aviso era global
+                if (soloUnoSinGrupos) lastBlockReason = null; // ruta vieja: el aviso era global
                 lock (lockObj)
                 {
                     // Checked again under the lock, because a concurrent pass may have wired this
@@ -398,7 +398,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         familiasPendientes.Remove(m.Name); // pendiente resuelto: se engancho
                         wired = true;
                         string instrTxt = string.IsNullOrWhiteSpace(config.Instrumentos) ? "TODOS" : config.Instrumentos;
-                        if (namesFull)
+                        if (soloUnoSinGrupos)
                             Log("WIRED master=" + m.Name + " instrumentos=[" + instrTxt + "] slaves=[" + string.Join(",", suyos.Select(sb => sb.Account.Name)) + "]");
                         else
                         {

@@ -33,10 +33,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                 int estables = 0;
                 try
                 {
-                    // manos drives the back-off: the first 12 passes sleep 500 ms (about 6 s of
+                    // vueltas drives the back-off: the first 12 passes sleep 500 ms (about 6 s of
                     // fast polling), then 3000 ms each. Starting ultimoAviso at MinValue makes the
                     // reminder and beep fire on the very first pass.
-                    int manos = 0; DateTime ultimoAviso = DateTime.MinValue;
+                    int vueltas = 0; DateTime ultimoAviso = DateTime.MinValue;
                     while (guardiaActiva)
                     {
                         panicoSoyAplanador = soyAplanador;   // v1.7.3: para saber si somos aplanador fuera del bucle
@@ -55,16 +55,16 @@ namespace NinjaTrader.NinjaScript.AddOns
                                     // live flattener keeps refreshing the write time, so only a
                                     // lock left behind by a stopped flattener gets old enough to
                                     // delete.
-                                    string lock1 = Path.Combine(Globals.UserDataDir, "guardian-panico.lock");
+                                    string lockFile = Path.Combine(Globals.UserDataDir, "guardian-panico.lock");
                                     // Un candado huerfano se borra pasados 120s. La edad se mira con el
                                     // candado abierto en exclusiva: otro vigilante que lo vio caducado a
                                     // la vez no puede borrar el que acaba de crear quien se promociono.
-                                    try { if (File.Exists(lock1)) using (new FileStream(lock1, FileMode.Open, FileAccess.Read, FileShare.Delete)) if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(lock1)).TotalSeconds > 120.0) File.Delete(lock1); } catch { }
+                                    try { if (File.Exists(lockFile)) using (new FileStream(lockFile, FileMode.Open, FileAccess.Read, FileShare.Delete)) if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(lockFile)).TotalSeconds > 120.0) File.Delete(lockFile); } catch { }
                                     // FileMode.CreateNew throws if the lock file already exists,
                                     // so when several replicators try to promote in the same
                                     // instant only one creates it. The others land in the empty
                                     // catch, keep soyAplanador false and only watch this pass.
-                                    using (var fs = new FileStream(lock1, FileMode.CreateNew, FileAccess.Write))
+                                    using (var fs = new FileStream(lockFile, FileMode.CreateNew, FileAccess.Write))
                                     using (var sw = new StreamWriter(fs)) sw.Write(GetType().Name);
                                     soyAplanador = true;
                                     Log("PANICO: el aplanador anterior desaparecio sin plano confirmado — ME PROMOCIONO a aplanador y termino el trabajo.");
@@ -103,11 +103,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                                 try { poss = acc.Positions?.ToList() ?? new List<Position>(); }
                                 catch (InvalidOperationException) { hay = true; continue; }   // v1.7.1: lista de posiciones incompleta = ciego -> reintento, nunca guardia verde
                                 // Instrumentos con posicion abierta, uno por instrumento.
-                                var invs = poss.Where(p => p != null && p.MarketPosition != MarketPosition.Flat && p.Instrument != null).GroupBy(p => p.Instrument.FullName).Select(g => g.First().Instrument).ToList();
-                                // invs holds one instrument per FullName, so AplanarPorInstrumento
+                                var instrsActivos = poss.Where(p => p != null && p.MarketPosition != MarketPosition.Flat && p.Instrument != null).GroupBy(p => p.Instrument.FullName).Select(g => g.First().Instrument).ToList();
+                                // instrsActivos holds one instrument per FullName, so AplanarPorInstrumento
                                 // gets each instrument once even if several position rows share
                                 // it.
-                                if (invs.Count > 0)
+                                if (instrsActivos.Count > 0)
                                 {
                                     hay = true;
                                     bool progresoCierre = HayProgresoDeCierre(acc, poss);
@@ -121,8 +121,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                                         foreach (var p in poss.Where(p => p != null && p.MarketPosition != MarketPosition.Flat))
                                             Log($"PANICO {acc.Name}: aplano {p.MarketPosition} {Math.Abs(p.Quantity)} {p.Instrument?.MasterInstrument?.Name}");
                                         // v1.7.0: un Flatten POR INSTRUMENTO, MNQ al final.
-                                        Log($"PANICO {acc.Name}: Flatten instrumento a instrumento ({invs.Count}), MNQ al final si aplica: {string.Join(", ", OrdenParaCierre(invs).Select(i => i.FullName))}");
-                                        AplanarPorInstrumento(acc, invs, "");
+                                        Log($"PANICO {acc.Name}: Flatten instrumento a instrumento ({instrsActivos.Count}), MNQ al final si aplica: {string.Join(", ", OrdenParaCierre(instrsActivos).Select(i => i.FullName))}");
+                                        AplanarPorInstrumento(acc, instrsActivos, "");
                                     }
                                 }
                             }
@@ -147,7 +147,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                             Log("🟠 GUARDIA ACTIVA: desactiva la(s) estrategia(s) en NT8 (pestaña Estrategias) y pulsa TERMINAR GUARDIA en la ventana del replicador.");
                             try { System.Console.Beep(1100, 400); } catch { }
                         }
-                        Thread.Sleep(manos++ < 12 ? 500 : 3000);
+                        Thread.Sleep(vueltas++ < 12 ? 500 : 3000);
                     }
                     // A green finish needs at least two clean passes in a row at the moment
                     // guardiaActiva went false. One clean pass alone still ends in the unconfirmed
@@ -190,7 +190,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         if (estables >= 2) { try { File.Delete(Path.Combine(Globals.UserDataDir, "guardian-panico.lock")); } catch { } }
                         else Log("PANICO: candado compartido se DEJA en disco hasta caducar (~120s) — puede haber cierres aun en vuelo y el otro replicador no debe pisarlos.");
                     }
-                    ((Action)(() => OnStateChanged?.Invoke()))();
+                    OnStateChanged?.Invoke();
                 }
             })
             { IsBackground = true };
@@ -472,36 +472,36 @@ namespace NinjaTrader.NinjaScript.AddOns
                         // The copy is made under the collection's own lock. Filtering and sorting
                         // run on the copy so the lock is held only briefly.
                         lock (acc.Executions) ejecuciones = acc.Executions.ToList();
-                        var operacionesDia = ejecuciones.Where(x => x != null).ToList();
+                        var operaciones = ejecuciones.Where(x => x != null).ToList();
                         // Si no hay ejecuciones de hoy, el dia de referencia es el ultimo con ejecuciones.
                         DateTime diaRef = hoy;
                         // With no executions today, the latest day that has executions becomes the
                         // reference day.
-                        if (operacionesDia.Count > 0 && !operacionesDia.Any(x => x.Time.Date == hoy))
-                            diaRef = operacionesDia.Max(x => x.Time.Date);
-                        var opsRef = operacionesDia.Where(x => x.Time.Date == diaRef).OrderBy(x => x.Time).ToList();   // orden explicito por hora
+                        if (operaciones.Count > 0 && !operaciones.Any(x => x.Time.Date == hoy))
+                            diaRef = operaciones.Max(x => x.Time.Date);
+                        var opsRef = operaciones.Where(x => x.Time.Date == diaRef).OrderBy(x => x.Time).ToList();   // orden explicito por hora
                         int aperturas = 0, cierres = 0;
                         // The walk starts at zero, so a position carried in from an earlier day is
                         // not included.
-                        int planaRef = 0;           // neta de contratos, con +long y -short, en el dia de referencia
+                        int netaRef = 0;           // neta de contratos, con +long y -short, en el dia de referencia
                         Execution ultimaApertura = null, ultimoCierre = null;
                         double precioEntrada = 0;
                         bool ladoLong = false;
-                        string hijaEnCurso = null;
+                        string botApertura = null;
                         foreach (var ex in opsRef)
                         {
-                            int prev = planaRef;
+                            int prev = netaRef;
                             // Example: Long 2, Short 1, Short 1 gives net 2, 1, 0: one opening,
                             // one close. A single fill from +1 to -1 crosses zero without reaching
                             // it and counts as neither.
-                            planaRef += ex.MarketPosition == MarketPosition.Long ? ex.Quantity : -ex.Quantity;
+                            netaRef += ex.MarketPosition == MarketPosition.Long ? ex.Quantity : -ex.Quantity;
                             // Entry price and side are overwritten at each opening, so they always
                             // belong to the latest opening of the day.
-                            if (prev == 0 && planaRef != 0) { aperturas++; ultimaApertura = ex; precioEntrada = ex.Price; ladoLong = planaRef > 0; try { hijaEnCurso = NombreEstrategiaDe(ex.Order); } catch { } }   // la estrategia de la apertura, para nombrar al bot
-                            else if (prev != 0 && planaRef == 0) { cierres++; ultimoCierre = ex; }
+                            if (prev == 0 && netaRef != 0) { aperturas++; ultimaApertura = ex; precioEntrada = ex.Price; ladoLong = netaRef > 0; try { botApertura = NombreEstrategiaDe(ex.Order); } catch { } }   // la estrategia de la apertura, para nombrar al bot
+                            else if (prev != 0 && netaRef == 0) { cierres++; ultimoCierre = ex; }
                         }
-                        NotificarEntradaSiToca(acc.Name, aperturas, ultimaApertura, hijaEnCurso);
-                        NotificarCierreSiToca(acc.Name, cierres, ultimoCierre, precioEntrada, ladoLong, hijaEnCurso);
+                        NotificarEntradaSiToca(acc.Name, aperturas, ultimaApertura, botApertura);
+                        NotificarCierreSiToca(acc.Name, cierres, ultimoCierre, precioEntrada, ladoLong, botApertura);
                     }
                     catch { }
                 }

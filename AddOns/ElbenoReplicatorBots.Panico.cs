@@ -90,12 +90,11 @@ namespace NinjaTrader.NinjaScript.AddOns
 
                 if (ord.OrderEntry == OrderEntry.Automated)
                 {
-                    Order ordDiferida = ord;
                     // The delay gives the undo order time to reach the account before the strategy
-                    // is stopped; the copy in ordDiferida is what the continuation captures.
+                    // is stopped.
                     // Failures in the continuation are logged inside DesactivarEstrategiaDe, not
                     // raised here.
-                    Task.Delay(1500).ContinueWith(_ => DesactivarEstrategiaDe(ordDiferida));
+                    Task.Delay(1500).ContinueWith(_ => DesactivarEstrategiaDe(ord));
                 }
             }
             catch (Exception ex)
@@ -163,7 +162,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                 string nombre = duena.Name ?? duena.GetType().Name;
                 try
                 {
-                    StrategyBase aTerminar = duena;
                     // SetState is posted to a dispatcher, so Terminated happens later on another
                     // thread. The DESACTIVADA log below is written as soon as it is posted and
                     // does not confirm the strategy stopped.
@@ -171,7 +169,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     {
                         try
                         {
-                            aTerminar.SetState(State.Terminated);
+                            duena.SetState(State.Terminated);
                         }
                         catch (Exception ex)
                         {
