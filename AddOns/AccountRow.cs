@@ -44,7 +44,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         // Desmarca/marca el master avisando "IsMaster", para que la tabla lo repinte. No hace
         // bucle: Row_PropertyChanged solo desmarca a los demás cuando IsMaster queda en true.
-        public void IsMasterSilent(bool v)
+        public void FijarMaster(bool v)
         {
             Fijar(ref isMaster, v, "IsMaster");
         }

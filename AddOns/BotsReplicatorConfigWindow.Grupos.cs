@@ -361,11 +361,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     // Only accounts that are masters or slaves in this grid are listed as sealed
                     // here.
-                    var aquí = rows.Where(r => (r.IsMaster || r.IsSlave) && e.Selladas.Contains(r.Name))
+                    var selladas = rows.Where(r => (r.IsMaster || r.IsSlave) && e.Selladas.Contains(r.Name))
                                    .Select(r => r.Name).ToList();
                     planLinea = "🔏 " + JBTexts.TG("Centinela: plan SELLADO")
-                        + (aquí.Count > 0 ? " · " + JBTexts.TG("cuentas selladas aqui") + ": "
-                            + string.Join(", ", aquí) + " (" + JBTexts.TG("su tope de Guardian solo registra") + ")" : "");
+                        + (selladas.Count > 0 ? " · " + JBTexts.TG("cuentas selladas aqui") + ": "
+                            + string.Join(", ", selladas) + " (" + JBTexts.TG("su tope de Guardian solo registra") + ")" : "");
                 }
                 else
                     planLinea = "🔓 " + (e.Cargado ? JBTexts.TG("Centinela: sin sellar (Guardian aplica sus reglas)")

@@ -147,7 +147,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 AccountRow r = sender as AccountRow;
                 if (r != null && r.IsMaster && !ModoGrupos())
                     foreach (AccountRow other in rows)
-                        if (!ReferenceEquals(other, r) && other.IsMaster) other.IsMasterSilent(false);
+                        if (!ReferenceEquals(other, r) && other.IsMaster) other.FijarMaster(false);
             }
             if (e.PropertyName == "IsMaster" || e.PropertyName == "IsSlave" ||
                 e.PropertyName == "Grupo" || e.PropertyName == "Ratio")
@@ -282,15 +282,15 @@ namespace NinjaTrader.NinjaScript.AddOns
                     string errG;
                     List<GrupoUi> ui = GruposDesdeFilas(out errG);
                     if (errG != null) { MessageBox.Show(errG, JBTexts.TG("Grupos"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-                    gruposCfg = ui.Select(g => { GrupoCfg or = AjustesDe(g.Nombre); return new GrupoCfg
+                    gruposCfg = ui.Select(g => { GrupoCfg aj = AjustesDe(g.Nombre); return new GrupoCfg
                     {
                         Nombre = g.Nombre, Master = g.Master,
                         Slaves = g.Esclavas.Select(r => slaves.First(x => x.Name == r.Name)).ToList(),
-                        Activo = or.Activo,
-                        Estrategias = or.Estrategias != null ? new Dictionary<string, bool>(or.Estrategias) : null,
-                        TopeMicros = or.TopeMicros, TopeMinis = or.TopeMinis,
-                        MaxPerdidaCuenta = or.MaxPerdidaCuenta,
-                        TopeSoloRegistro = or.TopeSoloRegistro,
+                        Activo = aj.Activo,
+                        Estrategias = aj.Estrategias != null ? new Dictionary<string, bool>(aj.Estrategias) : null,
+                        TopeMicros = aj.TopeMicros, TopeMinis = aj.TopeMinis,
+                        MaxPerdidaCuenta = aj.MaxPerdidaCuenta,
+                        TopeSoloRegistro = aj.TopeSoloRegistro,
                     }; }).ToList();
                     string errVal = JRGrupos.Validar(new ReplicatorConfig { Grupos = gruposCfg });
                     if (errVal != null)

@@ -14,7 +14,7 @@ using NinjaTrader.Gui.Tools;
 namespace NinjaTrader.NinjaScript.AddOns
 {
     // Resto de la ventana de ajustes del replicador de bots: construccion, tabla de cuentas,
-    // ajustes, log y temporizador. El panel de grupos esta en BotsReplicatorConfigWindow.cs.
+    // ajustes, log y temporizador. El panel de grupos esta en BotsReplicatorConfigWindow.Grupos.cs.
     public partial class BotsReplicatorConfigWindow : Window
     {
         private readonly ElbenoReplicatorBots addon;

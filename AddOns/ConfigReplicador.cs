@@ -219,7 +219,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 System.StringComparer.OrdinalIgnoreCase);
             var esclavaDe = new System.Collections.Generic.Dictionary<string, string>(
                 System.StringComparer.OrdinalIgnoreCase); // cuenta -> grupo donde es esclava
-            var soyMaestra = new System.Collections.Generic.HashSet<string>(
+            var maestras = new System.Collections.Generic.HashSet<string>(
                 System.StringComparer.OrdinalIgnoreCase);
             foreach (var g in Efectivos(c))
             {
@@ -228,7 +228,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (string.IsNullOrWhiteSpace(g.Nombre)) return "hay un grupo sin nombre";
                 if (!nombres.Add(g.Nombre)) return "el nombre de grupo '" + g.Nombre + "' esta repetido";
                 if (string.IsNullOrWhiteSpace(g.Master)) return "el grupo '" + g.Nombre + "' no tiene maestra";
-                soyMaestra.Add(g.Master);
+                maestras.Add(g.Master);
                 // An account may be the master of several groups, but a slave in only one;
                 // GrupoDeEsclava and TopesContratos depend on that single match.
                 foreach (var s in g.Slaves)
@@ -243,7 +243,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
             // bucle: la que es esclava en un grupo no puede ser maestra de otro
             foreach (var kv in esclavaDe)
-                if (soyMaestra.Contains(kv.Key))
+                if (maestras.Contains(kv.Key))
                     return "la cuenta " + kv.Key + " es esclava del grupo '" + kv.Value + "' y maestra de otro grupo (bucle de replicas)";
             return null;
         }

@@ -47,7 +47,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         public ReplicatorConfigWindow(ElbenoReplicator addon)
         {
             this.addon = addon;
-            Title = "🛡\uFE0F ELBENO GUARDIAN — Manual · 3.3.3";
+            Title = "🛡\uFE0F ELBENO GUARDIAN — Manual · " + MI_VERSION;
 
             // Ocupa la mitad izquierda del área de trabajo, siempre encima.
             Rect area = SystemParameters.WorkArea;
@@ -102,9 +102,8 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Una sección con título, flecha y contenido plegable.
         private Border Seccion(string titulo, UIElement contenido, bool abierta)
         {
-            var acento = new SolidColorBrush(Color.FromRgb(0x38, 0xBD, 0xF8)); // celeste
             var flecha = new TextBlock { Text = abierta ? "▾" : "▸", FontSize = 15,
-                Foreground = acento, Margin = new Thickness(4, 0, 9, 0), VerticalAlignment = VerticalAlignment.Center };
+                Foreground = Accent, Margin = new Thickness(4, 0, 9, 0), VerticalAlignment = VerticalAlignment.Center };
 
             // Separa el ícono (primera palabra) del texto. Si no hay espacio,
             // todo el título va como texto.
@@ -211,17 +210,17 @@ namespace NinjaTrader.NinjaScript.AddOns
                         var mias = new HashSet<string>(g.Cuentas());
                         // Starts at zero, so only losses move it; an account in profit never
                         // lowers the worst value.
-                        double mejor = 0.0;
+                        double peor = 0.0;
                         foreach (AccountRow r in rows)
-                            if (mias.Contains(r.Name) && r.PnlTotal < mejor) mejor = r.PnlTotal;
+                            if (mias.Contains(r.Name) && r.PnlTotal < peor) peor = r.PnlTotal;
                         // Each group's bar share is its worst account's loss over the group's cap,
                         // clamped to 0..1; with a cap of 500 and a worst P&L of -350 the share is
                         // 0.7, and a group in profit gives 0.
-                        double p = Math.Min(1.0, Math.Max(0.0, -mejor) / t);
+                        double p = Math.Min(1.0, Math.Max(0.0, -peor) / t);
                         // Only a strictly greater share replaces the current leader, so on a tie
                         // the first group in JRGrupos.Efectivos order keeps the marker; peorPct
                         // starts at -1 so even a group at 0% is picked.
-                        if (p > peorPct) { peorPct = p; grupoPeor = g.Nombre; pnlPeor = mejor; pct = p; tope = t; }
+                        if (p > peorPct) { peorPct = p; grupoPeor = g.Nombre; pnlPeor = peor; pct = p; tope = t; }
                     }
                     // Every group was skipped for lack of a cap, so the bar shows as switched off
                     // even though groups exist.

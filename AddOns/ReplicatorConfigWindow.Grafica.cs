@@ -175,10 +175,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                 Func<int, double> x = delegate(int i) { return izq + i * ancho / (datos.Count - 1); };
                 Func<double, double> y = delegate(double v) { return 20 + (max - v) / (max - min) * alto; };
 
-                Action<string, double, double, Brush, double> rotulo = delegate(string t, double xx, double yy, Brush col, double fs)
+                Action<string, double, double, Brush, double> rotulo = delegate(string t, double px, double py, Brush col, double fs)
                 {
                     TextBlock tb = new TextBlock { Text = t, Foreground = col, FontSize = fs };
-                    Canvas.SetLeft(tb, xx); Canvas.SetTop(tb, yy);
+                    Canvas.SetLeft(tb, px); Canvas.SetTop(tb, py);
                     lienzo.Children.Add(tb);
                 };
 
@@ -186,9 +186,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 for (int i = 0; i <= 4; i++)
                 {
                     double valor = min + (max - min) * i / 4;
-                    double yy = y(valor);
-                    lienzo.Children.Add(new Line { X1 = izq, X2 = izq + ancho, Y1 = yy, Y2 = yy, Stroke = new SolidColorBrush(Color.FromRgb(27, 34, 51)), StrokeThickness = 1 });
-                    rotulo(valor.ToString("+#,##0 $;-#,##0 $;0 $"), 4, yy - 9, TextMuted, 11.5);
+                    double yLinea = y(valor);
+                    lienzo.Children.Add(new Line { X1 = izq, X2 = izq + ancho, Y1 = yLinea, Y2 = yLinea, Stroke = new SolidColorBrush(Color.FromRgb(27, 34, 51)), StrokeThickness = 1 });
+                    rotulo(valor.ToString("+#,##0 $;-#,##0 $;0 $"), 4, yLinea - 9, TextMuted, 11.5);
                 }
                 // The dashed zero line is drawn only when the range crosses zero.
                 if (min < 0 && max > 0)
@@ -226,8 +226,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 btnSesion.FontWeight = verVida ? FontWeights.Normal : FontWeights.Bold;
                 btnVida.FontWeight = verVida ? FontWeights.Bold : FontWeights.Normal;
-                btnSesion.Foreground = verVida ? (Brush)TextMuted : TextMain;
-                btnVida.Foreground = verVida ? (Brush)TextMain : TextMuted;
+                btnSesion.Foreground = verVida ? TextMuted : TextMain;
+                btnVida.Foreground = verVida ? TextMain : TextMuted;
             };
 
             btnSesion.Click += delegate { verVida = false; refrescarBotones(); pintar(); };

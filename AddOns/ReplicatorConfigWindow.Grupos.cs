@@ -251,13 +251,12 @@ namespace NinjaTrader.NinjaScript.AddOns
             bot.Children.Add(btnPanico);
             bloque.Children.Add(bot);
 
-            Border caja = new Border
+            return new Border
             {
                 Child = bloque, Padding = new Thickness(10, 6, 10, 8), Margin = new Thickness(0, 0, 0, 6),
                 Background = new SolidColorBrush(Color.FromArgb(0xD6, 0x1B, 0x24, 0x30)),
                 BorderBrush = GridLine, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8)
             };
-            return caja;
         }
 
         // ----- CENTINELA en la UI (caja de la pestaña GRUPOS) -----
@@ -365,9 +364,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // skipped by the lookup below.
                 foreach (GrupoUi g in GruposDesdeFilas(out err))
                 {
-                    TextBlock fila;
+                    TextBlock vivoTxt;
                     TextBlock estado;
-                    if (!grupoVivoTxt.TryGetValue(g.Nombre, out fila) || !grupoEstadoTxt.TryGetValue(g.Nombre, out estado)) continue;
+                    if (!grupoVivoTxt.TryGetValue(g.Nombre, out vivoTxt) || !grupoEstadoTxt.TryGetValue(g.Nombre, out estado)) continue;
                     HashSet<string> nombres = new HashSet<string>(g.Esclavas.Select(r => r.Name)) { g.Master };
                     List<AccountRow> filasG = rows.Where(r => nombres.Contains(r.Name)).ToList();
                     double hoy = filasG.Sum(r => r.PnlTotal);
@@ -380,7 +379,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // no config the effective cap is 0, which is shown as "sin tope". Example:
                     // group cap 0 and general cap 500 give an effective cap of 500.
                     double topeEf = gc.MaxPerdidaCuenta > 0 ? gc.MaxPerdidaCuenta : (cfg != null ? cfg.MaxPerdidaCuenta : 0);
-                    fila.Text = JRTexts.TG("Hoy") + ": " + hoy.ToString("$#,##0.00;-$#,##0.00") +
+                    vivoTxt.Text = JRTexts.TG("Hoy") + ": " + hoy.ToString("$#,##0.00;-$#,##0.00") +
                                 "   ·   " + JRTexts.TG("peor cuenta") + ": " + peor.ToString("$#,##0.00;-$#,##0.00") +
                                 (topeEf > 0 ? "  /  " + JRTexts.TG("tope") + " -" + topeEf.ToString("0") + " $" +
                                     (gc.TopeSoloRegistro ? " (" + JRTexts.TG("solo aviso") + ")" : "") : "  ·  " + JRTexts.TG("sin tope"));
@@ -468,7 +467,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 sc = cfg.Slaves?.FirstOrDefault(x => x.Name == n);
                 isM = cfg.Master == n;
             }
-            var row = new AccountRow
+            return new AccountRow
             {
                 Name = n,
                 IsMaster = isM,
@@ -477,7 +476,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                 Ratio = sc?.Ratio ?? 1,
                 Grupo = grupoNom
             };
-            return row;
         }
 
         // ---------------- LIMITES CONTRATOS DIARIOS (v3.1.0) ----------------

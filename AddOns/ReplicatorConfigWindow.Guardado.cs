@@ -120,11 +120,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                         }
                         else
                         {
-                            int tMin, tMic;
+                            int tMic, tMin;
                             if (ccfg != null && !string.IsNullOrEmpty(inst) &&
-                                CupoEfectivo(acc.Name, out tMin, out tMic) && (tMin > 0 || tMic > 0))
+                                CupoEfectivo(acc.Name, out tMic, out tMin) && (tMic > 0 || tMin > 0))
                             {
-                                int tope = JRContratos.TopeDe(inst, tMin, tMic);
+                                int tope = JRContratos.TopeDe(inst, tMic, tMin);
                                 if (tope > 0)
                                 {
                                     bool esMicro = JRContratos.EsMicro(inst);
@@ -209,7 +209,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // master at once.
                 if (r != null && r.IsMaster && !ModoGrupos())
                     foreach (AccountRow other in rows)
-                        if (!ReferenceEquals(other, r) && other.IsMaster) other.IsMasterSilent(false);
+                        if (!ReferenceEquals(other, r) && other.IsMaster) other.FijarMaster(false);
             }
             // Cualquier cambio que afecte a la configuración de grupos refresca la
             // sección de abajo.
@@ -252,15 +252,15 @@ namespace NinjaTrader.NinjaScript.AddOns
                     string errG;
                     List<GrupoUi> ui = GruposDesdeFilas(out errG);
                     if (errG != null) { MessageBox.Show(errG, JRTexts.TG("Grupos"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-                    gruposCfg = ui.Select(g => { GrupoCfg or = AjustesDe(g.Nombre); return new GrupoCfg
+                    gruposCfg = ui.Select(g => { GrupoCfg aj = AjustesDe(g.Nombre); return new GrupoCfg
                     {
                         Nombre = g.Nombre, Master = g.Master,
                         Slaves = g.Esclavas.Select(r => slaves.First(x => x.Name == r.Name)).ToList(),
-                        Activo = or.Activo,
-                        Estrategias = or.Estrategias != null ? new Dictionary<string, bool>(or.Estrategias) : null,
-                        TopeMicros = or.TopeMicros, TopeMinis = or.TopeMinis,
-                        MaxPerdidaCuenta = or.MaxPerdidaCuenta,
-                        TopeSoloRegistro = or.TopeSoloRegistro,
+                        Activo = aj.Activo,
+                        Estrategias = aj.Estrategias != null ? new Dictionary<string, bool>(aj.Estrategias) : null,
+                        TopeMicros = aj.TopeMicros, TopeMinis = aj.TopeMinis,
+                        MaxPerdidaCuenta = aj.MaxPerdidaCuenta,
+                        TopeSoloRegistro = aj.TopeSoloRegistro,
                     }; }).ToList();
                     // Última barrera: si los grupos no cuadran se para AQUÍ con el
                     // motivo y no se aplica nada.
@@ -338,8 +338,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // solo tipo encendido ese equivalente no existe y el tope va por
                 // su cuenta.
                 int[] minisYmicros = { cfg.UsarMinis ? cfg.TopeMinis : -1, cfg.UsarMicros ? cfg.TopeMicros : -1 };
-                string auviso = AutoCompletarTope(minisYmicros);
-                if (auviso != null)
+                string aviso = AutoCompletarTope(minisYmicros);
+                if (aviso != null)
                 {
                     // Math.Max turns a -1 from a switched-off type back into 0 before it is
                     // stored.
@@ -349,8 +349,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                     if (topeMicrosBox != null) topeMicrosBox.Text = cfg.TopeMicros.ToString(CultureInfo.InvariantCulture);
                     // This line contains "TOPE CONTRATOS", so once it passes through AppendLog it
                     // also triggers the banner refresh and the beep.
-                    LogLocal("TOPE CONTRATOS autoconfigurado: " + auviso);
-                    MessageBox.Show(auviso, JRTexts.T("Tope de contratos"), MessageBoxButton.OK, MessageBoxImage.Information);
+                    LogLocal("TOPE CONTRATOS autoconfigurado: " + aviso);
+                    MessageBox.Show(aviso, JRTexts.T("Tope de contratos"), MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 // All validation and auto-completion must finish before this call. Every earlier
                 // return leaves the running configuration untouched.

@@ -42,8 +42,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         // ── Botón de emergencia sobre la cinta ROJA de tope ──
         private Button btnRearmarTope;
-        private Border cintaTope;                  // la cinta roja de pérdida máxima, con el botón dentro
-        private TextBlock cintaTopeTxt;            // su literal "🚨 PÉRDIDA MÁXIMA DEL DÍA:"
+        private Border cintaTope;                  // la cinta roja del tope de contratos, con el botón dentro
+        private TextBlock cintaTopeTxt;            // su texto: tope alcanzado o cuentas sin cupo hoy
         private DispatcherTimer cintaTopeTimer;    // hasta cuándo la cinta ES roja
 
         // ── Menú lateral + indicadores (escudo, cinta de tope, logo) ──

@@ -32,11 +32,11 @@ namespace ElbenoReplicator.Tests
         }
 
         [Fact]
-        public void IsMasterSilentChangesTheRoleAndRaisesIsMaster()
+        public void FijarMasterChangesTheRoleAndRaisesIsMaster()
         {
             var fila = new AccountRow { Name = "SIM1", IsMaster = true };
             List<string> nombres = Avisos(fila);
-            fila.IsMasterSilent(false);
+            fila.FijarMaster(false);
             Assert.False(fila.IsMaster);
             Assert.Equal(new[] { "IsMaster" }, nombres);
         }
